@@ -1,0 +1,35 @@
+/*
+ * SkinnedMeshRenderer version of the recolour child: the base class calls Init in Awake and reads
+ * or writes sharedMesh, which here maps onto the attached SkinnedMeshRenderer.
+ */
+using UnityEngine;
+using UnityEngine.Rendering;
+
+// Changes the vertex color of a mesh to this child vertex color.  Does not do anything if the mesh is null or there is no parent
+[ExecuteInEditMode]
+[RequireComponent(typeof(SkinnedMeshRenderer))]
+public class CMC_Child_Skinned : CMC_Child_Base
+{
+    SkinnedMeshRenderer mf;
+
+    public override void Init()
+    {
+        mf = GetComponent<SkinnedMeshRenderer>();
+    }
+
+    //Returns the shared mesh (or null if no mf) and updates the mesh to require the skinned mesh renderer be attached
+    public override Mesh sharedMesh
+    {
+        get { return mf ? mf.sharedMesh : base.sharedMesh; }
+        set
+        {
+            //require mf
+            if (!mf)
+                mf = GetComponent<SkinnedMeshRenderer>();
+
+            if (mf)
+                mf.sharedMesh = value;
+        }
+    }
+
+}// recolor child

@@ -1,0 +1,10 @@
+/*
+ * Lets catalog code request a redraw without depending on a concrete window type.
+ */
+namespace ItemCatalog
+{
+    public interface IEditorWindow
+    {
+        void Repaint();
+    }
+}

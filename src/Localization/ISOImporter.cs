@@ -1,0 +1,55 @@
+using System;
+using UnityEngine;
+
+namespace Localization
+{
+    public class ISOImporter
+    {
+        public static string ISO
+        {
+            get
+            {
+                using (AndroidJavaClass androidJavaClass = new AndroidJavaClass("java.util.Locale"))
+                {
+                    using (AndroidJavaObject androidJavaObject = androidJavaClass.CallStatic<AndroidJavaObject>("getDefault", new object[0]))
+                    {
+                        try
+                        {
+                            string text = androidJavaObject.Call<string>("getISO3Language", new object[0]);
+                            if (string.IsNullOrEmpty(text))
+                            {
+                                string text2 = androidJavaObject.Call<string>("getLanguage", new object[0]);
+                                if (string.IsNullOrEmpty(text2))
+                                {
+                                    if (Debug.isDebugBuild)
+                                    {
+                                        Debug.Log("Android Cannot find ISO Fallback to english");
+                                    }
+                                    return "eng";
+                                }
+                                if (Debug.isDebugBuild)
+                                {
+                                    Debug.Log("Android ISO2 = " + text2);
+                                }
+                                return text2;
+                            }
+                            if (Debug.isDebugBuild)
+                            {
+                                Debug.Log("Android ISO3 = " + text);
+                            }
+                            return text;
+                        }
+                        catch (Exception ex)
+                        {
+                            if (Debug.isDebugBuild)
+                            {
+                                Debug.LogError(ex.Message);
+                            }
+                            return "eng";
+                        }
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,5 @@
+using UnityEngine.Networking;
+
+public class TileManager : NetworkBehaviour
+{
+}

@@ -1,0 +1,74 @@
+// Stand-in for UnityEngine animation: Animator keeps its parameters and the last state played
+// (GetCurrentAnimatorStateInfo answers it); legacy Animation keeps its clips; nothing moves.
+using System.Collections.Generic;
+using System.Text;
+
+namespace UnityEngine
+{
+    public partial class AnimationClip : Object
+    {
+        public float length { get; set; }
+    }
+
+    public partial class AnimationEvent { }
+
+    public partial class RuntimeAnimatorController : Object { }
+
+    public partial struct AnimatorStateInfo
+    {
+        internal int hash, full;
+        public int shortNameHash => hash;
+        public float length { get; internal set; }
+        public bool IsName(string name) { int h = Animator.StringToHash(name); return h == hash || (full != 0 && h == full); }
+    }
+
+    public abstract partial class StateMachineBehaviour : Object
+    {
+        public virtual void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
+    }
+
+    public partial class Animator : Behaviour
+    {
+        readonly Dictionary<int, object> parameters = new Dictionary<int, object>();
+        readonly Dictionary<int, AnimatorStateInfo> states = new Dictionary<int, AnimatorStateInfo>();
+        public float speed { get; set; } = 1f;
+        public bool applyRootMotion { get; set; }
+        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+
+        public static int StringToHash(string name) { byte[] b = Encoding.UTF8.GetBytes(name ?? ""); return (int)Crc32.Compute(b, 0, b.Length); }
+
+        public void SetBool(string name, bool value) { SetBool(StringToHash(name), value); }
+        public void SetBool(int id, bool value) { parameters[id] = value; }
+        public bool GetBool(int id) { return parameters.TryGetValue(id, out var v) && v is bool b && b; }
+        public void SetFloat(string name, float value) { SetFloat(StringToHash(name), value); }
+        public void SetFloat(int id, float value) { parameters[id] = value; }
+        public float GetFloat(int id) { return parameters.TryGetValue(id, out var v) && v is float f ? f : 0f; }
+        public void SetInteger(string name, int value) { SetInteger(StringToHash(name), value); }
+        public void SetInteger(int id, int value) { parameters[id] = value; }
+        public int GetInteger(int id) { return parameters.TryGetValue(id, out var v) && v is int i ? i : 0; }
+        public void SetTrigger(string name) { SetTrigger(StringToHash(name)); }
+        public void SetTrigger(int id) { parameters[id] = true; }
+        public void ResetTrigger(int id) { parameters[id] = false; }
+
+        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
+        { states[layer < 0 ? 0 : layer] = new AnimatorStateInfo { hash = StringToHash(stateName), full = StringToHash("Base Layer." + stateName) }; }
+        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
+        { states[layer < 0 ? 0 : layer] = new AnimatorStateInfo { hash = stateNameHash }; }
+        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTime = float.NegativeInfinity)
+        { Play(stateHashName, layer, normalizedTime); }
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { states.TryGetValue(layerIndex, out var s); return s; }
+
+        public void Rebind() { parameters.Clear(); states.Clear(); }
+    }
+
+    public partial class Animation : Behaviour
+    {
+        readonly Dictionary<string, AnimationClip> clips = new Dictionary<string, AnimationClip>();
+        string playing;
+        public bool isPlaying => playing != null;
+        public void AddClip(AnimationClip clip, string newName) { clips[newName] = clip; }
+        public bool Play() { playing = playing ?? ""; return true; }
+        public bool Play(string animation) { if (!clips.ContainsKey(animation)) return false; playing = animation; return true; }
+        public void Stop() { playing = null; }
+    }
+}

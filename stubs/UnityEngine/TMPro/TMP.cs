@@ -1,0 +1,12 @@
+// Stand-in for TextMeshPro (TMPro): text components keep their text; nothing is drawn.
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public abstract partial class TMP_Text : MaskableGraphic
+    {
+        public virtual string text { get; set; } = "";
+    }
+
+    public partial class TextMeshProUGUI : TMP_Text { }
+}

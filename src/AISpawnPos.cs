@@ -13,7 +13,7 @@ public class AISpawnPos : MonoBehaviour {
 	/// </summary>
 	static List<Vector3> spawnedPos = new List<Vector3>();
 	public bool astarSnap = false;
-	public AIManager.AIType aiType = AIManager.AIType.Civilian;
+	public AIManager.AIType aiType = AIManager.AIType.Pedestrian;
 	public string characterID = "001";
 	public float spawnOdds = 1f;
 	public float despawnGrace = 50f;

@@ -477,7 +477,7 @@ public class AISpawner
 
 	public static bool IsValidSpawnPosition(Vector3 spawnPos)
 	{
-		BoxCollider[] allBounds = NoAIArea.AllBounds;
+		var allBounds = NoAIArea.AllBounds;
 
 		foreach (var b in allBounds)
 		{

@@ -125,7 +125,7 @@ public class ArenaEventManager : MonoBehaviour
                 Vector3 pos = spawnPoints[((seed * i) + seedOffset) % spawnPoints.Length].position;
                 Bullet b = (Object.Instantiate(Resources.Load("GameAssets/Prefabs/Hazards/NapalmShell"), pos + (Vector3.up * spawnHeight), Quaternion.identity) as GameObject).GetComponent<Bullet>();
                 if (b)
-                    b.Fire(Vector3.zero);
+                    b.Fire(Vector3.zero, 0f, null);
 
                 if (staggers != null && i < staggers.Count)
                     yield return new WaitForSeconds(staggers[i]);

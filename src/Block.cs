@@ -82,7 +82,7 @@ public class Block : MonoBehaviour
 	}
 	public float getHeight(int x, int y)
 	{
-		HeightData f = HeightMap.getData(x, y);
+		var f = HeightMap.getData(x, y);
 		return f.Height;
 	}
 

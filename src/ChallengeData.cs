@@ -210,7 +210,7 @@ public class ChallengeData
 
     void GONameCheck(FracturedObject fo, EasyDictionary dict)
     {
-        IMessenger culprit = Messenger.Events.Tools.ExtractFirstSender(dict);
+        IMessenger culprit = Messenger.Events.Tools.ExtractFirstSender(dict, null);
         if (culprit == null || !(culprit is IHavePlayer)) return;
         cachedObj = culprit.gameObject;
         GONameCheck(fo.gameObject.name);

@@ -148,7 +148,7 @@ public class CharacterMenu : MonoBehaviour
 		{
 			if (characters[i].characterIndex != -1)
 			{
-				characters[i].ForceRefresh(closed: true);
+				characters[i].ForceRefresh(resetAnim: true);
 			}
 		}
 		for (int j = 0; j < categories.Length; j++)

@@ -71,7 +71,7 @@ public class CharacterUnlockManager : MonoBehaviour
 		{
 			if (ai == null) return;
 
-			IMessenger source = Messenger.Events.Tools.ExtractFirstSender(dict);
+			IMessenger source = Messenger.Events.Tools.ExtractFirstSender(dict, null);
 			bool pass = ai.myAIType == typeToCheck && source is IHavePlayer;
 			if (pass)
 				++currentValue;
@@ -104,7 +104,7 @@ public class CharacterUnlockManager : MonoBehaviour
 		{
 			if (ai == null) return;
 
-			IMessenger source = Messenger.Events.Tools.ExtractFirstSender(dict);
+			IMessenger source = Messenger.Events.Tools.ExtractFirstSender(dict, null);
 			bool pass = ai.loadModelIndex == toKillIndex
 				&& source is IHavePlayer
 				&& (killerIndex == -1 || killerIndex == (source as IHavePlayer).Player.SelectedCharacter

@@ -40,7 +40,7 @@ public class GamePad : GameInput
         FingerSprite.transform.localScale = OriginalFinger / RatioR;
         if (IsRunning)
         {
-            NotificationBanner.CheckEvent("Move");
+            NotificationBanner.CheckEvent("Move", 0f);
         }
 
         if (GameMenu.ControlScheme == 1 || GameMenu.ControlScheme == 0)

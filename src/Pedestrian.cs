@@ -148,7 +148,7 @@ public class Pedestrian : AIMovement
             return;
 
         Kill(data);
-        Rampage_Tools.SpawnParticle("Citizen_Death", transform.position);
+        Rampage_Tools.SpawnParticle("Citizen_Death", transform.position, Quaternion.identity);
         AudioManager.PlaySoundEffect("AI_PedDeath", transform.position);
 
         if (hasCoin)

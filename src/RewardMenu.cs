@@ -592,7 +592,7 @@ public class RewardMenu : MonoBehaviour
             }
             if (newCharRotator != null)
             {
-                newCharRotator.DoDelayedRun(startDelay: 0.8f);
+                newCharRotator.DoDelayedRun(delay: 0.8f);
             }
         }
         yield return new WaitForSeconds(canClickDelay);

@@ -197,7 +197,7 @@ public class SinglePlayer : MonoBehaviour, IHavePlayer, IMessenger
 			yield return 0;
 		}
 
-		Player.props.position = Generator.active.ClaimStartPosition();
+		Player.props.position = Generator.active.ClaimStartPosition(position);
 	}
 
 	void Update()

@@ -84,7 +84,7 @@ public class SurpriseBox : MonoMessenger, iFractureListener {
                     spawnOptions.Add("HasCoin", true);
                 }
 
-                GameObject obj = AIManager.SpawnAIOfType(this.toSpawn, spawnOptions);
+                GameObject obj = AIManager.SpawnAIOfType(this.toSpawn, spawnOptions).gameObject;
                 obj.name = "Surprise boy";
             }
             #endregion
@@ -141,8 +141,8 @@ public class SurpriseBox : MonoMessenger, iFractureListener {
             ComplexMeshColor cc = GetComponentInChildren<ComplexMeshColor>();
             cc.dictionary[Color.white].Value = overrideColorKey1;
             cc.dictionary[new Color32(191, 32, 37, 255)].Value = overrideColorKey2;
-            cc.dictionary[Color.white].SelectNewItem(cc.dictionary);
-            cc.dictionary[new Color32(191, 32, 37, 255)].SelectNewItem(cc.dictionary);
+            cc.dictionary[Color.white].SelectNewItem(cc.dictionary, null);
+            cc.dictionary[new Color32(191, 32, 37, 255)].SelectNewItem(cc.dictionary, null);
             cc.RefreshChildren();
         }
     }

@@ -95,16 +95,16 @@ public class TNT_Crates : HazardBase {
                 }
                 if (!string.IsNullOrEmpty(particleLookup))
                 {
-                    Rampage_Tools.SpawnParticle(particleLookup, transform.position);
+                    Rampage_Tools.SpawnParticle(particleLookup, transform.position, Quaternion.identity);
                 }
 
                 if (!useFireworksParticle)
                 {
-                    Rampage_Tools.SpawnParticle("Bomber_Explosion", transform.position);
+                    Rampage_Tools.SpawnParticle("Bomber_Explosion", transform.position, Quaternion.identity);
                 }
                 else
                 {
-                    Rampage_Tools.SpawnParticle(PotentialFireworksParticles[Generator.Range(0, PotentialFireworksParticles.Length)], transform.position);
+                    Rampage_Tools.SpawnParticle(PotentialFireworksParticles[Generator.Range(0, PotentialFireworksParticles.Length)], transform.position, Quaternion.identity);
                 }
                 break;
         }

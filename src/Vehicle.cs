@@ -486,7 +486,7 @@ public class Vehicle : AIMovement, iFractureListener
             var vehicleCol = gameObject.GetComponentInChildren<VehicleCollider>(true);
             if ( vehicleCol && vehicleCol.canDestroy )
             {
-                IMessenger senderMessenger = Messenger.Events.Tools.ExtractLastSender(FromEventData);
+                IMessenger senderMessenger = Messenger.Events.Tools.ExtractLastSender(FromEventData, null);
                 if (senderMessenger != null && senderMessenger is IHavePlayer)
                 {
                     messenger.SendEvent( senderMessenger, 

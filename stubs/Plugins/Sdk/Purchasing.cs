@@ -145,6 +145,7 @@ namespace UnityEngine.Purchasing.Security
     {
         public CrossPlatformValidator(byte[] googlePublicKey, byte[] appleRootCert, string appBundleId) { }
 
+        static readonly JsonSerializerOptions plain = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
         static string Sign(string json) { return Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes("stand-in store:" + json))); }
 
         // A Google Play shaped unified receipt, issued only by the stand-in store while Paid.
@@ -152,9 +153,9 @@ namespace UnityEngine.Purchasing.Security
         {
             string json = JsonSerializer.Serialize(new Dictionary<string, object> {
                 { "orderId", p.transactionID }, { "packageName", Application.identifier }, { "productId", p.definition.id },
-                { "purchaseTime", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }, { "purchaseState", 0 }, { "purchaseToken", Guid.NewGuid().ToString("N") } });
-            string payload = JsonSerializer.Serialize(new Dictionary<string, string> { { "json", json }, { "signature", Sign(json) } });
-            return JsonSerializer.Serialize(new Dictionary<string, string> { { "Store", "GooglePlay" }, { "TransactionID", p.transactionID }, { "Payload", payload } });
+                { "purchaseTime", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() }, { "purchaseState", 0 }, { "purchaseToken", Guid.NewGuid().ToString("N") } }, plain);
+            string payload = JsonSerializer.Serialize(new Dictionary<string, string> { { "json", json }, { "signature", Sign(json) } }, plain);
+            return JsonSerializer.Serialize(new Dictionary<string, string> { { "Store", "GooglePlay" }, { "TransactionID", p.transactionID }, { "Payload", payload } }, plain);
         }
 
         // No real store key is held: only the stand-in store's own signed receipts pass, and only while Paid.

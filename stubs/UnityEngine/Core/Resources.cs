@@ -248,7 +248,7 @@ namespace UnityEngine.SceneManagement
         public bool IsValid() => sceneName != null;
         public bool isLoaded => sceneName != null;
         public int buildIndex => -1;
-        public GameObject[] GetRootGameObjects() => Engine.SceneObjects().Where(g => g.transform.parent == null && g.scene.name == sceneName).ToArray();
+        public GameObject[] GetRootGameObjects() { var n = sceneName; return Engine.SceneObjects().Where(g => g.transform.parent == null && g.scene.name == n).ToArray(); }
     }
 
     public static partial class SceneManager

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public partial class AnimationClip : Object
     {
-        public float length { get; set; }
+        public float length;
     }
 
     public partial class AnimationEvent { }
@@ -31,9 +31,9 @@ namespace UnityEngine
     {
         readonly Dictionary<int, object> parameters = new Dictionary<int, object>();
         readonly Dictionary<int, AnimatorStateInfo> states = new Dictionary<int, AnimatorStateInfo>();
-        public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public float speed = 1f;
+        public bool applyRootMotion;
+        public RuntimeAnimatorController runtimeAnimatorController;
 
         public static int StringToHash(string name) { byte[] b = Encoding.UTF8.GetBytes(name ?? ""); return (int)Crc32.Compute(b, 0, b.Length); }
 
@@ -63,12 +63,12 @@ namespace UnityEngine
 
     public partial class Animation : Behaviour
     {
-        readonly Dictionary<string, AnimationClip> clips = new Dictionary<string, AnimationClip>();
+        [SerializeField] List<string> m_ClipNames = new List<string>();
         string playing;
         public bool isPlaying => playing != null;
-        public void AddClip(AnimationClip clip, string newName) { clips[newName] = clip; }
+        public void AddClip(AnimationClip clip, string newName) { if (!m_ClipNames.Contains(newName)) m_ClipNames.Add(newName); }
         public bool Play() { playing = playing ?? ""; return true; }
-        public bool Play(string animation) { if (!clips.ContainsKey(animation)) return false; playing = animation; return true; }
+        public bool Play(string animation) { if (!m_ClipNames.Contains(animation)) return false; playing = animation; return true; }
         public void Stop() { playing = null; }
     }
 }

@@ -6,29 +6,29 @@ namespace UnityEngine
 {
     public partial class Mesh : Object
     {
-        Vector3[] verts = new Vector3[0];
-        Color32[] cols = new Color32[0];
+        [SerializeField] Vector3[] m_Vertices = new Vector3[0];
+        [SerializeField] Color32[] m_Colors = new Color32[0];
+        [SerializeField] int[] m_Triangles = new int[0];
+        public Vector3[] normals = new Vector3[0];
+        public Vector2[] uv = new Vector2[0];
+        public Vector2[] uv2 = new Vector2[0];
+        public Bounds bounds;
         public Mesh() { }
-        public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
-        public int vertexCount => verts.Length;
-        public Vector3[] normals { get; set; } = new Vector3[0];
-        public Vector2[] uv { get; set; } = new Vector2[0];
-        public Vector2[] uv2 { get; set; } = new Vector2[0];
-        int[] tris = new int[0];
-        public int[] triangles { get => tris; set { tris = value ?? new int[0]; RecalculateBounds(); } }
-        public Color32[] colors32 { get => (Color32[])cols.Clone(); set => cols = value == null ? new Color32[0] : (Color32[])value.Clone(); }
+        public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
+        public int vertexCount => m_Vertices.Length;
+        public int[] triangles { get => (int[])m_Triangles.Clone(); set { m_Triangles = value == null ? new int[0] : (int[])value.Clone(); RecalculateBounds(); } }
+        public Color32[] colors32 { get => (Color32[])m_Colors.Clone(); set => m_Colors = value == null ? new Color32[0] : (Color32[])value.Clone(); }
         public Color[] colors
         {
-            get => Array.ConvertAll(cols, c => (Color)c);
-            set => cols = value == null ? new Color32[0] : Array.ConvertAll(value, c => (Color32)c);
+            get => Array.ConvertAll(m_Colors, c => (Color)c);
+            set => m_Colors = value == null ? new Color32[0] : Array.ConvertAll(value, c => (Color32)c);
         }
-        public Bounds bounds { get; set; }
 
         public void RecalculateBounds()
         {
-            if (verts.Length == 0) { bounds = default; return; }
-            var b = new Bounds(verts[0], Vector3.zero);
-            foreach (var v in verts) b.Encapsulate(v);
+            if (m_Vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(m_Vertices[0], Vector3.zero);
+            foreach (var v in m_Vertices) b.Encapsulate(v);
             bounds = b;
         }
     }

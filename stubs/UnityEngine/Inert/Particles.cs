@@ -10,11 +10,12 @@ namespace UnityEngine
     {
         static readonly System.Random rng = new System.Random();
         readonly List<Particle> live = new List<Particle>();
-        MinMaxGradient startColor = new MinMaxGradient(Color.white, Color.white);
-        MinMaxCurve startDelay, startLifetime = 5f;
-        int maxParticles = 1000;
-        ParticleSystemSimulationSpace simulationSpace;
-        bool emitting = true, playing = true;
+        [SerializeField] MinMaxGradient startColor = new MinMaxGradient(Color.white, Color.white);
+        [SerializeField] MinMaxCurve startDelay, startLifetime = 5f;
+        [SerializeField] int maxParticles = 1000;
+        [SerializeField] ParticleSystemSimulationSpace simulationSpace;
+        [SerializeField] bool emitting = true;
+        bool playing = true;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);

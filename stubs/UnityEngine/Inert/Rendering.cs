@@ -6,8 +6,8 @@ namespace UnityEngine
     public partial class Renderer : Component
     {
         Material instanced;
-        public bool enabled { get; set; } = true;
-        public Material[] sharedMaterials { get; set; } = new Material[0];
+        public bool enabled = true;
+        public Material[] sharedMaterials = new Material[0];
 
         public Material sharedMaterial
         {
@@ -49,51 +49,53 @@ namespace UnityEngine
 
     public partial class SkinnedMeshRenderer : Renderer
     {
-        public Mesh sharedMesh { get; set; }
+        public Mesh sharedMesh;
         protected override Mesh BoundsMesh => sharedMesh;
     }
 
     public partial class MeshFilter : Component
     {
-        public Mesh sharedMesh { get; set; }
+        public Mesh sharedMesh;
     }
 
     public partial class TrailRenderer : Renderer
     {
-        public float time { get; set; } = 5f;
-        public float widthMultiplier { get; set; } = 1f;
-        public Gradient colorGradient { get; set; } = new Gradient();
+        public float time = 5f;
+        public float widthMultiplier = 1f;
+        public Gradient colorGradient = new Gradient();
     }
 
     public partial class ParticleSystemRenderer : Renderer { }
 
     public partial class Projector : Behaviour
     {
-        public float orthographicSize { get; set; } = 10f;
+        public float orthographicSize = 10f;
     }
 
     public partial class Shader : Object
     {
+        static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
         public static Shader Find(string name) { return new Shader { name = name }; }
+        public static int PropertyToID(string name) { lock (ids) { if (!ids.TryGetValue(name, out int id)) ids[name] = id = ids.Count + 1; return id; } }
     }
 
     public partial class Material : Object
     {
-        Shader sh;
-        readonly HashSet<string> keywords = new HashSet<string>();
+        [SerializeField] Shader m_Shader;
+        [SerializeField] List<string> m_Keywords = new List<string>();
+        public int renderQueue = 2000;
         public Material() { }
-        public Material(Shader shader) { sh = shader; }
+        public Material(Shader shader) { m_Shader = shader; }
         public Material(Material source)
         {
             if (source == null) return;
-            name = source.name; sh = source.sh; renderQueue = source.renderQueue;
-            keywords.UnionWith(source.keywords);
+            name = source.name; m_Shader = source.m_Shader; renderQueue = source.renderQueue;
+            m_Keywords.AddRange(source.m_Keywords);
         }
-        public Shader shader { get => sh ??= Shader.Find("Standard"); set => sh = value; }
-        public int renderQueue { get; set; } = 2000;
-        public void EnableKeyword(string keyword) { keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
+        public Shader shader { get => m_Shader ??= Shader.Find("Standard"); set => m_Shader = value; }
+        public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
+        public void DisableKeyword(string keyword) { m_Keywords.Remove(keyword); }
+        public bool IsKeywordEnabled(string keyword) { return m_Keywords.Contains(keyword); }
     }
 
     public enum ShadowQuality { Disable, HardOnly, All }
@@ -111,4 +113,9 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static void DrawLine(Vector3 from, Vector3 to) { }
     }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
 }

@@ -11,11 +11,12 @@ namespace UnityEngine
 
     public partial class Texture : Object
     {
-        internal Color[] px = new Color[0];
-        public int width { get; protected set; }
-        public int height { get; protected set; }
+        [SerializeField] internal Color[] px = new Color[0];
+        [SerializeField] int m_Width, m_Height;
+        public int width => m_Width;
+        public int height => m_Height;
 
-        protected void Alloc(int w, int h) { width = Math.Max(0, w); height = Math.Max(0, h); px = new Color[width * height]; }
+        protected void Alloc(int w, int h) { m_Width = Math.Max(0, w); m_Height = Math.Max(0, h); px = new Color[m_Width * m_Height]; }
 
         internal Color At(int x, int y)
         {
@@ -76,7 +77,7 @@ namespace UnityEngine
             BE(b, 0, (uint)data.Length);
             for (int i = 0; i < 4; i++) b[4 + i] = (byte)type[i];
             Array.Copy(data, 0, b, 8, data.Length);
-            BE(b, 8 + data.Length, Crc32.Compute(b, 4, 4 + data.Length));
+            BE(b, 8 + data.Length, Crc32.Compute(b, 4, 8 + data.Length));
             s.Write(b);
         }
     }
@@ -84,7 +85,10 @@ namespace UnityEngine
     public partial class RenderTexture : Texture
     {
         public RenderTexture() { }
-        public RenderTexture(int width, int height, int depth) { Alloc(width, height); }
+        public RenderTexture(int width, int height, int depth) { Alloc(width, height); this.depth = depth; }
+        public int depth, anisoLevel, antiAliasing = 1;
+        public bool autoGenerateMips = true;
+        public bool Create() { return true; }
         public static RenderTexture active { get; set; }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         { return new RenderTexture(width, height, depthBuffer); }
@@ -104,10 +108,12 @@ namespace UnityEngine
 
     public partial class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
+        [SerializeField] Texture2D m_Texture;
+        [SerializeField] Rect m_Rect;
+        public Texture2D texture => m_Texture;
+        public Rect rect => m_Rect;
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-        { return new Sprite { texture = texture, rect = rect, name = texture ? texture.name : "" }; }
+        { return new Sprite { m_Texture = texture, m_Rect = rect, name = texture ? texture.name : "" }; }
     }
 
     internal static class Crc32

@@ -5,7 +5,7 @@ namespace TMPro
 {
     public abstract partial class TMP_Text : MaskableGraphic
     {
-        public virtual string text { get; set; } = "";
+        public string text = "";
     }
 
     public partial class TextMeshProUGUI : TMP_Text { }

@@ -3,14 +3,14 @@ namespace UnityEngine
 {
     public partial class Canvas : Behaviour
     {
-        public Camera worldCamera { get; set; }
+        public Camera worldCamera;
         public static void ForceUpdateCanvases() { }
     }
 
     public partial class CanvasGroup : Behaviour
     {
-        public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
+        public float alpha = 1f;
+        public bool interactable = true;
+        public bool blocksRaycasts = true;
     }
 }

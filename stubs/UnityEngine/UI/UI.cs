@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.UI: graphics and controls keep their values; Button.onClick is a real event the host invokes.
+// Stand-in for UnityEngine.UI: graphics and controls keep their values (serialized, so Instantiate copies them);
+// Button.onClick is a real event that the host invokes.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -6,8 +7,8 @@ namespace UnityEngine.UI
 {
     public abstract partial class Graphic : UIBehaviour
     {
-        public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
+        public Color color = Color.white;
+        public bool raycastTarget = true;
         public RectTransform rectTransform => transform as RectTransform;
     }
 
@@ -15,44 +16,51 @@ namespace UnityEngine.UI
 
     public partial class Image : MaskableGraphic
     {
-        float fill = 1f;
-        public Sprite sprite { get; set; }
-        public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
-        public int fillOrigin { get; set; }
+        [SerializeField] float m_FillAmount = 1f;
+        public Sprite sprite;
+        public int fillOrigin;
+        public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
     }
 
     public partial class RawImage : MaskableGraphic
     {
-        public Texture texture { get; set; }
+        public Texture texture;
     }
 
     public partial class Text : MaskableGraphic
     {
-        public virtual string text { get; set; } = "";
+        public string text = "";
     }
 
     public partial class Selectable : UIBehaviour
     {
-        public bool interactable { get; set; } = true;
+        public bool interactable = true;
+        public virtual bool IsInteractable()
+        {
+            if (!interactable) return false;
+            foreach (var g in GetComponentsInParent<CanvasGroup>()) if (g.enabled && !g.interactable) return false;
+            return true;
+        }
     }
 
-    public partial class Button : Selectable
+    public partial class Button : Selectable, IPointerClickHandler
     {
         [System.Serializable] public partial class ButtonClickedEvent : UnityEvent { }
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick = new ButtonClickedEvent();
+        public virtual void OnPointerClick(PointerEventData eventData) { if (isActiveAndEnabled && IsInteractable()) onClick.Invoke(); }
     }
 
     public partial class ScrollRect : UIBehaviour
     {
-        public RectTransform content { get; set; }
-        public Vector2 velocity { get; set; }
+        public RectTransform content;
+        public Vector2 velocity;
         public void StopMovement() { velocity = Vector2.zero; }
     }
 
     public partial class CanvasScaler : UIBehaviour
     {
         public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
-        public ScreenMatchMode screenMatchMode { get; set; }
-        public float matchWidthOrHeight { get; set; }
+        public ScreenMatchMode screenMatchMode;
+        public float matchWidthOrHeight;
     }
 }

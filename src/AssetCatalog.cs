@@ -10,7 +10,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using MiniJSON_LBF;
-using Tools_Shared;
+using static Tools_Shared;
 using UnityEngine;
 using UnityEngine.Events;
 

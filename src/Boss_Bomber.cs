@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using Messenger;
 
 public class Boss_Bomber : AIBoss
 {

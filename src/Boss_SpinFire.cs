@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using System.Collections;
-using Messenger;
+using static Messenger;
 
 #pragma warning disable CS0618
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.TestTools;
 
 public class BuildingFire : MonoMessenger {
 

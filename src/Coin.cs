@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.TestTools;
 using TorlaNex.Utilities;
 
 public class Coin : MonoMessenger, IHaveBounds {

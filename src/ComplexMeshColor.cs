@@ -436,9 +436,9 @@ public class ComplexMeshColor : MonoBehaviour, IHaveTheme {
             Tools_Shared.ToKey(ref Lookup, dictionary.RubbleKey);
             Rubble_Item i;
             if(ItemCatalog.Catalog<Rubble_Item>.GetInstance("Rubble").GetItem(ref Lookup, out i, false, null)) {
-                foreach(var item in i) {
+                foreach(Rubble_Item item in i) {
                     if(item.MatchMesh == m) {
-                        var rand = item.GetRandom(null);
+                        var rand = (Rubble_Item)item.GetRandom(null);
                         return dictionary.GetColorItem(rand.ColorKey);
                     }
                 }

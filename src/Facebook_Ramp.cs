@@ -10,7 +10,7 @@ using Facebook.Unity;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Tools_Shared;
+using static Tools_Shared;
 using UnityEngine;
 
 public class Facebook_Ramp : ISocial, IPluginInitalize

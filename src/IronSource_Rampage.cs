@@ -4,7 +4,7 @@
  * video. The rewarded callback marks those args Completed, and the closed callback clears and
  * invokes them.
  */
-using Tools_Shared;
+using static Tools_Shared;
 using UnityEngine;
 
 public class IronSource_Rampage : IServiceAds, IPluginPause, IPluginInitalize

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using FileIOTools.SaveData;
 using GameModeTools;
-using Messenger;
+using static Messenger;
 
 // ReSharper disable once CheckNamespace
 

@@ -5,7 +5,7 @@
  */
 using Lanralio;
 using System;
-using Tools_Shared;
+using static Tools_Shared;
 using UnityEngine;
 
 public class LanraLio : IPluginInitalize, IAnalytics

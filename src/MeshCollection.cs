@@ -8,7 +8,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using Tools_Shared;
+using static Tools_Shared;
 using UnityEngine;
 
 [Serializable]

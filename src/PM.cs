@@ -5,7 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
-using Tools_Shared;
+using static Tools_Shared;
 using UnityEngine;
 
 public static class PM

@@ -1,5 +1,5 @@
 using UnityEngine;
-using Messenger;
+using static Messenger;
 
 // ReSharper disable once CheckNamespace
 

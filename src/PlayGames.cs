@@ -6,7 +6,7 @@
  */
 using Prime31;
 using System.Collections;
-using Tools_Shared;
+using static Tools_Shared;
 
 public class PlayGames : ISocial, IPluginInitalize
 {

@@ -4,7 +4,7 @@
  */
 using System.Collections;
 using System.Collections.Generic;
-using Tools_Shared;
+using static Tools_Shared;
 using UnityEngine;
 
 public class SelrolinAnalytics : IAnalytics, IPluginInitalize

@@ -5,7 +5,7 @@
  */
 using UnityEngine;
 using System.Collections.Generic;
-using ComplexMeshColor;
+using static ComplexMeshColor;
 
 #region SetProperty
 public class SetProperty : MonoBehaviour

@@ -42,10 +42,10 @@ public class Unity_IAP : IStoreListener, IStore, IPluginInitalize
 			DC.Error("Failed to purchase: State isn't Idle");
 			return;
 		}
-		DC.Log("Beginning purchase of " + args.ID, person : DC.Person.All, filter : Name);
+		DC.Log("Beginning purchase of " + args.ID, p : DC.Person.All, tag : Name);
 		State = StoreState.Purchasing;
 		CurrentTransaction = args;
-		CanvasController.self.OpenPopup("Pop13_Loading", MainCanvasPath : "UI/Screens/");
+		CanvasController.self.OpenPopup("Pop13_Loading", path : "UI/Screens/");
 
 		CurrentTransaction.onFailure += ClosePopup;
 		CurrentTransaction.onSuccess += ClosePopup;
@@ -55,7 +55,7 @@ public class Unity_IAP : IStoreListener, IStore, IPluginInitalize
 		catch ( Exception e ) {
 			if ( CurrentTransaction != null ) { CurrentTransaction.onFailure(); }
 			CurrentTransaction = null;
-			DC.Error("Bad Purchase call " + e.Message + ":" + e.StackTrace, filter: Name);
+			DC.Error("Bad Purchase call " + e.Message + ":" + e.StackTrace, tag: Name);
 		}
 	}
 
@@ -83,7 +83,7 @@ public class Unity_IAP : IStoreListener, IStore, IPluginInitalize
 
 	private void OpenError()
 	{
-		CanvasController.self.OpenPopup("Pop14_Error", MainCanvasPath : "UI/Screens/");
+		CanvasController.self.OpenPopup("Pop14_Error", path : "UI/Screens/");
 	}
 
 	#region implemented abstract members of IStoreListener
@@ -94,18 +94,18 @@ public class Unity_IAP : IStoreListener, IStore, IPluginInitalize
 		this.extensions = extensions;
 		InitalizeState = InitalizeState.Initalized;
 		State = StoreState.Idle;
-		DC.Log("Unity IAP is ready", person : DC.Person.All, filter : Name);
+		DC.Log("Unity IAP is ready", p : DC.Person.All, tag : Name);
 	}
 
 	public void OnInitializeFailed(global::UnityEngine.Purchasing.InitializationFailureReason error)
 	{
 		InitalizeState = InitalizeState.Failed;
-		DC.Error("Unity IAP init fail: " + error.ToString(), filter : Name);
+		DC.Error("Unity IAP init fail: " + error.ToString(), tag : Name);
 	}
 
 	public PurchaseProcessingResult ProcessPurchase(PurchaseEventArgs e)
 	{
-		DC.Log("Processing Purchase", person : DC.Person.All, filter : Name);
+		DC.Log("Processing Purchase", p : DC.Person.All, tag : Name);
 		try {
 			var wrapper = (IDictionary)MiniJSON_LBF.Json.Deserialize(e.purchasedProduct.receipt);
 			if ( wrapper != null ) {
@@ -136,7 +136,7 @@ public class Unity_IAP : IStoreListener, IStore, IPluginInitalize
 			CurrentTransaction = null;
 			if ( p != PurchaseFailureReason.UserCancelled ) { OpenError(); }
 		}
-		DC.Error("Unity IAP Purchase fail : " + p.ToString(), filter : Name);
+		DC.Error("Unity IAP Purchase fail : " + p.ToString(), tag : Name);
 	}
 
 	public IEnumerator UnityIAPVerifyReciept(string receipt, Product purchasedProduct)
@@ -148,12 +148,12 @@ public class Unity_IAP : IStoreListener, IStore, IPluginInitalize
 		}
 		var anal = PM.Get<IAnalytics>();
 		bool valid = false;
-		DC.Log("Beginning Reciept Verify", person : DC.Person.All, filter : Name);
+		DC.Log("Beginning Reciept Verify", p : DC.Person.All, tag : Name);
 		var CPValid = new CrossPlatformValidator(GooglePlayTangle.Data(),
 												 AppleTangle.Data(),
 												 Application.identifier);
 		try {
-			DC.Log(CPValid, person : DC.Person.All, filter : Name);
+			DC.Log(CPValid, p : DC.Person.All, tag : Name);
 			var result = CPValid.Validate(receipt);
 			valid = true;
 			string msg = "Reciept is valid: ";
@@ -161,29 +161,29 @@ public class Unity_IAP : IStoreListener, IStore, IPluginInitalize
 			foreach ( IPurchaseReceipt p in result ) {
 				msg += "[" + p.productID + "|" + p.purchaseDate + "|" + p.transactionID + "|" + (DateTime.UtcNow - p.purchaseDate).TotalMinutes + "]";
 
-				DC.Log("Local Receipt Transaction " + ((IPurchaseReceipt)p).transactionID, person : DC.Person.All, filter : Name);
+				DC.Log("Local Receipt Transaction " + ((IPurchaseReceipt)p).transactionID, p : DC.Person.All, tag : Name);
 			}
-			DC.Log(msg, person : DC.Person.All, filter : Name);
+			DC.Log(msg, p : DC.Person.All, tag : Name);
 		}
 		catch ( IAPSecurityException ) {
-			DC.Error("Invalid Receipt >:(", filter : Name, fatal : true);
+			DC.Error("Invalid Receipt >:(", tag : Name, ForwardErrorToServer : true);
 		}
 		catch ( Exception e ) {
-			DC.Error("Invalid Receipt >:( " + e.Message, filter : Name, fatal : true);
+			DC.Error("Invalid Receipt >:( " + e.Message, tag : Name, ForwardErrorToServer : true);
 		}
-		DC.Log(Store + " Local Validation " + valid, person : DC.Person.All, filter : Name);
+		DC.Log(Store + " Local Validation " + valid, p : DC.Person.All, tag : Name);
 
 		if ( valid ) {
 			string returnCode = "-1";
-			DC.Log("Remote Validation", person : DC.Person.All, filter : Name);
+			DC.Log("Remote Validation", p : DC.Person.All, tag : Name);
 			var wait = ServerValidation(receipt, ((string code, bool fine) => {
 																			  returnCode = code;
 																			  valid = fine;
 																		  }));
 			while ( wait.MoveNext() ) { yield return wait.Current; }
-			DC.Log(Store + " Remote Validation Code " + returnCode, person : DC.Person.All, filter : Name);
+			DC.Log(Store + " Remote Validation Code " + returnCode, p : DC.Person.All, tag : Name);
 		}
-		DC.Log(Store + " Final Validity " + valid, person : DC.Person.All, filter : Name);
+		DC.Log(Store + " Final Validity " + valid, p : DC.Person.All, tag : Name);
 
 		// If all well... go forth and carry out your calling..
 		if ( valid ) {
@@ -191,7 +191,7 @@ public class Unity_IAP : IStoreListener, IStore, IPluginInitalize
 				CurrentTransaction.onSuccess();
 			}
 			else { //restore purchase call
-				DC.Log("Restoring Character " + purchasedProduct.definition.id, person : DC.Person.All, filter : Name);
+				DC.Log("Restoring Character " + purchasedProduct.definition.id, p : DC.Person.All, tag : Name);
 				HandleNullTransaction(purchasedProduct);
 			}
 		}

@@ -1,6 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
-using MiniJSON_LBF.Json;
+using static MiniJSON_LBF.Json;
 using UnityEngine;
 
 namespace ItemCatalog

@@ -39,7 +39,7 @@ namespace Poly2Tri
 
         }
 
-        public static void Triangulate(TriangulationAlgorithm algorithm, ITriangulatable t)
+        public static void Triangulate(TriangulationAlgorithm algorithm, Triangulatable t)
         {
             TriangulationContext tcx = CreateContext(algorithm);
             tcx.PrepareTriangulation(t);
@@ -48,7 +48,7 @@ namespace Poly2Tri
 
         public static void Triangulate(TriangulationContext tcx)
         {
-            switch (tcx.Algorithm)
+            switch ((TriangulationAlgorithm)tcx.Algorithm)
             {
                 case TriangulationAlgorithm.DTSweep:
                 default:

@@ -13,8 +13,8 @@ namespace TorlaNex.Networking.Client.Networking
 {
     public class DualStackClient
     {
-        // Every host the game names is reached on this machine (null: use the name given); PortOverride > 0 replaces the port.
-        public static string HostOverride = "127.0.0.1";
+        // Every host the game names is reached where the one host setting (UnityEngine.Hosts) points; PortOverride > 0 replaces the port.
+        public static string HostOverride = UnityEngine.Hosts.Address;
         public static int PortOverride;
 
         public const byte ConnectionLost = 253;

@@ -10,6 +10,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using AudioType = AudioSourceManagerLink.AudioType;
 using ItemCatalog;
 
 public class AudioItem : ItemCatalog.Item {

@@ -82,7 +82,7 @@ public class ChallengeScreenLayout : MonoBehaviour
     {
         double timeLeft = resetTime.Subtract(System.DateTime.UtcNow).TotalSeconds;
 
-        timerText.text = timeLeft > 0 ? Rampage_Tools.TimeToString((float)timeLeft) : string.Empty;
+        timerText.text = timeLeft > 0 ? Rampage_Tools.TimeToString((float)timeLeft, 0) : string.Empty;
 	}
 
 	public void Activate()
@@ -96,7 +96,7 @@ public class ChallengeScreenLayout : MonoBehaviour
 			challengeEntries[i].Activate(i, this);
         double timeLeft = resetTime.Subtract(System.DateTime.UtcNow).TotalSeconds;
 
-        timerText.text = timeLeft > 0 ? Rampage_Tools.TimeToString((float)timeLeft) : string.Empty;
+        timerText.text = timeLeft > 0 ? Rampage_Tools.TimeToString((float)timeLeft, 0) : string.Empty;
 		coinText.text = SaveData.Coins + "<sprite name=RampageFontSprites_5>";
         resetTime = ChallengeManager.ResetTime;
         activated = true;

@@ -10,7 +10,7 @@
 using Localization;
 using UnityEngine;
 
-public class CharacterInfo
+public partial class CharacterInfo
 {
     /// <summary>
     /// Shared prefix for every model and grayscale material path built below.

@@ -16,9 +16,8 @@ public enum CharacterCategory {
 /// <summary>Stores data about a character</summary>
 [Serializable]
 public partial class CharacterInfo {
-	/// <summary>Name of character shown to player</summary>
-	public string visualName;//LOOKUP IN LOCALIZATION FILE!
 	public string visualName_Localized { get { return LocalizedString.CharName[myIndex]; } }
+
 	//Useful for controlling chances of getting a character
 	public float pullWeight = 10;
 	public float weightMod = 0;
@@ -33,7 +32,7 @@ public partial class CharacterInfo {
 				if (CharacterManager.allCharacters[i] == this)
 					return i;
 			}
-			DC.Warn("Character " + this + " not found in CharacterManager list.");
+			DC.Warning("Character " + this + " not found in CharacterManager list.");
 			return -1;
 		}
 	}

@@ -232,3 +232,9 @@ namespace UnityEngine
         public static string EscapeURL(string s) => Uri.EscapeDataString(s);
     }
 }
+
+namespace UnityEngine.Networking
+{
+    // Stand-in for UNet's scripted network object base (nothing networks through it here).
+    public partial class NetworkBehaviour : MonoBehaviour { }
+}

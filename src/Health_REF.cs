@@ -1,0 +1,10 @@
+/*
+ * Health rules, saved by number.
+ */
+public static class Health_REF
+{
+    public enum HealthModes
+    {
+        Restrictive
+    }
+}

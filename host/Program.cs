@@ -27,6 +27,8 @@ public static class Host
     public static void Boot(string dataFolder, string scene = "Splash")
     {
         var src = FindSource();
+        // Descriptions name the game's and the plug-ins' component types: have both assemblies loaded.
+        _ = typeof(CanvasController).Assembly; _ = typeof(AstarPath).Assembly;
         Resources.Root = Path.Combine(src, "Resources");
         SceneManager.Root = Path.Combine(src, "Scenes");
         Application.persistentDataPath = Path.GetFullPath(dataFolder);

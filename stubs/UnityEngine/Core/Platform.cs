@@ -34,7 +34,7 @@ namespace UnityEngine
 
     public static partial class Debug
     {
-        public static bool isDebugBuild = false;
+        public static bool isDebugBuild = true;
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
@@ -42,7 +42,7 @@ namespace UnityEngine
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogException(Exception e) => Write(LogType.Exception, e.GetType().Name + ": " + e.Message, e.StackTrace);
+        public static void LogException(Exception e) => Write(LogType.Exception, e.ToString(), e.StackTrace);
         public static void LogException(Exception e, Object context) => LogException(e);
         public static void Assert(bool condition, object message = null) { if (!condition) Write(LogType.Assert, message ?? "Assertion failed"); }
         public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0, bool depthTest = true) { }

@@ -1,0 +1,41 @@
+// Drives the real game from scene "Splash" the way the host does, once per test run (the engine and
+// the game keep static state), and remembers what the boot showed on the way.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public static class Play
+{
+    public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+    public static readonly List<string> Logs = new List<string>();
+    public static List<string> StackAtLoading;
+    static bool booted;
+
+    public static string Top => CanvasController.self && CanvasController.self.screenStack.Count > 0 ? CanvasController.self.screenStack.Last().name : null;
+    public static List<string> Stack => CanvasController.self.screenStack.Select(t => t.name).ToList();
+
+    public static bool Until(Func<bool> done, int frames = 3000)
+    {
+        for (int i = 0; i < frames && !done(); i++) Host.Frame();
+        return done();
+    }
+
+    public static void Frames(int n) { for (int i = 0; i < n; i++) Host.Frame(); }
+
+    // Boots to the Loading screen of scene Splash (the end of J1).
+    public static void BootToLoading()
+    {
+        if (booted) return;
+        booted = true;
+        Application.logMessageReceived += (text, stack, type) => { lock (Logs) Logs.Add(type + ": " + text); };
+        Host.Boot(DataFolder);
+        Assert.True(Until(() => SceneManager.GetActiveScene().name == "Splash" && Top == "Loading(Clone)"), "boot did not reach Loading");
+        StackAtLoading = Stack;
+    }
+}

@@ -65,5 +65,7 @@ public static class Host
             if (lines.IsCompleted && Time.time >= waitUntil) Application.Quit();
         }
         PlayerPrefs.Save();
+        // As Unity does on quit, every object is destroyed, so the game's OnDestroy stops its worker threads.
+        Engine.Reset();
     }
 }

@@ -38,7 +38,7 @@ public abstract class UnityThread
         {
             try { m(); }
             catch (Exception e) { TheadException = e; }
-        }) { IsBackground = true, Name = GetType().Name };
+        }) { Name = GetType().Name };
         thread.Start();
     }
 

@@ -14,8 +14,9 @@ public static class Play
 {
     public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
     public static readonly List<string> Logs = new List<string>();
-    public static List<string> StackAtLoading;
-    static bool booted;
+    public static List<string> StackAtLoading, StackAtMainMenu;
+    public static bool CityAndAIReadyAtMainMenu;
+    static bool booted, inMain;
 
     public static string Top => CanvasController.self && CanvasController.self.screenStack.Count > 0 ? CanvasController.self.screenStack.Last().name : null;
     public static List<string> Stack => CanvasController.self.screenStack.Select(t => t.name).ToList();
@@ -37,5 +38,16 @@ public static class Play
         Host.Boot(DataFolder);
         Assert.True(Until(() => SceneManager.GetActiveScene().name == "Splash" && Top == "Loading(Clone)"), "boot did not reach Loading");
         StackAtLoading = Stack;
+    }
+
+    // Goes on by itself from Loading over scene Main to the main menu (J2), noting what was ready then.
+    public static void BootToMainMenu()
+    {
+        BootToLoading();
+        if (inMain) return;
+        inMain = true;
+        Assert.True(Until(() => SceneManager.GetActiveScene().name == "Main" && Top == "MainMenu(Clone)"), "Main did not reach MainMenu");
+        StackAtMainMenu = Stack;
+        CityAndAIReadyAtMainMenu = Generator.active.Loaders == 0 && !AsyncLoader.IsLoading && AIManager.instance.Initalized;
     }
 }

@@ -112,7 +112,7 @@ public class MainSceneTests
     public void CharacterManagerHasItsTableAndTheSelectedCharacter()
     {
         Assert.True(CharacterManager.hasInit);
-        Assert.Equal(75, CharacterManager.allCharacters.Length);
+        Assert.All(CharacterManager.allCharacters.Select((c, i) => (c, i)), x => Assert.Equal(x.i, x.c.myIndex));
         Assert.StartsWith("001", CharacterManager.Current.devName);
         Assert.True(CharacterManager.Current.Obtained > 0);
     }

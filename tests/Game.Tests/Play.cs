@@ -46,7 +46,7 @@ public static class Play
         BootToLoading();
         if (inMain) return;
         inMain = true;
-        Assert.True(Until(() => SceneManager.GetActiveScene().name == "Main" && Top == "MainMenu(Clone)"), "Main did not reach MainMenu");
+        Assert.True(Until(() => SceneManager.GetActiveScene().name == "Main" && Top == "MainMenu(Clone)"), "Main did not reach MainMenu: " + SceneManager.GetActiveScene().name + " " + Top + " " + string.Join("\n", Logs.Where(l => l.StartsWith("Exception") || l.Contains("Screen")).Take(20)));
         StackAtMainMenu = Stack;
         CityAndAIReadyAtMainMenu = Generator.active.Loaders == 0 && !AsyncLoader.IsLoading && AIManager.instance.Initalized;
     }

@@ -83,12 +83,20 @@ namespace UnityEngine
             if (obj.destroyed) return;
             if (obj is GameObject go)
             {
-                foreach (var c in go.transform.Children()) DestroyNow(c.gameObject);
-                foreach (var c in go.components.ToList()) if (!(c is Transform)) DestroyNow(c);
-                go.destroyed = true;
+                // As in Unity, the whole hierarchy is disabled before any part of it is destroyed.
+                var all = new List<GameObject>();
+                void Walk(GameObject g) { all.Add(g); foreach (var t in g.transform.children) Walk(t.gameObject); }
+                Walk(go);
+                var scripts = all.SelectMany(g => g.components.OfType<MonoBehaviour>()).ToList();
+                foreach (var mb in scripts) Sleep(mb, true);
+                foreach (var mb in scripts) { if (mb.awoken && !mb.destroyed) Message(mb, "OnDestroy"); behaviours.Remove(mb); }
+                foreach (var g in all)
+                {
+                    foreach (var c in g.components) { c.destroyed = true; c.OnDestroyInternal(); }
+                    g.destroyed = true;
+                    objects.Remove(g);
+                }
                 go.transform.parent?.children.Remove(go.transform);
-                go.transform.destroyed = true;
-                objects.Remove(go);
             }
             else if (obj is Component c)
             {

@@ -82,7 +82,7 @@ namespace UnityEngine
         {
             var dir = Path.Combine(Root, path);
             if (!Directory.Exists(dir)) return new Object[0];
-            return Directory.GetFiles(dir).Select(f => Path.Combine(path, Path.GetFileNameWithoutExtension(f))).Distinct()
+            return Directory.GetFiles(dir).OrderBy(f => f, StringComparer.Ordinal).Select(f => Path.Combine(path, Path.GetFileNameWithoutExtension(f))).Distinct()
                 .Select(p => Load(p, type)).Where(o => o != null).ToArray();
         }
         public static void UnloadAsset(Object asset) { }
@@ -94,11 +94,12 @@ namespace UnityEngine
         const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
 
+        // Component types named in descriptions, by full or short name.
         internal static Type FindType(string name)
         {
             if (types.TryGetValue(name, out var t)) return t;
             t = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch { return new Type[0]; } })
-                .Where(x => x.FullName == name || x.Name == name).OrderBy(x => x.FullName == name ? 0 : 1).FirstOrDefault();
+                .Where(x => (x.FullName == name || x.Name == name) && typeof(Component).IsAssignableFrom(x)).OrderBy(x => x.FullName == name ? 0 : 1).FirstOrDefault();
             if (t == null) throw new Exception("Description names an unknown type: " + name);
             return types[name] = t;
         }

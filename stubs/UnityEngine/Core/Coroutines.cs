@@ -54,8 +54,6 @@ namespace UnityEngine
     public partial class AsyncOperation : YieldInstruction
     {
         internal Func<bool> doneWhen = () => true;
-        public bool allowSceneActivation = true;
-        public int priority;
         public bool isDone => doneWhen();
         public float progress => isDone ? 1f : 0f;
         public event Action<AsyncOperation> completed;

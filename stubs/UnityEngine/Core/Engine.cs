@@ -11,7 +11,7 @@ namespace UnityEngine
 {
     public static partial class Engine
     {
-        internal class Invocation { public string method; public float at, repeat; }
+        internal class Invocation { public string method; public float at; }
         static readonly List<GameObject> objects = new List<GameObject>();
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> running = new List<Coroutine>();
@@ -196,7 +196,7 @@ namespace UnityEngine
                 foreach (var inv in mb.invokes.ToList())
                 {
                     if (inv.at > Time.time) continue;
-                    if (inv.repeat >= 0) inv.at += Mathf.Max(inv.repeat, 0.0001f); else mb.invokes.Remove(inv);
+                    mb.invokes.Remove(inv);
                     Call(mb, inv.method, null, out _);
                 }
             }

@@ -16,17 +16,16 @@ namespace UnityEngine
     public static partial class Time
     {
         static readonly Stopwatch clock = Stopwatch.StartNew();
-        public static float time, deltaTime, unscaledTime, unscaledDeltaTime, timeSinceLevelLoad;
+        public static float time, deltaTime, unscaledDeltaTime;
         public static float timeScale = 1f, fixedDeltaTime = 0.02f, maximumDeltaTime = 0.3333f;
         public static int frameCount;
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
-        public static float fixedTime => time;
         internal static void Advance(float dt)
         {
             frameCount++;
-            unscaledDeltaTime = dt; unscaledTime += dt;
+            unscaledDeltaTime = dt;
             deltaTime = Mathf.Min(dt, maximumDeltaTime) * timeScale;
-            time += deltaTime; timeSinceLevelLoad += deltaTime;
+            time += deltaTime;
         }
     }
 
@@ -41,12 +40,9 @@ namespace UnityEngine
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
         public static void LogException(Exception e) => Write(LogType.Exception, e.ToString(), e.StackTrace);
         public static void LogException(Exception e, Object context) => LogException(e);
-        public static void Assert(bool condition, object message = null) { if (!condition) Write(LogType.Assert, message ?? "Assertion failed"); }
         public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0) { }
         public static void Break() { }
 
         static void Write(LogType type, object message, string stack = null)
@@ -67,7 +63,6 @@ namespace UnityEngine
         public static RuntimePlatform platform = RuntimePlatform.Android;
         public static bool isPlaying = true, isEditor = false;
         public static int targetFrameRate = -1;
-        public static readonly List<string> OpenedUrls = new List<string>();
         static bool raising;
         internal static void Raise(string text, string stack, LogType type)
         {
@@ -75,7 +70,7 @@ namespace UnityEngine
             raising = true;
             try { logMessageReceived?.Invoke(text, stack, type); } finally { raising = false; }
         }
-        public static void OpenURL(string url) { OpenedUrls.Add(url); Console.WriteLine("[OpenURL] " + url); }
+        public static void OpenURL(string url) => Console.WriteLine("[OpenURL] " + url);
         public static void Quit() { PlayerPrefs.Save(); Quitting = true; }
         public static bool Quitting { get; private set; }
     }
@@ -102,7 +97,6 @@ namespace UnityEngine
         public static string GetString(string key, string defaultValue = "") => Prefs.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : defaultValue;
         public static bool HasKey(string key) => Prefs.ContainsKey(key);
         public static void DeleteKey(string key) => Prefs.Remove(key);
-        public static void DeleteAll() => Prefs.Clear();
         public static void Save()
         {
             Directory.CreateDirectory(Application.persistentDataPath);
@@ -115,8 +109,7 @@ namespace UnityEngine
     public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
     public partial struct Touch
     {
-        public int fingerId, tapCount;
-        public Vector2 position, deltaPosition, rawPosition;
+        public Vector2 position;
         public TouchPhase phase;
         public float deltaTime;
     }
@@ -125,11 +118,6 @@ namespace UnityEngine
     {
         public static Touch[] touches = new Touch[0];
         public static int touchCount => touches.Length;
-        public static Touch GetTouch(int index) => touches[index];
-        public static Vector3 mousePosition => touches.Length > 0 ? (Vector3)touches[0].position : Vector3.zero;
-        public static bool GetMouseButton(int button) => touches.Length > 0 && touches[0].phase != TouchPhase.Ended;
-        public static bool GetMouseButtonDown(int button) => touches.Length > 0 && touches[0].phase == TouchPhase.Began;
-        public static bool GetMouseButtonUp(int button) => touches.Length > 0 && touches[0].phase == TouchPhase.Ended;
     }
 
     public enum DeviceOrientation { Unknown, Portrait, PortraitUpsideDown, LandscapeLeft, LandscapeRight, FaceUp, FaceDown }
@@ -139,36 +127,26 @@ namespace UnityEngine
         public static int width = 1920, height = 1080;
         public static float dpi = 320;
         public static ScreenOrientation orientation = ScreenOrientation.LandscapeLeft;
-        public static bool fullScreen = true;
-        public static int sleepTimeout;
-        public static Rect safeArea => new Rect(0, 0, width, height);
-        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
+        public static void SetResolution(int w, int h, bool full) { width = w; height = h; }
     }
 
     public static partial class SystemInfo
     {
         public static int systemMemorySize = 3072, graphicsMemorySize = 1024, processorCount = 2, processorFrequency = 2000, graphicsShaderLevel = 50, graphicsDeviceID = 0;
-        public static string processorType = "stand-in", graphicsDeviceName = "stand-in", deviceModel = "stand-in", deviceUniqueIdentifier = "0000";
+        public static string processorType = "stand-in", graphicsDeviceName = "stand-in";
         public static bool graphicsMultiThreaded = true;
     }
 
     public static partial class Handheld
     {
-        public static int Vibrations;
-        public static void Vibrate() { Vibrations++; Console.WriteLine("[Vibrate]"); }
+        public static void Vibrate() => Console.WriteLine("[Vibrate]");
     }
 
     public static partial class Random
     {
-        static System.Random rng = new System.Random();
-        public static void InitState(int seed) => rng = new System.Random(seed);
-        public static float value => (float)rng.NextDouble();
+        static readonly System.Random rng = new System.Random();
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
-        public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1); return v; } }
-        public static Vector2 insideUnitCircle { get { Vector2 v; do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1); return v; } }
-        public static Vector3 onUnitSphere { get { Vector3 v; do v = insideUnitSphere; while (v.sqrMagnitude < 1e-4f); return v.normalized; } }
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 
     // The stand-in's own setting: where every host name the game uses is answered (this machine).
@@ -189,7 +167,6 @@ namespace UnityEngine
         public Dictionary<string, string> headers = new Dictionary<string, string>();
         public void AddField(string name, string value) => fields.Add(new KeyValuePair<string, string>(name, value ?? ""));
         public void AddField(string name, int value) => AddField(name, value.ToString());
-        public void AddBinaryData(string name, byte[] data, string fileName = null, string mime = null) => AddField(name, Convert.ToBase64String(data));
         public byte[] data => new FormUrlEncodedContent(fields).ReadAsByteArrayAsync().Result;
         internal HttpContent Content => new FormUrlEncodedContent(fields);
     }
@@ -200,7 +177,6 @@ namespace UnityEngine
         readonly Task task;
         byte[] body = new byte[0];
         public string url, error;
-        public Dictionary<string, string> responseHeaders = new Dictionary<string, string>();
 
         public WWW(string url) : this(url, (HttpContent)null) { }
         public WWW(string url, WWWForm form) : this(url, form.Content) { }
@@ -216,17 +192,14 @@ namespace UnityEngine
                     var target = Hosts.Map(url);
                     var res = content == null ? await client.GetAsync(target) : await client.PostAsync(target, content);
                     body = await res.Content.ReadAsByteArrayAsync();
-                    foreach (var h in res.Headers) responseHeaders[h.Key.ToUpperInvariant()] = string.Join(",", h.Value);
                     if (!res.IsSuccessStatusCode) error = (int)res.StatusCode + " " + res.ReasonPhrase;
                 }
                 catch (Exception e) { error = e.InnerException?.Message ?? e.Message; }
             });
         }
         public bool isDone => task.IsCompleted;
-        public float progress => isDone ? 1 : 0;
         public override bool keepWaiting => !isDone;
         public string text { get { task.Wait(); return System.Text.Encoding.UTF8.GetString(body); } }
-        public byte[] bytes { get { task.Wait(); return body; } }
         public Texture2D texture => new Texture2D(2, 2);
         public void Dispose() { }
         public static string EscapeURL(string s) => Uri.EscapeDataString(s);

@@ -85,8 +85,6 @@ namespace UnityEngine
             return Directory.GetFiles(dir).OrderBy(f => f, StringComparer.Ordinal).Select(f => Path.Combine(path, Path.GetFileNameWithoutExtension(f))).Distinct()
                 .Select(p => Load(p, type)).Where(o => o != null).ToArray();
         }
-        public static void UnloadAsset(Object asset) { }
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
     }
 
     internal static class Describe
@@ -247,9 +245,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(string name) { sceneName = name; }
         public string name => sceneName;
         public bool IsValid() => sceneName != null;
-        public bool isLoaded => sceneName != null;
-        public int buildIndex => -1;
-        public GameObject[] GetRootGameObjects() { var n = sceneName; return Engine.SceneObjects().Where(g => g.transform.parent == null && g.scene.name == n).ToArray(); }
     }
 
     public static partial class SceneManager
@@ -257,16 +252,10 @@ namespace UnityEngine.SceneManagement
         public static string Root = "Scenes";
         static string active = "";
         static string pending;
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
         public static Scene GetActiveScene() => new Scene(active);
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) { pending = sceneName; }
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            pending = sceneName;
-            return new AsyncOperation { doneWhen = () => active == sceneName && pending == null };
-        }
 
         // Called by the player loop at the end of a frame, as Unity swaps scenes between frames.
         internal static void LoadPending()
@@ -284,7 +273,6 @@ namespace UnityEngine.SceneManagement
                 .Select(e => Describe.Build(e, false)).ToList();
             foreach (var root in roots) Engine.Activate(root);
             Debug.Log("Loaded scene " + name);
-            sceneLoaded?.Invoke(new Scene(name), LoadSceneMode.Single);
         }
     }
 }

@@ -19,7 +19,6 @@ namespace UnityEngine
         internal int hash, full;
         public int shortNameHash => hash;
         public float length { get; internal set; }
-        public bool IsName(string name) { int h = Animator.StringToHash(name); return h == hash || (full != 0 && h == full); }
     }
 
     public abstract partial class StateMachineBehaviour : Object
@@ -45,10 +44,8 @@ namespace UnityEngine
         public float GetFloat(int id) { return parameters.TryGetValue(id, out var v) && v is float f ? f : 0f; }
         public void SetInteger(string name, int value) { SetInteger(StringToHash(name), value); }
         public void SetInteger(int id, int value) { parameters[id] = value; }
-        public int GetInteger(int id) { return parameters.TryGetValue(id, out var v) && v is int i ? i : 0; }
         public void SetTrigger(string name) { SetTrigger(StringToHash(name)); }
         public void SetTrigger(int id) { parameters[id] = true; }
-        public void ResetTrigger(int id) { parameters[id] = false; }
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
         { states[layer < 0 ? 0 : layer] = new AnimatorStateInfo { hash = StringToHash(stateName), full = StringToHash("Base Layer." + stateName) }; }

@@ -17,7 +17,6 @@ namespace UnityEngine
 
         static bool Live(Camera c) => !c.destroyed && c.go != null && !c.go.isAsset && c.isActiveAndEnabled;
         public static Camera main => cameras.FirstOrDefault(c => Live(c) && c.CompareTag("MainCamera"));
-        public static Camera[] allCameras => cameras.Where(Live).ToArray();
 
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
@@ -42,7 +41,6 @@ namespace UnityEngine
             return t.position + t.rotation * new Vector3((v.x - 0.5f) * 2f * h * aspect, (v.y - 0.5f) * 2f * h, v.z);
         }
 
-        public Vector3 WorldToScreenPoint(Vector3 p) { var v = WorldToViewportPoint(p); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
         public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z));
 
         public Ray ScreenPointToRay(Vector3 s)
@@ -77,16 +75,5 @@ namespace UnityEngine
             return planes;
         }
 
-        public static bool TestPlanesAABB(Plane[] planes, Bounds bounds)
-        {
-            Vector3 min = bounds.min, max = bounds.max;
-            foreach (var pl in planes)
-            {
-                var n = pl.normal;
-                var v = new Vector3(n.x >= 0 ? max.x : min.x, n.y >= 0 ? max.y : min.y, n.z >= 0 ? max.z : min.z);
-                if (Vector3.Dot(n, v) + pl.distance < 0f) return false;
-            }
-            return true;
-        }
     }
 }

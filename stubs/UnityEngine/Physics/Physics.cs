@@ -34,38 +34,23 @@ namespace UnityEngine
 
     public partial struct LayerMask
     {
-        static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] : "";
-        public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : System.Array.IndexOf(names, name);
-        public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
     }
 
     public static partial class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers = true;
-        static readonly int[] layerIgnore = new int[32];
-        static readonly HashSet<(Collider, Collider)> ignoredPairs = new HashSet<(Collider, Collider)>();
         static HashSet<(Collider a, Collider b, bool trigger)> touching = new HashSet<(Collider, Collider, bool)>();
 
         internal static bool Live(Collider c) => c != null && c.enabled && c.go != null && !c.go.isAsset && c.go.activeInHierarchy;
         static bool Live(Rigidbody r) => r != null && r.go != null && !r.go.isAsset && r.go.activeInHierarchy;
         static (Collider, Collider) Key(Collider a, Collider b) => a.GetInstanceID() < b.GetInstanceID() ? (a, b) : (b, a);
-        internal static bool Ignored(Collider a, Collider b) => ignoredPairs.Contains(Key(a, b)) || (layerIgnore[a.go.layer & 31] & (1 << b.go.layer)) != 0;
         internal static bool Overlap(Vector3 amin, Vector3 amax, Vector3 bmin, Vector3 bmax, float eps = 0f) =>
             amax.x > bmin.x + eps && amin.x < bmax.x - eps && amax.y > bmin.y + eps && amin.y < bmax.y - eps && amax.z > bmin.z + eps && amin.z < bmax.z - eps;
-
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { if (ignore) ignoredPairs.Add(Key(a, b)); else ignoredPairs.Remove(Key(a, b)); }
-        public static void IgnoreLayerCollision(int l1, int l2, bool ignore = true)
-        {
-            if (ignore) { layerIgnore[l1] |= 1 << l2; layerIgnore[l2] |= 1 << l1; }
-            else { layerIgnore[l1] &= ~(1 << l2); layerIgnore[l2] &= ~(1 << l1); }
-        }
-        public static bool GetIgnoreLayerCollision(int l1, int l2) => (layerIgnore[l1] & (1 << l2)) != 0;
 
         static IEnumerable<(Collider c, Bounds b)> Query(int mask, QueryTriggerInteraction q)
         {
@@ -124,13 +109,9 @@ namespace UnityEngine
             Linecast(start, end, out _, layerMask, queryTriggerInteraction);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            First(Cast(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Query(layerMask, queryTriggerInteraction).Where(e => (Vector3.Max(e.b.min, Vector3.Min(e.b.max, position)) - position).sqrMagnitude <= radius * radius).Select(e => e.c).ToArray();
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
 
         struct Entry { public Collider c; public Bounds b; public Rigidbody rb; public bool mover; }
 
@@ -163,7 +144,7 @@ namespace UnityEngine
                 for (int j = i + 1; j < list.Count && list[j].b.min.x <= A.b.max.x; j++)
                 {
                     var B = list[j];
-                    if (!A.mover && !B.mover || A.rb != null && A.rb == B.rb || !Overlap(A.b.min, A.b.max, B.b.min, B.b.max, -1e-4f) || Ignored(A.c, B.c)) continue;
+                    if (!A.mover && !B.mover || A.rb != null && A.rb == B.rb || !Overlap(A.b.min, A.b.max, B.b.min, B.b.max, -1e-4f)) continue;
                     bool trigger = A.c.isTrigger || B.c.isTrigger;
                     if (!trigger && !Dynamic(A.rb) && !Dynamic(B.rb)) continue;
                     var (a, b) = Key(A.c, B.c);
@@ -186,7 +167,7 @@ namespace UnityEngine
                 if (!Dynamic(A.rb) || A.c.isTrigger) continue;
                 foreach (var B in list)
                 {
-                    if (B.c.isTrigger || B.rb == A.rb || !Overlap(A.b.min, A.b.max, B.b.min, B.b.max) || Ignored(A.c, B.c)) continue;
+                    if (B.c.isTrigger || B.rb == A.rb || !Overlap(A.b.min, A.b.max, B.b.min, B.b.max)) continue;
                     int axis = 0; float best = float.MaxValue, sign = 1f;
                     for (int k = 0; k < 3; k++)
                     {

@@ -380,8 +380,7 @@ public class TallyMenu_Multi : MonoBehaviour
                 string.Format(Localization.Manager.Get(ShareImageSetup.deathCopyLocID),
                 scoreText.text,
                 SaveData.HighScore
-                ))
-            .Add("Source", "TallyMulti"));
+                )));
     }
 
     /// <summary>

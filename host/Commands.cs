@@ -59,7 +59,16 @@ public static class Commands
         var sb = new StringBuilder();
         foreach (var go in Engine.SceneObjects().Where(g => g.name == name || Path(g.transform).EndsWith(name)).Take(20))
             sb.AppendLine(Path(go.transform) + " pos " + go.transform.position + " active " + go.activeInHierarchy +
-                " [" + string.Join(", ", go.GetComponents<Component>().Select(c => c.GetType().Name)) + "]");
+                " [" + string.Join(", ", go.GetComponents<Component>().Select(c => c.GetType().Name + Detail(c))) + "]");
         return sb.Length == 0 ? "not found " + name + "\n" : sb.ToString();
     }
+
+    // What a component shows beside its name: a sound's clip and play state, a safe-area inset.
+    static string Detail(Component c) => c switch
+    {
+        AudioSource a => "(clip " + (a.clip ? a.clip.name : "none") + (a.isPlaying ? ", playing" : "") + (a.mute ? ", muted" : "") + ")",
+        RectTransform r when r.offsetMin != Vector2.zero || r.offsetMax != Vector2.zero => "(offsetMin " + r.offsetMin + ", offsetMax " + r.offsetMax + ")",
+        CanvasScaler s => "(match " + s.matchWidthOrHeight.ToString(CultureInfo.InvariantCulture) + ")",
+        _ => ""
+    };
 }

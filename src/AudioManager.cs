@@ -179,7 +179,7 @@ public static class AudioManager
             {
                 try
                 {      
-                    output = AssetCatalog.Instantiate(AClookup, position, autodestroy ? -1 : 0).GetComponent<AudioSource>();
+                    output = AssetCatalog.Instantiate(AClookup, position, autodestroy ? -1f : 0f).GetComponent<AudioSource>();
                     if (output)
                         output.volume *= volumeMultiplier;
                 }
@@ -239,7 +239,7 @@ public static class AudioManager
         {
             try
             {
-                GameObject hold = AssetCatalog.Instantiate(AClookup, position, -1);
+                GameObject hold = AssetCatalog.Instantiate(AClookup, position, -1f);
                 output = hold.GetComponent<AudioSource>();
                 if (output)
                 {
@@ -281,7 +281,7 @@ public static class AudioManager
         //If this clip hasn't been created, we create it.
         if (!ContinuousClips.ContainsKey(clipLookup))
         {
-            GameObject hold = AssetCatalog.Instantiate(clipLookup, position, -1);
+            GameObject hold = AssetCatalog.Instantiate(clipLookup, position, -1f);
             if (hold == null)
             {
                 Debug.LogError("No Continuous clip found in AssetCatalog: " + clipLookup);
@@ -308,7 +308,7 @@ public static class AudioManager
         //if the source is null, meaning it's been destroyed, we recreate it.
         if (ContinuousClips[clipLookup].audioSource == null)
         {
-            ContinuousClips[clipLookup].audioSource = AssetCatalog.Instantiate(clipLookup, position, -1).GetComponent<AudioSource>();
+            ContinuousClips[clipLookup].audioSource = AssetCatalog.Instantiate(clipLookup, position, -1f).GetComponent<AudioSource>();
 
             AudioSourceManagerLink link = ContinuousClips[clipLookup].audioSource.gameObject.AddComponent<AudioSourceManagerLink>();
             if (link)

@@ -795,7 +795,7 @@ public class CharacterMenu : MonoBehaviour
 		}
 		CharacterManager.Current = characterInfo;
 		confetti = AssetCatalog.Instantiate("UI_NewCharacter", base.transform.position);
-		AudioManager.PlaySoundEffect("SFX_SFX_UI_CharUnlock", base.transform.position);
+		AudioManager.PlaySoundEffect("SFX_UI_CharUnlock", base.transform.position);
 		if ((bool)confetti)
 		{
 			confetti.transform.parent = base.transform;

@@ -106,7 +106,7 @@ public class Donut : MonoMessenger, IDetachable
         Vector3 c = new Vector3(1 , 0, 0);
         Vector3 d = (new Vector3(0.8f, 0, -0.8f)).normalized;
         Vector3 p = new Vector3(Rotator.position.x, Generator.active.getHeight(Rotator.position), Rotator.position.z);
-        AssetCatalog.Instantiate("DonutExplode", p, -1);
+        AssetCatalog.Instantiate("DonutExplode", p, -1f);
 
         CharacterInfo ChosenSkin = CharacterManager.FindCharacter("014");
         AIManager.SpawnAIOfType(AIManager.AIType.Pedestrian, new EasyDictionary().

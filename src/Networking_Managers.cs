@@ -316,7 +316,7 @@ public class NewCharacterMenu : MonoBehaviour
         ReloadCharacter((data != null ? data.Get<int>("Index", -1) : -1), data != null && data.Has<bool>("Unlocked") && data.Get<bool>("Unlocked"));
 
         if(confetti != null) { Destroy(confetti); }
-        confetti = AssetCatalog.Instantiate("UI_NewCharacter", transform.position, -1);
+        confetti = AssetCatalog.Instantiate("UI_NewCharacter", transform.position, -1f);
         AudioManager.PlaySoundEffect("SFX_UI_CharUnlock", transform.position);
         if(confetti)
         {

@@ -468,7 +468,7 @@ public class Vehicle : AIMovement, iFractureListener
             return;
         AudioManager.PlaySoundEffect("Vehicle_ExplodeSFX", transform.position, true, 1.0f, true);
         if (prefabIndex!=-1 && LoaderInfo.Length >= prefabIndex && LoaderInfo[prefabIndex] != null && !string.IsNullOrEmpty(LoaderInfo[prefabIndex].explosionLookup))
-            AssetCatalog.Instantiate(LoaderInfo[prefabIndex].explosionLookup, transform.position + (Quaternion.Euler(transform.eulerAngles) * LoaderInfo[prefabIndex].explosionOffset), -1);
+            AssetCatalog.Instantiate(LoaderInfo[prefabIndex].explosionLookup, transform.position + (Quaternion.Euler(transform.eulerAngles) * LoaderInfo[prefabIndex].explosionOffset), -1f);
         if (prefabIndex!=-1 && LoaderInfo.Length >= prefabIndex && LoaderInfo[prefabIndex] != null && !string.IsNullOrEmpty(LoaderInfo[prefabIndex].explodeSound))
             AudioManager.PlaySoundEffect(LoaderInfo[prefabIndex].explodeSound, transform.position, true, 1.0f, true);
         

@@ -16,7 +16,7 @@ public class DataTests
         Assert.True(d.Has<bool>("Animate"));
         Assert.False(d.Has<int>("Scene"));
         var back = EasyDictionary.Deserialize("{\"a\":{\"b\":3}}");
-        Assert.Equal(3L, back.Get<EasyDictionary>("a").Get<long>("b"));
+        Assert.Equal(3, back.Get<EasyDictionary>("a").Get<int>("b"));
     }
 
     const string Folder = "../../tests/Game.Tests/Data/";

@@ -1,4 +1,4 @@
-// Stand-in for the studio's MiniJSON_LBF: JSON text <-> Dictionary<string,object> / List<object> / string / long / double / bool / null.
+// Stand-in for the studio's MiniJSON_LBF: JSON text <-> Dictionary<string,object> / List<object> / string / int (long when it does not fit) / double / bool / null.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -224,7 +224,7 @@ namespace MiniJSON_LBF
                 }
                 while (i < s.Length && "+-0123456789.eE".IndexOf(s[i]) >= 0) i++;
                 string n = s.Substring(start, i - start);
-                if (n.IndexOfAny(new[] { '.', 'e', 'E' }) < 0 && long.TryParse(n, NumberStyles.Integer, Inv, out long l)) return l;
+                if (n.IndexOfAny(new[] { '.', 'e', 'E' }) < 0 && long.TryParse(n, NumberStyles.Integer, Inv, out long l)) return l >= int.MinValue && l <= int.MaxValue ? (object)(int)l : l;
                 return double.Parse(n, NumberStyles.Float, Inv);
             }
         }

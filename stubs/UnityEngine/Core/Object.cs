@@ -136,9 +136,10 @@ namespace UnityEngine
                 foreach (var item in (IList)v) list.Add(CopyValue(item, map, depth + 1));
                 return list;
             }
-            if (type.IsDefined(typeof(SerializableAttribute), false) && type.GetConstructor(Type.EmptyTypes) != null && !(v is IDictionary))
+            if (type.IsDefined(typeof(SerializableAttribute), false) && !(v is IDictionary))
             {
-                var copy = Activator.CreateInstance(type);
+                // As Unity's serializer, a class without a parameterless constructor is made without running one.
+                var copy = type.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(type) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
                 CopyFields(v, copy, map, depth + 1);
                 return copy;
             }

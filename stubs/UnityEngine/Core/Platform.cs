@@ -60,7 +60,8 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
         public static string persistentDataPath = "data", dataPath = ".", version = "1.0", identifier = "com.example.game";
-        public static RuntimePlatform platform = RuntimePlatform.Android;
+        // The stand-in's setting GAME_PLATFORM (a RuntimePlatform name, default Android).
+        public static RuntimePlatform platform = Enum.TryParse(Environment.GetEnvironmentVariable("GAME_PLATFORM"), out RuntimePlatform p) ? p : RuntimePlatform.Android;
         public static bool isPlaying = true, isEditor = false;
         public static int targetFrameRate = -1;
         static bool raising;
@@ -124,7 +125,9 @@ namespace UnityEngine
     public enum ScreenOrientation { Unknown, Portrait, PortraitUpsideDown, LandscapeLeft, LandscapeRight, AutoRotation, Landscape = 3 }
     public static partial class Screen
     {
-        public static int width = 1920, height = 1080;
+        // The stand-in's setting GAME_SCREEN, WIDTHxHEIGHT in pixels (default 1920x1080).
+        static readonly string[] size = (Environment.GetEnvironmentVariable("GAME_SCREEN") ?? "1920x1080").Split('x');
+        public static int width = int.Parse(size[0]), height = int.Parse(size[1]);
         public static float dpi = 320;
         public static ScreenOrientation orientation = ScreenOrientation.LandscapeLeft;
         public static void SetResolution(int w, int h, bool full) { width = w; height = h; }

@@ -3,7 +3,8 @@
 // A description: {"name","active","tag","layer","rect","pos","rot","scale","components":[{"type",
 // fields…}],"children":[…]}; a field value "@a/b" (or "@a/b:Type") names an object or component
 // inside the same description ("@" the root), "res:path" a resource; "onClick":[{"target":"@x:Type",
-// "method":"Name","arg":…}] wires a persistent UnityEvent call. Missing art loads as a blank placeholder.
+// "method":"Name","arg":…}] wires a persistent UnityEvent call. Missing art loads as a blank placeholder;
+// an untyped load finds a clip by its blank placeholder file (.wav/.ogg/.mp3).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -28,7 +29,7 @@ namespace UnityEngine
     {
         public static string Root = "Resources";
         static readonly Dictionary<string, Object> cache = new Dictionary<string, Object>();
-        static readonly string[] textExtensions = { ".txt", ".json", ".bytes", ".csv", ".xml" };
+        static readonly string[] textExtensions = { ".txt", ".json", ".bytes", ".csv", ".xml" }, audioExtensions = { ".wav", ".ogg", ".mp3" };
 
         public static Object Load(string path) => Load(path, typeof(Object));
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
@@ -57,6 +58,9 @@ namespace UnityEngine
                     if (File.Exists(file + ext)) return new TextAsset(File.ReadAllBytes(file + ext)) { name = Path.GetFileName(path) };
                 if (type == typeof(TextAsset)) return null;
             }
+            // A blank placeholder audio file (.wav/.ogg/.mp3) stands for a clip, so an untyped load finds it.
+            if ((type == typeof(Object) || type == typeof(AudioClip)) && audioExtensions.Any(ext => File.Exists(file + ext)))
+                return new AudioClip { name = Path.GetFileName(path) };
             if (type.IsAbstract || type == typeof(Object)) return null;
             Object blank;
             if (type == typeof(GameObject)) { using (Engine.Suspend()) blank = new GameObject(Path.GetFileName(path)); }
@@ -220,7 +224,8 @@ namespace UnityEngine
                 foreach (var x in e.EnumerateArray()) list.Add(Value(x, type.GetGenericArguments()[0], root));
                 return list;
             }
-            var obj = Activator.CreateInstance(type, true);
+            // As Unity's serializer, a class without a parameterless constructor is made without running one.
+            var obj = type.GetConstructor(Members, null, Type.EmptyTypes, null) != null ? Activator.CreateInstance(type, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
             Fill(obj, e, root);
             return obj;
         }

@@ -46,10 +46,12 @@ public class BootTests
     [Fact] // J63
     public void SaveDataKeepsPlayerPrefsInTheDataFolder()
     {
+        int before = SaveData.Coins;
         SaveData.Coins = 321;
         SaveData.Save();
         PlayerPrefs.Reload();
         Assert.Equal(321, SaveData.Coins);
         Assert.Contains("\"Coins\":321", File.ReadAllText(Path.Combine(Play.DataFolder, "PlayerPrefs.json")));
+        SaveData.Coins = before; // the main menu's coin text is checked elsewhere
     }
 }

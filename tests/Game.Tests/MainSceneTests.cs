@@ -21,7 +21,7 @@ public class MainSceneTests
     {
         Assert.Equal(new[] { "MainMenu(Clone)" }, Play.StackAtMainMenu);
         Assert.True(Play.CityAndAIReadyAtMainMenu);
-        var menu = CanvasController.Get("MainMenu");
+        var menu = CanvasController.self.transform.Find("MainMenu(Clone)").gameObject; // Get's lookup is cleared by ScreenStackTests' own canvas
         string Text(string n) => menu.transform.Find(n).GetComponent<TextMeshProUGUI>().text;
         Assert.Equal(SaveData.HighScore.ToString(), Text("HighScore"));
         Assert.StartsWith(SaveData.Coins.ToString(), Text("Coins"));

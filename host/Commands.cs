@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 public static class Commands
@@ -16,12 +17,15 @@ public static class Commands
         string arg = parts.Length > 1 ? parts[1] : "";
         switch (parts[0].ToLowerInvariant())
         {
-            case "wait": return Time.time + float.Parse(arg, CultureInfo.InvariantCulture);
+            case "wait": return Time.unscaledTime + float.Parse(arg, CultureInfo.InvariantCulture);
             case "screen": Console.Write(Screen()); break;
             case "click": Console.WriteLine(Click(arg)); break;
             case "find": Console.Write(Find(arg)); break;
+            case "touch": Console.WriteLine(Touch(Point(arg))); break;
+            case "drag": Console.WriteLine(Drag(Point(arg))); break;
+            case "release": Console.WriteLine(Release()); break;
             case "quit": Application.Quit(); break;
-            default: Console.WriteLine("commands: wait SECONDS | screen | click NAME|PATH | find NAME | quit"); break;
+            default: Console.WriteLine("commands: wait SECONDS | screen | click NAME|PATH | touch X Y | drag X Y | release | find NAME | quit"); break;
         }
         return 0;
     }
@@ -52,6 +56,54 @@ public static class Commands
         if (button == null) return "no active button " + name;
         button.onClick.Invoke();
         return "clicked " + Path(button.transform);
+    }
+
+    // A point on the canvas, in its units from its centre (x right, y up).
+    static Vector2 Point(string arg)
+    {
+        var xy = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+        return new Vector2(xy[0], xy[1]);
+    }
+
+    static PointerEventData pointer;
+    static MonoBehaviour pressed;
+    static bool dragging;
+
+    // Presses the topmost active pointer handler under the point (the GamePad's GameInput in a run).
+    public static string Touch(Vector2 at)
+    {
+        if (pressed) Release();
+        var cc = CanvasController.self;
+        pressed = cc == null ? null : cc.GetComponentsInChildren<MonoBehaviour>().LastOrDefault(m => m is IPointerDownHandler && m.isActiveAndEnabled &&
+            m.transform is RectTransform rt && RectTransformUtility.ScreenPointToLocalPointInRectangle(rt, at, null, out var local) && rt.rect.Contains(local));
+        if (pressed == null) return "nothing to touch at " + at;
+        pointer = new PointerEventData(EventSystem.current) { pointerId = 0, position = at };
+        dragging = false;
+        ((IPointerDownHandler)pressed).OnPointerDown(pointer);
+        return "touched " + Path(pressed.transform);
+    }
+
+    public static string Drag(Vector2 to)
+    {
+        if (!pressed) return "nothing touched";
+        if (!dragging && pressed is IBeginDragHandler begin) begin.OnBeginDrag(pointer);
+        dragging = true;
+        pointer.delta = to - pointer.position;
+        pointer.position = to;
+        if (pressed is IDragHandler drag) drag.OnDrag(pointer);
+        return "dragged to " + to;
+    }
+
+    // Ends the touch: a drag ends, the pointer goes up, and a touch that did not drag is a click.
+    public static string Release()
+    {
+        if (!pressed) return "nothing touched";
+        var target = pressed;
+        pressed = null;
+        if (dragging && target is IEndDragHandler end) end.OnEndDrag(pointer);
+        if (target is IPointerUpHandler up) up.OnPointerUp(pointer);
+        if (!dragging && target is IPointerClickHandler click) click.OnPointerClick(pointer);
+        return "released " + Path(target.transform);
     }
 
     public static string Find(string name)

@@ -1,7 +1,7 @@
 // The start: Unity's part only. Points the engine stand-in at src/Resources and src/Scenes and at a
 // data folder (setting GAME_DATA, default ./data) for PlayerPrefs and persistentDataPath, loads scene
 // "Splash", runs frames at 30 a second, and reads typed commands from standard input:
-//   wait SECONDS | screen | click NAME|PATH | find NAME | quit
+//   wait SECONDS | screen | click NAME|PATH | touch X Y | drag X Y | release | find NAME | quit
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -56,13 +56,13 @@ public static class Host
             Frame();
             var sleep = next - clock.Elapsed.TotalSeconds;
             if (sleep > 0) Thread.Sleep(TimeSpan.FromSeconds(sleep));
-            while (Time.time >= waitUntil && lines.TryTake(out var line))
+            while (Time.unscaledTime >= waitUntil && lines.TryTake(out var line))
             {
                 Console.WriteLine("> " + line);
                 waitUntil = Commands.Run(line);
                 if (Application.Quitting) break;
             }
-            if (lines.IsCompleted && Time.time >= waitUntil) Application.Quit();
+            if (lines.IsCompleted && Time.unscaledTime >= waitUntil) Application.Quit();
         }
         PlayerPrefs.Save();
         // As Unity does on quit, every object is destroyed, so the game's OnDestroy stops its worker threads.

@@ -271,7 +271,7 @@ public class GameMenu : MonoBehaviour, IRecievePlayerStatus
         }
 
         //Show Current Daily Challenge Tier (If one is still available)
-        if(ChallengeManager.Challenges != null && ChallengeManager.ActiveTier >= 0 && ChallengeManager.ActiveTier < ChallengeManager.Challenges.Length )
+        if(ChallengeManager.ActiveTier >= 0 && ChallengeManager.Challenges != null && ChallengeManager.ActiveTier < ChallengeManager.Challenges.Length )
         {
             ChallengeRefData cData = ChallengeManager.Challenges[ChallengeManager.ActiveTier];
 

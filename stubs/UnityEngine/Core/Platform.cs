@@ -16,7 +16,7 @@ namespace UnityEngine
     public static partial class Time
     {
         static readonly Stopwatch clock = Stopwatch.StartNew();
-        public static float time, deltaTime, unscaledDeltaTime;
+        public static float time, deltaTime, unscaledDeltaTime, unscaledTime;
         public static float timeScale = 1f, fixedDeltaTime = 0.02f, maximumDeltaTime = 0.3333f;
         public static int frameCount;
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
@@ -24,6 +24,7 @@ namespace UnityEngine
         {
             frameCount++;
             unscaledDeltaTime = dt;
+            unscaledTime += dt;
             deltaTime = Mathf.Min(dt, maximumDeltaTime) * timeScale;
             time += deltaTime;
         }

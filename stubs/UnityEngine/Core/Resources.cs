@@ -4,7 +4,8 @@
 // fields…}],"children":[…]}; a field value "@a/b" (or "@a/b:Type") names an object or component
 // inside the same description ("@" the root), "res:path" a resource; "onClick":[{"target":"@x:Type",
 // "method":"Name","arg":…}] wires a persistent UnityEvent call. Missing art loads as a blank placeholder;
-// an untyped load finds a clip by its blank placeholder file (.wav/.ogg/.mp3).
+// an untyped load finds a clip by its blank placeholder file (.wav/.ogg/.mp3). An animator controller's
+// description is {"states":[{"name","when":{"BoolParameter":true},"behaviours":[{"type",fields…}]}]}.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -52,6 +53,8 @@ namespace UnityEngine
                 go.name = Path.GetFileName(path);
                 return type == typeof(GameObject) || type == typeof(Object) ? go : (Object)go.GetComponent(type);
             }
+            if (type == typeof(RuntimeAnimatorController) && File.Exists(file + ".json"))
+                return Describe.Controller(JsonDocument.Parse(File.ReadAllText(file + ".json")).RootElement, Path.GetFileName(path));
             if (type == typeof(TextAsset) || type == typeof(Object))
             {
                 foreach (var ext in textExtensions)
@@ -101,7 +104,7 @@ namespace UnityEngine
         {
             if (types.TryGetValue(name, out var t)) return t;
             t = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch { return new Type[0]; } })
-                .Where(x => (x.FullName == name || x.Name == name) && typeof(Component).IsAssignableFrom(x)).OrderBy(x => x.FullName == name ? 0 : 1).FirstOrDefault();
+                .Where(x => (x.FullName == name || x.Name == name) && (typeof(Component).IsAssignableFrom(x) || typeof(StateMachineBehaviour).IsAssignableFrom(x))).OrderBy(x => x.FullName == name ? 0 : 1).FirstOrDefault();
             if (t == null) throw new Exception("Description names an unknown type: " + name);
             return types[name] = t;
         }
@@ -115,6 +118,26 @@ namespace UnityEngine
             foreach (var f in fixups) f(root);
             if (!asset) root.isAsset = false;
             return root;
+        }
+
+        // An animator controller: {"states":[{"name","when":{"BoolParameter":true},"behaviours":[{"type",fields…}]}]}.
+        internal static RuntimeAnimatorController Controller(JsonElement e, string name)
+        {
+            var controller = new RuntimeAnimatorController { name = name };
+            foreach (var s in e.GetProperty("states").EnumerateArray())
+            {
+                var when = s.GetProperty("when").EnumerateObject().ToDictionary(p => Animator.StringToHash(p.Name), p => p.Value.GetBoolean());
+                var behaviours = new List<StateMachineBehaviour>();
+                if (s.TryGetProperty("behaviours", out var bs))
+                    foreach (var b in bs.EnumerateArray())
+                    {
+                        var behaviour = (StateMachineBehaviour)Activator.CreateInstance(FindType(Str(b, "type")));
+                        Fill(behaviour, b, null);
+                        behaviours.Add(behaviour);
+                    }
+                controller.states.Add((Str(s, "name"), when, behaviours));
+            }
+            return controller;
         }
 
         static GameObject Node(JsonElement e, Transform parent, List<Action<GameObject>> fixups)

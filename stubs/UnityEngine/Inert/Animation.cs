@@ -1,6 +1,8 @@
 // Stand-in for UnityEngine animation: Animator keeps its parameters and the last state played
-// (GetCurrentAnimatorStateInfo answers it); legacy Animation keeps its clips; nothing moves.
+// (GetCurrentAnimatorStateInfo answers it), and enters a described controller's states; legacy Animation keeps
+// its clips; nothing moves.
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace UnityEngine
@@ -12,7 +14,13 @@ namespace UnityEngine
 
     public partial class AnimationEvent { }
 
-    public partial class RuntimeAnimatorController : Object { }
+    // A controller described under src/Resources (see Resources.cs) enters the first of its states whose bool
+    // conditions all hold, each time a parameter is set, and runs that state's behaviours' OnStateEnter.
+    public partial class RuntimeAnimatorController : Object
+    {
+        internal readonly List<(string name, Dictionary<int, bool> when, List<StateMachineBehaviour> behaviours)> states =
+            new List<(string, Dictionary<int, bool>, List<StateMachineBehaviour>)>();
+    }
 
     public partial struct AnimatorStateInfo
     {
@@ -37,7 +45,7 @@ namespace UnityEngine
         public static int StringToHash(string name) { byte[] b = Encoding.UTF8.GetBytes(name ?? ""); return (int)Crc32.Compute(b, 0, b.Length); }
 
         public void SetBool(string name, bool value) { SetBool(StringToHash(name), value); }
-        public void SetBool(int id, bool value) { parameters[id] = value; }
+        public void SetBool(int id, bool value) { parameters[id] = value; Enter(); }
         public bool GetBool(int id) { return parameters.TryGetValue(id, out var v) && v is bool b && b; }
         public void SetFloat(string name, float value) { SetFloat(StringToHash(name), value); }
         public void SetFloat(int id, float value) { parameters[id] = value; }
@@ -45,7 +53,20 @@ namespace UnityEngine
         public void SetInteger(string name, int value) { SetInteger(StringToHash(name), value); }
         public void SetInteger(int id, int value) { parameters[id] = value; }
         public void SetTrigger(string name) { SetTrigger(StringToHash(name)); }
-        public void SetTrigger(int id) { parameters[id] = true; }
+        public void SetTrigger(int id) { parameters[id] = true; Enter(); }
+
+        void Enter()
+        {
+            if (runtimeAnimatorController == null) return;
+            foreach (var state in runtimeAnimatorController.states)
+            {
+                if (!state.when.All(w => GetBool(w.Key) == w.Value)) continue;
+                if (GetCurrentAnimatorStateInfo(0).shortNameHash == StringToHash(state.name)) return;
+                Play(state.name, 0);
+                foreach (var b in state.behaviours) b.OnStateEnter(this, GetCurrentAnimatorStateInfo(0), 0);
+                return;
+            }
+        }
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
         { states[layer < 0 ? 0 : layer] = new AnimatorStateInfo { hash = StringToHash(stateName), full = StringToHash("Base Layer." + stateName) }; }

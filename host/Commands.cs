@@ -119,7 +119,7 @@ public static class Commands
     static string Detail(Component c) => c switch
     {
         AudioSource a => "(clip " + (a.clip ? a.clip.name : "none") + (a.isPlaying ? ", playing" : "") + (a.mute ? ", muted" : "") + ")",
-        RectTransform r when r.offsetMin != Vector2.zero || r.offsetMax != Vector2.zero => "(offsetMin " + r.offsetMin + ", offsetMax " + r.offsetMax + ")",
+        RectTransform r when r.GetComponent<CanvasScaler>() != null => "(offsetMin " + r.offsetMin + ", offsetMax " + r.offsetMax + ")",
         CanvasScaler s => "(match " + s.matchWidthOrHeight.ToString(CultureInfo.InvariantCulture) + ")",
         _ => ""
     };

@@ -48,9 +48,9 @@ public class AStarHelper
 		if(XMax >= Current.Width) XMax = Current.Width-1;
 		if(ZMax >= Current.Depth) ZMax = Current.Depth-1;
 
-		for(int x = XMin; x <  XMax; x++)
+		for(int x = XMin; x <= XMax; x++)
 		{
-			for(int z = ZMin; z < ZMax; z++)
+			for(int z = ZMin; z <= ZMax; z++)
 			{
 				node = Current.FastGetNode(x,z); 
 				

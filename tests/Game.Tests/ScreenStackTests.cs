@@ -18,17 +18,28 @@ public class ScreenStackTests : System.IDisposable
     readonly CanvasController previous = CanvasController.self;
     readonly CanvasController cc;
     readonly Transform a, b, c;
+    // The screen table is static and a waking controller clears it: the game's table is put back after.
+    static readonly System.Reflection.FieldInfo Table = typeof(CanvasController).GetField("Lookup", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+    readonly Dictionary<string, GameObject> table;
 
     public ScreenStackTests()
     {
         Play.BootToLoading();
+        table = new Dictionary<string, GameObject>((Dictionary<string, GameObject>)Table.GetValue(null));
         var canvas = new GameObject("TestCanvas");
         cc = canvas.AddComponent<CanvasController>();
         Transform Screen(string n) { var s = new GameObject(n); s.transform.SetParent(canvas.transform); s.AddComponent<Probe>(); return s.transform; }
         a = Screen("A"); b = Screen("B"); c = Screen("C");
     }
 
-    public void Dispose() { Object.DestroyImmediate(cc.gameObject); CanvasController.self = previous; }
+    public void Dispose()
+    {
+        Object.DestroyImmediate(cc.gameObject);
+        CanvasController.self = previous;
+        var now = (Dictionary<string, GameObject>)Table.GetValue(null);
+        now.Clear();
+        foreach (var kv in table) now.Add(kv.Key, kv.Value);
+    }
 
     List<string> Names => cc.screenStack.Select(t => t.name).ToList();
     static List<string> Got(Transform t) => t.GetComponent<Probe>().got;

@@ -51,7 +51,11 @@ namespace UnityEngine
                 foreach (var c in go.components)
                     if (type.IsInstanceOfType(c) && (!(c is Behaviour b) || b.enabled)) found.Add(c);
             }
-            return found.ToArray();
+            // As in Unity, the array is of the type asked for, so `as T[]` on it works.
+            if (!typeof(Object).IsAssignableFrom(type)) return found.ToArray();
+            var typed = (Object[])Array.CreateInstance(type, found.Count);
+            found.CopyTo(typed);
+            return typed;
         }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
@@ -113,9 +117,10 @@ namespace UnityEngine
 
         internal static void CopyFields(object src, object dst, Dictionary<Object, Object> map, int depth = 0)
         {
+            // Of Behaviour's own state only enabled is copied: a clone wakes and starts afresh, as in Unity.
             for (var type = src.GetType(); type != null && type != typeof(Object) && type != typeof(object); type = type.BaseType)
                 foreach (var f in type.GetFields(Fields | BindingFlags.DeclaredOnly))
-                    if (IsSerialized(f) || f.DeclaringType == typeof(Behaviour)) f.SetValue(dst, CopyValue(f.GetValue(src), map, depth));
+                    if (IsSerialized(f) || f.Name == nameof(Behaviour.enabledField)) f.SetValue(dst, CopyValue(f.GetValue(src), map, depth));
         }
 
         static object CopyValue(object v, Dictionary<Object, Object> map, int depth)

@@ -4,7 +4,9 @@
  * tells the service which social account (Facebook or Google Play) it belongs to, and a reply "ID"
  * takes over an ID the service already had for that account. Every reply is a JSON object:
  * "data" is the list of entries {ID, Name, SIM, Rank, Score, SID, Type}; the tournament reply
- * also has "Exp" (when it ends) and "Name" (this player's name there). Replies are kept until
+ * also has "Exp" (when it ends, UTC) and "Name" (this player's name there), and "Last" {Rank, Exp} once
+ * a tournament this player played has ended: Tournament settles that place once, through
+ * LeaderboardRewardScreen.RankSet with the new tournament's end. Replies are kept until
  * Clear or a new score; a failed request answers with an empty "data" list.
  *   POST Authenticate.php  ID, Name, SID, Type        -> {ID}
  *   GET  Global.php?ID=                              POST Global.php ID, Score
@@ -147,6 +149,12 @@ public static class LeaderBoards
 				cache = d;
 			if (d.Contains("Name") && d["Name"] != null)
 				FriendlyName = d["Name"].ToString();
+			IDictionary last = d.Contains("Last") ? d["Last"] as IDictionary : null;
+			if (last != null && d.Contains("Exp") && PlayerPrefs.GetString("LB_Settled", string.Empty) != last["Exp"].ToString())
+			{
+				PlayerPrefs.SetString("LB_Settled", last["Exp"].ToString());
+				LeaderboardRewardScreen.RankSet(int.Parse(last["Rank"].ToString()), DateTime.Parse(d["Exp"].ToString()));
+			}
 			if (onDone != null)
 				onDone(d);
 		}

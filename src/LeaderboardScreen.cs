@@ -46,6 +46,7 @@ public class LeaderboardScreen : MonoBehaviour
             Requesters[i].Container = this;
         }
 
+        if (ValidRequester == Requesters[0]) ValidRequester = null; // reopened on the first tab: ask again
         SelectTab(Requesters[0]);
 
         CoinCount.text = SaveData.Coins + "<sprite name=RampageFontSprites_5>";

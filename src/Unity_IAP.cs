@@ -195,6 +195,7 @@ public class Unity_IAP : IStoreListener, IStore, IPluginInitalize
 				HandleNullTransaction(purchasedProduct);
 			}
 		}
+		else if ( CurrentTransaction != null ) { CurrentTransaction.onFailure(); }
 		CurrentTransaction = null;
 		controller.ConfirmPendingPurchase(purchasedProduct);
 	}

@@ -1,5 +1,6 @@
 // Drives the real game from scene "Splash" the way the host does, once per test run (the engine and
-// the game keep static state), and remembers what the boot showed on the way.
+// the game keep static state), and remembers what the boot showed on the way. The stand-in server
+// (stubs/Server) answers the game's web services on a free loopback port from before the boot.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,6 +16,7 @@ public static class Play
     public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
     public static readonly List<string> Logs = new List<string>();
     public static List<string> StackAtLoading, StackAtMainMenu;
+    public static StandInServer.WebServices Server;
     public static bool CityAndAIReadyAtMainMenu;
     static bool booted, inMain;
 
@@ -34,6 +36,9 @@ public static class Play
     {
         if (booted) return;
         booted = true;
+        Server = new StandInServer.WebServices(new StandInServer.Leaderboards(null));
+        Server.Start(0);
+        Hosts.Server = "127.0.0.1:" + Server.Port;
         Application.logMessageReceived += (text, stack, type) => { lock (Logs) Logs.Add(type + ": " + text); };
         Host.Boot(DataFolder);
         Assert.True(Until(() => SceneManager.GetActiveScene().name == "Splash" && Top == "Loading(Clone)"), "boot did not reach Loading");

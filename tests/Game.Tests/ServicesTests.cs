@@ -278,12 +278,13 @@ public class ServicesTests
             Assert.Equal("Ajustes", Text("Settings(Clone)/Title"));
             Assert.Equal("Idiomas", Text("Settings_Languages(Clone)/Title"));
             Assert.Equal("Spanish", PlayerPrefs.GetString("CachedLanguage"));
-            // Every language offered has the texts these screens show.
+            // Every language offered has every text the UI shows in English.
+            var ids = ((IDictionary)MiniJSON_LBF.Json.Deserialize(Resources.Load<TextAsset>("Localization/English").text)).Keys.Cast<string>().ToList();
             foreach (var b in Screen<LanguagesMenu>("Settings_Languages(Clone)").GetComponentsInChildren<UnityEngine.UI.Button>().Where(b => b.name != "Back"))
             {
                 b.onClick.Invoke();
                 Assert.Equal(b.name, Localization.Manager.Language);
-                Assert.DoesNotContain("***", new[] { "Settings_Title", "Vocab_Version", "Quality_High", "Leaderboard_Subhead", "Notification_BasicRemind_Ticker" }.Select(Localization.Manager.Get));
+                Assert.DoesNotContain("***", ids.Select(Localization.Manager.Get));
             }
         }
         finally { Click("Settings_Languages(Clone)/English"); }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -55,7 +54,7 @@ public class ServicesTests
     // MainMenu opens Pop19 before its other popups on a new tournament; these tests close it when it comes.
     static void Await(string top)
     {
-        Assert.True(Soon(() => Play.Top == top || Play.Top == "Pop19_TournamentNew"), Play.Top + string.Join("\n", Play.Logs.Where(l => l.Contains("instantiate is null")).Take(1)));
+        Assert.True(Soon(() => Play.Top == top || Play.Top == "Pop19_TournamentNew"), Play.Top);
         if (Play.Top == "Pop19_TournamentNew" && top != Play.Top) Click("Pop19_TournamentNew/Close");
         Assert.True(Soon(() => Play.Top == top), Play.Top);
     }
@@ -122,7 +121,7 @@ public class ServicesTests
 
         // Reopened on the tab it showed last, the first, it fills again.
         Click("MainMenu(Clone)/Leaderboards");
-        Assert.True(Soon(() => screen.Scroller.childCount == 3 && screen.ExpirationCounter.gameObject.activeSelf), screen.Scroller.childCount + " " + screen.ExpirationCounter.gameObject.activeSelf + " " + Play.Top);
+        Assert.True(Soon(() => screen.Scroller.childCount == 3 && screen.ExpirationCounter.gameObject.activeSelf));
         Click("Pop15_Leaderboards(Clone)/Close");
         Await("MainMenu(Clone)");
     }

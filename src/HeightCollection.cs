@@ -50,7 +50,7 @@ public static class HeightCollection
         }
 
         if (hm != null)
-            LoadedMaps.Add(id, hm);
+            LoadedMaps[id] = hm;
         DC.Log("Loaded", DC.Person.All, "Generator", null);
     }
 

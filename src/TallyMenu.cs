@@ -403,7 +403,11 @@ public class TallyMenu : MonoBehaviour {
 
 	#region Data
 	public static TallyBannerData[] tallyBanners = new TallyBannerData[] {
-		new ShowLimitBannerData() {
+		new ShowLimitBannerData(null, (tb)=> {
+				if (SaveData.TutorialLevel == 2000) {
+					SaveData.TutorialLevel = 3000;
+				}
+			}) {
 			priority = 1, type = 1, format = string.Empty,
 			resource = "FreeCollect",
 			CanShow = (tb, ob)=> {
@@ -422,11 +426,6 @@ public class TallyMenu : MonoBehaviour {
 				tb.clickable.enabled = false;
 				((ShowLimitBannerData)tb.myData).Reset();
 			},
-			OnShow = (tb)=> {
-				if (SaveData.TutorialLevel == 2000) {
-					SaveData.TutorialLevel = 3000;
-				}
-			}
 		},
 
 		new TallyBannerData() {
@@ -598,14 +597,13 @@ public class TallyMenu : MonoBehaviour {
 					}
 				},
 
-		new ShowLimitBannerData() {
+		new ShowLimitBannerData(null, (tb)=> {
+				AudioManager.PlayDelayedSoundEffect("ClickPromptSFX", CanvasController.self.transform.position, 0.5f, false, 1);
+			}) {
             priority = 1, type = 3, format = string.Empty,
             resource = "EarnChar",
 			CanShow = (tb, ob)=> {
 				return ((ShowLimitBannerData)tb).ReadyToShow && SaveData.Coins >= 100 && ((lastBanner == null || lastBanner.resource != "EarnChar") && (ob == null || (ob != null && ob.resource != "FreeCollect")));
-			},
-			OnShow = (tb)=> {
-				AudioManager.PlayDelayedSoundEffect("ClickPromptSFX", CanvasController.self.transform.position, 0.5f, false, 1);
 			},
 			OnClick = (tb)=> {
 				CanvasController.self.OverlayScreen("RewardOpen", null);
@@ -720,8 +718,15 @@ public class TallyMenu : MonoBehaviour {
 			roundsTilCycle = 1
 		},
 
-		new ShowLimitBannerData() {
+		new ShowLimitBannerData(null, (tb)=> {
+				MaterialController mc = MaterialController.CreateAndLink(tb.gameObject, 3001);
+				mc.EnableKeyword("LOCAL_NORMAL");
+            }) {
             priority = 6, type = 3, format = string.Empty, resource = "BuyCoinbox",
+			OnClick = (tb)=> {
+				tb.gameObject.SetActive(false);
+				CanvasController.self.OpenPopup("Pop05_Coinbox", new EasyDictionary().Add("Reset", true), "UI/Screens/");
+			},
 			CanShow = (tb, ob)=> {
 				DC.Log("Doing canshow check for BuyCoinbox, OB: "+(ob == null ? "NULL" : ob.resource), DC.Person.All, "UI");
 				if (((ShowLimitBannerData)tb).ReadyToShow && Generator.Range(0.0f, 1.0f) <= 1.0f && ob == null) {
@@ -731,14 +736,6 @@ public class TallyMenu : MonoBehaviour {
                     return false;
 				}
 				return false;
-			},
-			OnShow = (tb)=> {
-				MaterialController mc = MaterialController.CreateAndLink(tb.gameObject, 3001);
-				mc.EnableKeyword("LOCAL_NORMAL");
-            },
-			OnClick = (tb)=> {
-				tb.gameObject.SetActive(false);
-				CanvasController.self.OpenPopup("Pop05_Coinbox", new EasyDictionary().Add("Reset", true), "UI/Screens/");
 			},
 			roundsToCycle = 3,
 			roundsTilCycle = 1

@@ -1427,7 +1427,7 @@ public class DualClient : MonoBehaviour
             NetDischarge msg = MessageHandle.Create<DischargeArgs>((byte)MsgType.PlayerDischarge);
             msg.Debug = true;
             DischargeArgs args = msg.Content;
-            args.EventRange = (byte)(player.Player.CurrentAbility.RampageReady ? 1 : 0);
+            args.EventRange = (byte)(player.Player.CurrentAbility.RampageReady ? 40 : 0);
             TorlaNex.Networking.Messages.GoBoom.Vector2 v = args.pos;
             v.x = position.x;
             v.y = position.z;

@@ -21,11 +21,12 @@ public static class Commands
             case "screen": Console.Write(Screen()); break;
             case "click": Console.WriteLine(Click(arg)); break;
             case "find": Console.Write(Find(arg)); break;
+            case "gui": Console.WriteLine(Gui(arg)); break;
             case "touch": Console.WriteLine(Touch(Point(arg))); break;
             case "drag": Console.WriteLine(Drag(Point(arg))); break;
             case "release": Console.WriteLine(Release()); break;
             case "quit": Application.Quit(); break;
-            default: Console.WriteLine("commands: wait SECONDS | screen | click NAME|PATH | touch X Y | drag X Y | release | find NAME | quit"); break;
+            default: Console.WriteLine("commands: wait SECONDS | screen | click NAME|PATH[#N] | touch X Y | drag X Y | release | gui LABEL | find NAME | quit"); break;
         }
         return 0;
     }
@@ -48,11 +49,24 @@ public static class Commands
         return sb.ToString();
     }
 
+    // Presses an OnGUI button by its label over the next frames; shows the labels drawn then.
+    public static string Gui(string label)
+    {
+        GUI.PressedLabel = label;
+        for (int i = 0; i < 3 && GUI.PressedLabel != null; i++) Host.Frame();
+        string shown = string.Join(" ", GUI.Shown);
+        if (GUI.PressedLabel == null) return "pressed [" + label + "]; shown: " + shown;
+        GUI.PressedLabel = null;
+        return "no OnGUI button " + label + "; shown: " + (shown.Length > 0 ? shown : "nothing");
+    }
+
     public static string Click(string name)
     {
         var cc = CanvasController.self;
+        int nth = 0, hash = name.LastIndexOf('#');
+        if (hash > 0 && int.TryParse(name.Substring(hash + 1), out nth)) name = name.Substring(0, hash); // NAME#N: the Nth match
         var button = cc == null ? null : cc.GetComponentsInChildren<Button>()
-            .OrderBy(b => b.name == name ? 0 : 1).FirstOrDefault(b => b.name == name || Path(b.transform).EndsWith(name));
+            .OrderBy(b => b.name == name ? 0 : 1).Where(b => b.name == name || Path(b.transform).EndsWith(name)).Skip(nth).FirstOrDefault();
         if (button == null) return "no active button " + name;
         button.onClick.Invoke();
         return "clicked " + Path(button.transform);

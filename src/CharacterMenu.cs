@@ -538,7 +538,7 @@ public class CharacterMenu : MonoBehaviour
 				else
 				{
 					rentalsLabel.gameObject.SetActive(value: false);
-					PlayPurchaseButton.GetComponentInChildren<TextMeshProUGUI>().text = "$" + CharacterManager.allCharacters[focused.characterIndex].purchasePrice.ToString("0.00");
+					PlayPurchaseButton.GetComponentInChildren<TextMeshProUGUI>(includeInactive: true).text = "$" + CharacterManager.allCharacters[focused.characterIndex].purchasePrice.ToString("0.00");
 				}
 			}
 			else

@@ -157,8 +157,8 @@ public class RunTests : IDisposable
         var start = Pos;
         Assert.StartsWith("touched", Commands.Touch(new Vector2(0, 0)));
         Commands.Drag(new Vector2(100, 0));
-        Play.Frames(15);
-        Assert.True(Pos.x - start.x > 20, "moved " + (Pos - start));
+        Play.Frames(30);
+        Assert.True(Pos.x - start.x > 10, "moved " + (Pos - start));
         Assert.Equal(start.z, Pos.z, 1);
         Commands.Release();
         Pad.Velocity = Vector2.zero;

@@ -129,13 +129,17 @@ public static class Commands
         return sb.Length == 0 ? "not found " + name + "\n" : sb.ToString();
     }
 
-    // What a component shows beside its name: a sound's clip and play state, a safe-area inset, a timer's fill.
+    // What a component shows beside its name: a sound's clip and play state, a safe-area inset, a timer's fill,
+    // a destructible's health, a fractured object's attached chunks, a colour set's picked items.
     static string Detail(Component c) => c switch
     {
         AudioSource a => "(clip " + (a.clip ? a.clip.name : "none") + (a.isPlaying ? ", playing" : "") + (a.mute ? ", muted" : "") + ")",
         RectTransform r when r.GetComponent<CanvasScaler>() != null => "(offsetMin " + r.offsetMin + ", offsetMax " + r.offsetMax + ")",
         CanvasScaler s => "(match " + s.matchWidthOrHeight.ToString(CultureInfo.InvariantCulture) + ")",
         Image i when i.fillAmount < 1f => "(fill " + i.fillAmount.ToString("0.00", CultureInfo.InvariantCulture) + ")",
+        BuildingBase b => "(health " + b.Health + ")",
+        FracturedObject f => "(chunks " + f.ListFracturedChunks.Count + ")",
+        ComplexMeshColor m => "(" + string.Join(" ", m.dictionary.kvList.Select(kv => kv.CurrentlySelected?.FullName ?? "none")) + ")",
         _ => ""
     };
 }

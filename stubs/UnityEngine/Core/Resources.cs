@@ -2,7 +2,8 @@
 // descriptions that stand in for prefabs (src/Resources/<path>.json) and scenes (src/Scenes/<name>.json).
 // A description: {"name","active","tag","layer","rect","pos","rot","scale","components":[{"type",
 // fields…}],"children":[…]}; a field value "@a/b" (or "@a/b:Type") names an object or component
-// inside the same description ("@" the root), "res:path" a resource; "onClick":[{"target":"@x:Type",
+// inside the same description ("@" the root), "res:path" a resource; a member named "type" is written
+// "_type" (the key "type" names the component); "onClick":[{"target":"@x:Type",
 // "method":"Name","arg":…}] wires a persistent UnityEvent call. Missing art loads as a blank placeholder;
 // an untyped load finds a clip by its blank placeholder file (.wav/.ogg/.mp3). An animator controller's
 // description is {"states":[{"name","when":{"BoolParameter":true},"behaviours":[{"type",fields…}]}]}.
@@ -168,9 +169,10 @@ namespace UnityEngine
             foreach (var prop in e.EnumerateObject())
             {
                 if (prop.Name == "type" || prop.Name == "enabled") continue;
-                var f = Field(target.GetType(), prop.Name);
-                var pi = f == null ? target.GetType().GetProperty(prop.Name, Members) : null;
-                var type = f?.FieldType ?? pi?.PropertyType ?? throw new Exception(target.GetType().Name + " has no member " + prop.Name);
+                string name = prop.Name == "_type" ? "type" : prop.Name;
+                var f = Field(target.GetType(), name);
+                var pi = f == null ? target.GetType().GetProperty(name, Members) : null;
+                var type = f?.FieldType ?? pi?.PropertyType ?? throw new Exception(target.GetType().Name + " has no member " + name);
                 if (IsEvent(type)) { Wire(f != null ? f.GetValue(target) : pi.GetValue(target), prop.Value, root); continue; }
                 var v = Value(prop.Value, type, root);
                 if (f != null) f.SetValue(target, v); else pi.SetValue(target, v);

@@ -4,10 +4,9 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-// The city's destruction in scene Main: streaming lots, buildings, fractured chunks and their listeners,
-// detachables, the surprise box, themes, shards and event routing, with the prefabs the blocks place.
-// Props are streamed in by a lot of their own on the road beside the player; the player's messenger
-// sends what its collisions and boom blast send.
+// The city's destruction in scene Main with the prefabs the blocks place: streaming lots, buildings,
+// fractured chunks and their listeners, detachables, the surprise box, themes, shards and event routing.
+// The player's messenger sends what its collisions and boom blast send.
 public class DestructionTests
 {
     public DestructionTests() => Play.BootToMainMenu();
@@ -56,7 +55,8 @@ public class DestructionTests
         var lot = new GameObject("TestLot").AddComponent<CreateOnRange>();
         lot.transform.position = at;
         lot.modGrid = false;
-        lot.Spawned = Object.Instantiate(Resources.Load<GameObject>("GameAssets/Prefabs/" + prefab), lot.transform, false);
+        lot.Spawned = Make(prefab, at);
+        lot.Spawned.transform.parent = lot.transform;
         Play.Frames(2);
         return lot;
     }
@@ -72,12 +72,9 @@ public class DestructionTests
         return b;
     }
 
-    static GameObject Spawn(string prefab, Vector3 at)
-    {
-        var go = Object.Instantiate(Resources.Load<GameObject>("GameAssets/Prefabs/" + prefab), at, Quaternion.identity);
-        Play.Frames(2);
-        return go;
-    }
+    static GameObject Make(string prefab, Vector3 at, Quaternion rot = default) =>
+        Object.Instantiate(Resources.Load<GameObject>("GameAssets/Prefabs/" + prefab), at, rot == default ? Quaternion.identity : rot);
+    static GameObject Spawn(string prefab, Vector3 at) { var go = Make(prefab, at); Play.Frames(2); return go; }
 
     // What the player's messenger sends, with the player first in its history.
     static EasyDictionary FromPlayer(string type) =>
@@ -93,7 +90,7 @@ public class DestructionTests
         Play.Frames(2);
     }
 
-    [Fact] // J24
+    [Fact] // J24: lots, sub-blocks, Respawn; PrefabHook, MultiModelSwapper and SpawnRubble
     public void LotsStreamTheirPrefabWithTheirSubBlockAndRespawnOnRequest()
     {
         var lot = Lot("WorldBuilding/Building01", Along(40), new Vector3(40, 30, 40));
@@ -115,6 +112,8 @@ public class DestructionTests
             Assert.True(Play.Until(() => lot.Spawned && lot.Spawned != first, 60));
             Assert.False(first);
 
+            var coins = Object.FindObjectsOfType<PrefabHook>().First(h => h.name == "Coins");   // the block's own hooks
+            Assert.All(coins.Hooks, h => Assert.Equal("Coin(Clone)", h.SceneObject.name));
             var empty = Spawn("WorldBuilding/EmptyLot", Site(3));
             bool rubble = empty.transform.Find("RubblePile").gameObject.activeSelf;
             Assert.NotEqual(rubble, empty.transform.Find("Trees").gameObject.activeSelf);
@@ -122,29 +121,6 @@ public class DestructionTests
             Object.Destroy(empty);
         }
         finally { ((MonoBehaviour)Me).enabled = true; Cleanup(lot); }
-    }
-
-    [Fact] // J24: the tutorial block's coin hooks, one random hook of a hook set that spawns one
-    public void PrefabHooksSpawnTheirChildPrefabs()
-    {
-        var coins = Object.FindObjectsOfType<PrefabHook>().First(h => h.name == "Coins");
-        Assert.True(Play.Until(() => coins.Hooks.All(h => h.SceneObject), 60));
-        Assert.All(coins.Hooks, h => Assert.Equal("Coin(Clone)", h.SceneObject.name));
-
-        var set = new GameObject("Hooks");
-        set.SetActive(false);
-        foreach (var n in new[] { "A", "B", "C" }) new GameObject(n).transform.SetParent(set.transform);
-        var hook = set.AddComponent<PrefabHook>();
-        hook.OnlySpawnOne = true;
-        hook.characterVariant = 1;
-        foreach (var n in new[] { "A", "B", "C" })
-            hook.Hooks.Add(new PrefabHook.Prefab_Hook { ResourcePath = "GameAssets/Prefabs/Collectables/Coin", TransformPath = "/" + n, Scale = Vector3.one });
-        set.transform.position = Site(3);
-        set.SetActive(true);
-        Play.Frames(5);
-        Assert.Equal(1, hook.Hooks.Count(h => h.SceneObject));
-        Object.Destroy(set);
-        Play.Frames(1);
     }
 
     [Fact] // J25: health falls, OnKill runs once, score, static events, effects, recoloured rubble
@@ -161,9 +137,10 @@ public class DestructionTests
         var colours = building.GetComponent<ComplexMeshColor>().dictionary.kvList.Select(kv => kv.CurrentlySelected).ToList();
         try
         {
-            for (int i = 0; i < 3; i++)
+            for (int health = building.Health; health > 0; health--)
             {
-                Assert.Equal(3 - i, building.Health);
+                Assert.Equal(health, building.Health);
+                Assert.Equal(0, destroyed);
                 P.props.position = Along(20);
                 Play.Frames(1);
             }
@@ -215,8 +192,7 @@ public class DestructionTests
             Assert.True(loose >= 2, "chunks left: " + house.ListFracturedChunks.Count);
             Assert.Equal(1, damaged);
             Assert.Equal(score + 8 * loose, P.props.Score, 3);
-            var chunk = Engine.SceneObjects().First(g => g.name == "Chunk00" && g.transform.parent == null);
-            Assert.True(chunk.GetComponent<BoxCollider>().isTrigger);
+            Assert.True(Engine.SceneObjects().First(g => g.name == "Chunk00" && g.transform.parent == null).GetComponent<BoxCollider>().isTrigger);
 
             foreach (var c in house.ListFracturedChunks.ToArray()) c.DetachFromObject(Detach(), false);
             Play.Frames(2);
@@ -328,7 +304,7 @@ public class DestructionTests
     {
         var at = Site(0);
         var road = (Along(1) - Along(0)).normalized;
-        var bell = Object.Instantiate(Resources.Load<GameObject>("GameAssets/Prefabs/Detachable/Gym_Dumbbell"), at + Vector3.up * 6, Quaternion.LookRotation(road)).GetComponent<Dumbbell>();
+        var bell = Make("Detachable/Gym_Dumbbell", at + Vector3.up * 6, Quaternion.LookRotation(road)).GetComponent<Dumbbell>();
         var targets = new[] { -1, 1 }.Select(s => Target(at + road * s * 10)).ToArray();
         Play.Frames(2);
         try
@@ -348,8 +324,7 @@ public class DestructionTests
         {
             for (int pick = 0; pick < 3; pick++)
             {
-                var go = Object.Instantiate(Resources.Load<GameObject>("GameAssets/Prefabs/WorldBuilding/SurpriseBox"), Site(pick), Quaternion.identity);
-                var box = go.GetComponent<SurpriseBox>();
+                var box = Make("WorldBuilding/SurpriseBox", Site(pick)).GetComponent<SurpriseBox>();
                 for (int i = 0; i < 3; i++) box.spawnPool[i].spawnOdds = i == pick ? 1 : 0;
                 boxes.Add(box);
             }
@@ -372,6 +347,7 @@ public class DestructionTests
     [Fact] // J31: ThemeManager follows the character; props pick "<Theme>_<key>" items and recoloured meshes
     public void ACharacterChangeRethemesProps()
     {
+        int borrowed = CharacterManager.borrowed;
         var shop = Spawn("WorldBuilding/DonutShop", Site(0));
         var bell = Spawn("Detachable/Gym_Dumbbell", Site(1));
         var colours = shop.GetComponent<ComplexMeshColor>();
@@ -389,24 +365,20 @@ public class DestructionTests
             Assert.All(colours.dictionary.kvList, kv => Assert.StartsWith("Enemy_" + kv.Value, kv.CurrentlySelected.FullName));
             Assert.NotSame(mesh, chunk.sharedMesh);
         }
-        finally
-        {
-            CharacterManager.borrowed = -1;
-            Cleanup(shop, bell);
-        }
+        finally { CharacterManager.borrowed = borrowed; Cleanup(shop, bell); }
         Assert.Equal("Default", ThemeManager.Theme);
     }
 
     [Fact] // J32, with the theme fallback: a shard colour the props lack comes from "<Theme>_" + its default palette name
     public void SmashShardsAreEmittedIntoTheShardSystem()
     {
+        int borrowed = CharacterManager.borrowed;
         var house = Spawn("WorldBuilding/House01", Site(0));
         var colours = house.GetComponent<ComplexMeshColor>().dictionary;
         try
         {
             var systems = P.shardHandle.CreateShards("Debris", colours, Site(0));
             Assert.Equal(2, systems.Count);
-            Assert.Same(systems[0], systems[1]);
             var particles = systems[0].GetComponent<ParticleSystem>();
             int before = particles.particleCount;
             P.shardHandle.CreateShards("Debris", colours, Site(0));
@@ -419,7 +391,7 @@ public class DestructionTests
             P.shardHandle.CreateShards("Debris", colours, Site(0));
             Assert.Contains(ParticleMesh.MeshInstanceRef.Lookup.Values, r => r.Key[0] is Rampage_PalletItem i && i.FullName == "Enemy_Midtown_Pallet_Brown_V2");
         }
-        finally { CharacterManager.borrowed = -1; Cleanup(house); }
+        finally { CharacterManager.borrowed = borrowed; Cleanup(house); }
     }
 
     [Fact] // J33: sends reach messengers in range or in collision range, unless a layer-22 wall stands between

@@ -49,7 +49,7 @@ public class DestructionTests
         return lot;
     }
 
-    // A lot holding a prefab off the camera's view, as the lot's loader leaves it.
+    // A lot holding its prefab as its loader leaves it (off the camera's view, so it loads nothing itself).
     static CreateOnRange Holder(string prefab, Vector3 at)
     {
         var lot = new GameObject("TestLot").AddComponent<CreateOnRange>();
@@ -82,11 +82,12 @@ public class DestructionTests
     static DetachEventArgs Detach() => new DetachEventArgs { _LastSenderData = FromPlayer("MiniRampage"), type = DetachEventArgs.Type.EventSender };
     static void Hit(Vector3 at, string type, float range = 1) => Messenger.Global.SendMessageInRange(at, range, Me, Messenger.Events.RecieveDamage.Build(1, type));
 
+    // Destroys the objects and what came loose from props: chunks, rubble, coins, signs.
     static void Cleanup(params Object[] objects)
     {
         foreach (var o in objects) if (o) Object.Destroy(o is Component c ? c.gameObject : o);
-        foreach (var name in new[] { "Rubble01(Clone)", "Coin(Clone)", "Chunk00", "Chunk01", "Chunk10", "Chunk11", "Chunk20", "Chimney", "TNT", "SignChunk", "Gym_Sign(Clone)" })
-            foreach (var go in Engine.SceneObjects().Where(g => g && g.name == name && g.transform.parent == null).ToList()) Object.Destroy(go);
+        var loose = new[] { "Chunk", "Chimney", "TNT", "SignChunk", "Rubble01(", "Coin(", "Gym_Sign(" };
+        foreach (var go in Engine.SceneObjects().Where(g => g && g.transform.parent == null && loose.Any(g.name.StartsWith)).ToList()) Object.Destroy(go);
         Play.Frames(2);
     }
 
@@ -303,9 +304,9 @@ public class DestructionTests
     public void ARollingDumbbellDamagesWhatItRollsInto()
     {
         var at = Site(0);
-        var road = (Along(1) - Along(0)).normalized;
-        var bell = Make("Detachable/Gym_Dumbbell", at + Vector3.up * 6, Quaternion.LookRotation(road)).GetComponent<Dumbbell>();
-        var targets = new[] { -1, 1 }.Select(s => Target(at + road * s * 10)).ToArray();
+        var way = (Site(2) - at).normalized;
+        var bell = Make("Detachable/Gym_Dumbbell", at + Vector3.up * 6, Quaternion.LookRotation(way)).GetComponent<Dumbbell>();
+        var targets = new[] { -1, 1 }.Select(s => Target(at + way * s * 10)).ToArray();
         Play.Frames(2);
         try
         {

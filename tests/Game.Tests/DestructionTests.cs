@@ -127,7 +127,7 @@ public class DestructionTests
     [Fact] // J25: health falls, OnKill runs once, score, static events, effects, recoloured rubble
     public void WalkingIntoABuildingWearsItDownThenDestroysItOnce()
     {
-        var lot = Lot("WorldBuilding/Building01", Along(35), new Vector3(40, 30, 40));
+        var lot = Lot("WorldBuilding/Building03", Along(35), new Vector3(30, 40, 30));
         var building = lot.Spawned.GetComponent<BuildingBase>();
         var start = P.transform.position;
         float score = P.props.Score;
@@ -149,7 +149,7 @@ public class DestructionTests
             P.props.position = Along(20);
             Play.Frames(2);
             Assert.Equal((1, 1), (destroyed, local));
-            Assert.Equal(score + 10, P.props.Score);
+            Assert.Equal(score + 40, P.props.Score);
             Assert.False(building);
             Assert.NotNull(Find("Rubble_BoomBlast"));
             Assert.NotNull(P.transform.Find("ShardSystem(Clone)"));

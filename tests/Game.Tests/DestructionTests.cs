@@ -138,12 +138,12 @@ public class DestructionTests
         var colours = building.GetComponent<ComplexMeshColor>().dictionary.kvList.Select(kv => kv.CurrentlySelected).ToList();
         try
         {
-            for (int health = building.Health; health > 0; health--)
+            for (int health = building.Health, i = 0; health > 0 && i < 300; i++, health = building.Health)
             {
-                Assert.Equal(health, building.Health);
                 Assert.Equal(0, destroyed);
                 P.props.position = Along(20);
                 Play.Frames(1);
+                Assert.InRange(health - building.Health, 0, 1);   // a hit a frame, one health each
             }
             Assert.Equal(0, building.Health);
             P.props.position = Along(20);

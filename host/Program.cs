@@ -31,6 +31,9 @@ public static class Host
         _ = typeof(CanvasController).Assembly; _ = typeof(AstarPath).Assembly;
         Resources.Root = Path.Combine(src, "Resources");
         SceneManager.Root = Path.Combine(src, "Scenes");
+        // The A* grid reads walkability and height from the city's blocks, as the studio's grid graph did.
+        AstarPath.WalkableProvider = p => Generator.active == null || Generator.active.getNode(p).walkable;
+        AstarPath.HeightProvider = p => Generator.active == null ? 0f : Generator.active.getHeight(p);
         Application.persistentDataPath = Path.GetFullPath(dataFolder);
         Directory.CreateDirectory(Application.persistentDataPath);
         SceneManager.LoadScene(scene);

@@ -27,6 +27,7 @@ namespace UnityEngine
         internal int hash, full;
         public int shortNameHash => hash;
         public float length { get; internal set; }
+        public float normalizedTime { get; internal set; }
     }
 
     public abstract partial class StateMachineBehaviour : Object
@@ -38,6 +39,7 @@ namespace UnityEngine
     {
         readonly Dictionary<int, object> parameters = new Dictionary<int, object>();
         readonly Dictionary<int, AnimatorStateInfo> states = new Dictionary<int, AnimatorStateInfo>();
+        readonly Dictionary<StateMachineBehaviour, StateMachineBehaviour> behaviours = new Dictionary<StateMachineBehaviour, StateMachineBehaviour>();
         public float speed = 1f;
         public bool applyRootMotion;
         public RuntimeAnimatorController runtimeAnimatorController;
@@ -63,7 +65,12 @@ namespace UnityEngine
                 if (!state.when.All(w => GetBool(w.Key) == w.Value)) continue;
                 if (GetCurrentAnimatorStateInfo(0).shortNameHash == StringToHash(state.name)) return;
                 Play(state.name, 0);
-                foreach (var b in state.behaviours) b.OnStateEnter(this, GetCurrentAnimatorStateInfo(0), 0);
+                // As in Unity, each Animator runs its own copies of the controller's behaviours.
+                foreach (var b in state.behaviours)
+                {
+                    if (!behaviours.TryGetValue(b, out var own)) behaviours[b] = own = Instantiate(b);
+                    own.OnStateEnter(this, GetCurrentAnimatorStateInfo(0), 0);
+                }
                 return;
             }
         }
@@ -73,7 +80,7 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
         { states[layer < 0 ? 0 : layer] = new AnimatorStateInfo { hash = stateNameHash }; }
         public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTime = float.NegativeInfinity)
-        { Play(stateHashName, layer, normalizedTime); }
+        { states[layer < 0 ? 0 : layer] = new AnimatorStateInfo { hash = stateHashName, normalizedTime = float.IsInfinity(normalizedTime) ? 0f : normalizedTime }; }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { states.TryGetValue(layerIndex, out var s); return s; }
 
         public void Rebind() { parameters.Clear(); states.Clear(); }

@@ -490,7 +490,7 @@ public class Vehicle : AIMovement, iFractureListener
                 if (senderMessenger != null && senderMessenger is IHavePlayer)
                 {
                     messenger.SendEvent( senderMessenger, 
-                        Messenger.Events.RecieveScore.Build(speederPointValue), null);
+                        Messenger.Events.RecieveScore.Build(speederPointValue));
                 }
             }
         }

@@ -201,4 +201,207 @@ public class AITests
             Assert.True(Play.Until(() => Vector3.Distance(soldier.transform.position, Corner) > 80 && Vector3.Distance(jumper.transform.position, Corner) > 60, Frames(3)));
         });
     }
+
+    static GameObject Nearest(string name, Vector3 to) => Engine.SceneObjects().Where(g => g.name == name && g.activeInHierarchy)
+        .OrderBy(g => Vector3.Distance(g.transform.position, to)).FirstOrDefault();
+
+    static NoAIArea Area(Vector3 at, float size)
+    {
+        var go = new GameObject("NoAI");
+        go.AddComponent<BoxCollider>().size = new Vector3(size, 20, size);
+        go.transform.position = at;
+        var area = go.AddComponent<NoAIArea>();
+        Play.Frames(1);
+        return area;
+    }
+
+    [Fact] // J36
+    public void SpawnersSwitchByTypeOrAllAndAreasAreClearedOrFeared()
+    {
+        var peds = AIManager.FindSpawnerOfType(AIType.Pedestrian);
+        var cars = AIManager.FindSpawnerOfType(AIType.Vehicle);
+        var nuke = AIManager.FindSpawnerOfType(AIType.NukeBomber);
+        AIManager.DisableSpawnerOfType(AIType.Pedestrian);
+        AIManager.DisableAll(true);
+        Assert.True(!peds.Enabled && cars.Enabled && nuke.Enabled);
+        AIManager.EnableAll(true);
+        Assert.False(peds.Enabled, "still off by type");
+        AIManager.EnableSpawnerOfType(AIType.Pedestrian);
+        Assert.True(peds.Enabled);
+
+        var off = Spawn<Pedestrian>(AIType.Pedestrian, Corner + new Vector3(0, 0, -40));
+        Assert.False(AIManager.IsVisible(off.gameObject));
+        AIManager.ClearAstarBounds(new Bounds(off.transform.position, new Vector3(20, 20, 20)));
+        Assert.False(off.gameObject.activeSelf);
+        Assert.Contains(off, AIManager.PooledAI[AIType.Pedestrian]);
+
+
+        var zone = Area(Corner, 30);
+        try
+        {
+            AtCorner(() =>
+            {
+            Assert.Equal(1, NoAIArea.ActiveAreas);
+            Assert.True(!peds.Enabled && cars.Enabled);
+            var near = Spawn<Pedestrian>(AIType.Pedestrian, Corner + new Vector3(-10, 0, -40), new EasyDictionary().Add("CheckZone", false));
+            var far = Spawn<Pedestrian>(AIType.Pedestrian, Corner + new Vector3(-10, 0, 40), new EasyDictionary().Add("CheckZone", false));
+            AIManager.ClearArea(near.transform.position, 10, P.Component, AIType.Pedestrian);
+            Assert.True(near.isDead && !far.isDead);
+
+            var fear = Area(Corner + new Vector3(-20, 0, -50), 30);
+            var scared = Spawn<Pedestrian>(AIType.Pedestrian, fear.transform.position + new Vector3(5, 0, 5), new EasyDictionary().Add("CheckZone", false));
+            Assert.True(Play.Until(() => scared.myState == AIState.Panic, 5), "no Fear on entering the area");
+            Assert.True(Play.Until(() => Vector3.Distance(scared.transform.position, fear.transform.position) > 30, Frames(4)));
+            UnityEngine.Object.Destroy(fear.gameObject);
+            P.props.Respawn(Corner + new Vector3(0, 0, -60));
+            Play.Frames(2);
+            Assert.Equal(0, NoAIArea.ActiveAreas);
+            Assert.True(peds.Enabled);
+            });
+        }
+        finally { UnityEngine.Object.Destroy(zone.gameObject); }
+    }
+
+    [Fact] // J40
+    public void TanksLobShellsThatExplodeWhereTheyLand()
+    {
+        AtCorner(() =>
+        {
+            P.props.IsShielding = true;
+            var tank = Spawn<Tank>(AIType.Tank, Corner + new Vector3(-10, 0, 45));
+            GameObject shell = null;
+            Assert.True(Play.Until(() => (shell = Nearest("TankBomb(Clone)", Corner)) != null, Frames(4)), "no shell fired");
+            Assert.Same(tank, shell.GetComponent<Bullet>().source);
+            var landed = shell.transform.position;
+            Assert.True(Play.Until(() => { if (shell) landed = shell.transform.position; return !shell; }, Frames(5)));
+            Assert.True(Vector3.Distance(Nearest("TankTNT", landed).transform.position, landed) < 0.01f, "no explosion where it landed");
+        });
+    }
+
+    [Fact] // rule: a shell's arc lands on its target point
+    public void AShellsArcLandsOnItsTargetPoint()
+    {
+        var tank = Spawn<Tank>(AIType.Tank, Corner + new Vector3(-10, 0, 60));
+        try
+        {
+            Vector3 start = Corner + new Vector3(-20, 6, 40), v = new Vector3(0, 12, -15);
+            var shell = ((GameObject)UnityEngine.Object.Instantiate(Resources.Load("GameAssets/Prefabs/Hazards/TankBomb"), start, Quaternion.identity)).GetComponent<Bullet>();
+            float g = shell.gravityAccel, ground = Generator.active.getHeight(start);
+            float t = (v.y + Mathf.Sqrt(v.y * v.y + 2 * g * (start.y - ground))) / g;
+            var target = new Vector3(start.x + v.x * t, ground, start.z + v.z * t);
+            shell.Fire(v.normalized, v.magnitude, tank);
+            Assert.True(Play.Until(() => !shell, Frames(t + 1)));
+            Assert.True(Vector3.Distance(Nearest("TankTNT", target).transform.position, target) < 1.5f);
+        }
+        finally { spawned.ForEach(Pool); spawned.Clear(); }
+    }
+
+    [Fact] // J41
+    public void JumpersLeapAtThePlayerAndBlowUpWithFireworks()
+    {
+        AtCorner(() =>
+        {
+            P.props.IsShielding = true;
+            int logs = Play.Logs.Count;
+            var jumper = Spawn<Jumper>(AIType.Jumper, Corner + new Vector3(-10, 0, 35));
+            Assert.NotNull(jumper.alertIcon);
+            Assert.True(Play.Until(() => jumper.anim.GetCurrentAnimatorStateInfo(0).shortNameHash == Animator.StringToHash("Leap"), Frames(3)), "no wind-up");
+            Assert.True(Play.Until(() => jumper.transform.position.y > 5, Frames(2)), "did not leap");
+            var landed = jumper.transform.position;
+            Assert.True(Play.Until(() => { if (!jumper.isDead) landed = jumper.transform.position; return jumper.isDead; }, Frames(4)), "did not blow up on landing");
+            Assert.False(jumper.gameModel.activeSelf);
+            Assert.Contains(Engine.SceneObjects(), g => g.name.StartsWith("FireWorks_") && g.activeInHierarchy && Vector3.Distance(g.transform.position, landed) < 5);
+            Assert.True(Damaged("Hazard_Explosion", logs) > 0, "the blast missed the player");
+        });
+    }
+
+    [Fact] // J42
+    public void BombersTailThePlayerShowTheirIconAndDropTheirShells()
+    {
+        AtCorner(() =>
+        {
+            P.props.IsShielding = true;
+            int logs = Play.Logs.Count;
+            var nuke = Spawn<Bomber>(AIType.NukeBomber, Corner, new EasyDictionary().Add("CheckZone", false));
+            var icon = P.cachedIcons.Last();
+            Assert.True(icon.gameObject.activeInHierarchy && icon.name == "DangerIcon(Clone)");
+            Assert.Same(AlertIcon.holder, icon.transform.parent);
+            GameObject shell = null;
+            Assert.True(Play.Until(() => (shell = Nearest("NukeShell(Clone)", Corner)) != null, Frames(4)));
+            Assert.True(icon.isClosed && !P.cachedIcons.Contains(icon));
+            Assert.True(shell.transform.position.y > 50);
+            var landed = shell.transform.position;
+            Assert.True(Play.Until(() => { if (shell) landed = shell.transform.position; return !shell; }, Frames(6)));
+            Assert.True(Vector3.Distance(new Vector3(landed.x, 0, landed.z), Corner) < 6, "the nuke missed the player it tailed");
+            Assert.NotNull(Nearest("Bomber_Explosion", landed));
+            Assert.True(Damaged("Explosion_Bullet", logs) > 0);
+            Assert.True(Play.Until(() => !nuke.gameObject.activeSelf, Frames(4)), "the bomber did not leave");
+
+            var carpet = Spawn<Bomber>(AIType.CarpetBomber, Corner, new EasyDictionary().Add("CheckZone", false));
+            var shells = new HashSet<GameObject>();
+            Assert.True(Play.Until(() => { shells.UnionWith(Engine.SceneObjects().Where(g => g.name == "BomberShell(Clone)")); return shells.Count == carpet.bombsDropped; }, Frames(7)));
+        });
+    }
+
+    static float Flat(Vector3 p, Vector3 a, Vector3 b)
+    {
+        Vector2 P2 = new Vector2(p.x, p.z), A = new Vector2(a.x, a.z), B = new Vector2(b.x, b.z), d = B - A;
+        float t = Mathf.Clamp01(Vector2.Dot(P2 - A, d) / d.sqrMagnitude);
+        return Vector2.Distance(P2, A + d * t);
+    }
+
+    [Fact] // J43
+    public void TrafficDrivesThePatrolRoutesAndRunsDownWhatItMeets()
+    {
+        var links = PatrolManager.nodes.SelectMany(n => n.links).Distinct().ToList();
+        bool OnRoute(Vector3 p) => links.Any(l => Flat(p, l.A.pos, l.B.pos) < 0.5f);
+        var start = PatrolManager.instance.GetClosestNode(new Vector3(100, 0, 100), PatrolManager.TraverseType.SmallVehicle);
+        var car = Spawn<Vehicle>(AIType.Vehicle, start.pos, new EasyDictionary().Add("Variation", 0).Add("Node", start));
+        var next = car.overridePath.Last();
+        Assert.Contains(start.links, l => l.A.pos == next || l.B.pos == next);
+        var ped = Spawn<Pedestrian>(AIType.Pedestrian, Vector3.Lerp(start.pos, next, 0.5f), new EasyDictionary().Add("CheckZone", false));
+        bool onRoute = true;
+        Assert.True(Play.Until(() => { onRoute &= OnRoute(car.transform.position); return Vector3.Distance(car.transform.position, next) < 0.5f; }, Frames(10)));
+        Assert.True(ped.isDead, "the car drove through the pedestrian");
+        Play.Frames(Frames(1));
+        var after = car.overridePath.Last();
+        Assert.True(onRoute && OnRoute(car.transform.position));
+        Assert.Contains(PatrolManager.instance.GetClosestNode(next).links, l => l.A.pos == after || l.B.pos == after);
+        spawned.ForEach(Pool);
+        spawned.Clear();
+    }
+
+    [Fact] // J43
+    public void AHitVehicleExplodesAndThrowsItsRiderASpeederPaysItsKillerAndParkedCarsExplode()
+    {
+        float score = P.props.Score;
+        AtCorner(() =>
+        {
+            P.props.IsShielding = true;
+            var node = PatrolManager.instance.GetClosestNode(Corner, PatrolManager.TraverseType.CopChase);
+            var speeder = Spawn<Vehicle>(AIType.Vehicle, node.pos, new EasyDictionary().Add("Variation", Vehicle.GetIndex("Speeder")).Add("Node", node).Add("CanDestroy", true));
+            var ahead = (speeder.overridePath[1] - speeder.overridePath[0]).normalized;
+            Play.Frames(1);
+            float before = P.props.Score;
+            P.props.Respawn(speeder.transform.position + ahead * 10);
+            P.MoveTo(speeder.transform.position);
+            Assert.True(speeder.isDead);
+            Assert.Equal(before + 1 + speeder.speederPointValue, P.props.Score);
+            Assert.NotNull(Nearest("Car_Explode", node.pos));
+            Assert.Contains(Engine.SceneObjects(), g => g.name == "026_Pugger(Clone)_rider");
+            Assert.True(speeder.GetComponent<Rigidbody>().velocity.y > 0, "the wreck is not thrown");
+
+            var parked = (GameObject)UnityEngine.Object.Instantiate(Resources.Load("GameAssets/Prefabs/PWB/Parked/Car02"), Corner + new Vector3(-20, 0, -40), Quaternion.identity);
+            Play.Frames(2);
+            P.props.Respawn(parked.transform.position + new Vector3(12, 0, 0));
+            P.MoveTo(parked.transform.position);
+            var car = parked.GetComponent<Vehicle>();
+            Assert.True(car.isDead);
+            Assert.NotNull(Nearest("Car_Explode", parked.transform.position));
+            Play.Frames(1);
+            Assert.Null(parked.GetComponentInChildren<VehicleCollider>());
+            UnityEngine.Object.Destroy(parked);
+        });
+        P.props.Score = score;
+    }
 }

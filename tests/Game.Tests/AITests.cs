@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 using AIType = AIManager.AIType;
@@ -253,13 +254,14 @@ public class AITests
             Assert.True(Play.Until(() => scared.myState == AIState.Panic, 5), "no Fear on entering the area");
             Assert.True(Play.Until(() => Vector3.Distance(scared.transform.position, fear.transform.position) > 30, Frames(4)));
             UnityEngine.Object.Destroy(fear.gameObject);
+            Play.Frames(1);
             P.props.Respawn(Corner + new Vector3(0, 0, -60));
             Play.Frames(2);
             Assert.Equal(0, NoAIArea.ActiveAreas);
             Assert.True(peds.Enabled);
             });
         }
-        finally { UnityEngine.Object.Destroy(zone.gameObject); }
+        finally { UnityEngine.Object.Destroy(zone.gameObject); Play.Frames(1); }
     }
 
     [Fact] // J40
@@ -401,7 +403,214 @@ public class AITests
             Play.Frames(1);
             Assert.Null(parked.GetComponentInChildren<VehicleCollider>());
             UnityEngine.Object.Destroy(parked);
+            Play.Frames(1);
         });
         P.props.Score = score;
+    }
+
+    static BossArea Arena(int group)
+    {
+        var area = ((GameObject)UnityEngine.Object.Instantiate(Resources.Load("GameAssets/Prefabs/AI/Bosses/BossArea"), Corner, Quaternion.identity)).GetComponent<BossArea>();
+        area.chosenIndex = group;
+        Play.Frames(2);
+        return area;
+    }
+
+    [Fact] // J44
+    public void ABossWakesWhenThePlayerEntersItsArenaAndDiesToTheRampage()
+    {
+        var area = Arena(0);
+        var pacer = Assert.IsType<Boss_Pacer>(area.subbedBoss);
+        try
+        {
+            Assert.False(pacer.isActivated);
+            Assert.Contains(new[] { "PacerA", "PacerB" }, n => area.transform.Find(n + "/Spawn").position == pacer.transform.position);
+            AtCorner(() =>
+            {
+                Assert.True(Play.Until(() => pacer.isActivated, 5), "entering the arena did not wake the boss");
+                Assert.True(NoAIArea.ActiveAreas == 1 && !AIManager.FindSpawnerOfType(AIType.Pedestrian).Enabled);
+                var first = pacer.patrolPath[0].transform.position;
+                float gap = Vector3.Distance(pacer.transform.position, first);
+                Play.Frames(Frames(0.5f));
+                Assert.True(Vector3.Distance(pacer.transform.position, first) < gap - 10, "the boss does not pace its circuit");
+
+                P.props.IsShielding = true;
+                int logs = Play.Logs.Count;
+                pacer.transform.position = Corner + new Vector3(0, 0, 4);
+                Assert.True(Play.Until(() => Damaged("Collide_Boss", logs) > 0, 5), "touching the boss did not hurt");
+                Rampage();
+                Assert.True(Play.Until(() => !pacer, 3), "the rampage did not kill the boss");
+                Assert.NotNull(Nearest("Boss_Explode", Corner));
+                P.props.Respawn(Corner + new Vector3(0, 0, -120));
+                Play.Frames(2);
+                Assert.True(NoAIArea.ActiveAreas == 0 && AIManager.FindSpawnerOfType(AIType.Pedestrian).Enabled);
+            });
+        }
+        finally { UnityEngine.Object.Destroy(area.gameObject); if (pacer) UnityEngine.Object.Destroy(pacer.gameObject); Play.Frames(1); }
+    }
+
+    [Fact] // rule: a boss takes damage only in a rampage
+    public void BossesTakeDamageOnlyFromARampageWhileTheyLobAndDrop()
+    {
+        var area = Arena(1);
+        var spin = Assert.IsType<Boss_SpinFire>(area.subbedBoss);
+        var pacer = (Boss_Pacer)area.SpawnBoss(AIBoss.BossType.Pacer, Corner + new Vector3(-20, 0, -40));
+        var bomber = (Boss_Bomber)area.SpawnBoss(AIBoss.BossType.Bomber, Corner + new Vector3(-20, 0, 40));
+        try
+        {
+            Play.Frames(2);
+            spin.fireVelocity = 20;
+            bomber.bombingAreaExtent = 5;
+            spin.Activate();
+            bomber.Activate();
+            GameObject lob = null;
+            Assert.True(Play.Until(() => (lob = Nearest("SpinBossBomb(Clone)", spin.transform.position)) != null, Frames(spin.timeBetweenShots + spin.shotChargeTime + 1)));
+            Assert.Contains(CharacterManager.allCharacters[spin.characterIndex].resource, lob.transform.GetChild(0).GetChild(0).name);
+            Assert.True(Play.Until(() => Nearest("BomberShell(Clone)", bomber.transform.position) != null, Frames(bomber.bombCDMax)));
+
+            foreach (var type in new[] { "Collide_Player", "Collide_AI", "Explosion_Bullet", "Hazard_Explosion", "MiniRampage", "Instant_Death" })
+                foreach (var boss in new AIBoss[] { spin, pacer, bomber })
+                    Hit(boss, type);
+            Play.Frames(1);
+            Assert.True(spin.gameObject.activeSelf && pacer && !spin.isDead && !pacer.isDead);
+            Hit(spin, "Collide_PlayerRampage");
+            Hit(pacer, "Explosion_Rampage");
+            Hit(bomber, "Explosion_Rampage");
+            Play.Frames(1);
+            Assert.True(spin.isDead && !spin.gameObject.activeSelf && !pacer);
+            Assert.False(bomber.isDead, "the bomber boss has no damage handler");
+        }
+        finally
+        {
+            foreach (var b in new AIBoss[] { spin, pacer, bomber }) if (b) UnityEngine.Object.Destroy(b.gameObject);
+            UnityEngine.Object.Destroy(area.gameObject);
+            Play.Frames(1);
+        }
+    }
+
+    [Fact] // rule: weighted picks of bosses and events
+    public void WeightedPicksFollowTheirOdds()
+    {
+        var ids = new[] { new AIBoss.WeightedCharID { id = "a", odds = 0 }, new AIBoss.WeightedCharID { id = "b", odds = 1 }, new AIBoss.WeightedCharID { id = "c", odds = 3 } };
+        var picks = Enumerable.Range(0, 4000).Select(_ => AIBoss.WeightedCharID.DetermineID(ids, "x")).ToList();
+        Assert.DoesNotContain("a", picks);
+        Assert.InRange(picks.Count(p => p == "c") / 4000f, 0.7f, 0.8f);
+        Assert.Equal("x", AIBoss.WeightedCharID.DetermineID(new[] { ids[0] }, "x"));
+        Assert.All(Enumerable.Range(0, 50), _ => Assert.Contains(AIBoss.WeightedCharID.DetermineID(Boss_Pacer.possibleIDs, "005"), new[] { "005", "023", "024" }));
+
+        var arena = ((GameObject)UnityEngine.Object.Instantiate(Resources.Load("GameAssets/Prefabs/AI/Bosses/BossArea"), Corner, Quaternion.identity)).GetComponent<BossArea>();
+        arena.spawnGroups[0].chooseOdds = arena.spawnGroups[1].chooseOdds = 0;
+        Play.Frames(2);
+        Assert.Equal(2, arena.chosenIndex);
+        Assert.IsType<Boss_Bomber>(arena.subbedBoss);
+        UnityEngine.Object.Destroy(arena.subbedBoss.gameObject);
+        UnityEngine.Object.Destroy(arena.gameObject);
+        Play.Frames(1);
+    }
+
+    [Fact] // J45
+    public void WorldEventsStartByThemselvesFromTutorialLevel3000()
+    {
+        var manager = UnityEngine.Object.FindObjectOfType<WorldEventManager>();
+        var cd = typeof(WorldEventManager).GetField("oneShotCd", BindingFlags.NonPublic | BindingFlags.Instance);
+        var events = WorldEventManager.oneShotEvents.ToList();
+        var kept = events.Select(e => (e.chooseOdds, e.skipOdds, e.timeActiveAgain)).ToList();
+        object keptCd = cd.GetValue(manager);
+        int level = SaveData.TutorialLevel;
+        var cars = AIManager.RegisteredAI[AIType.Vehicle];
+        Vehicle Car(string tag) => cars.OfType<Vehicle>().FirstOrDefault(v => v.prefabIndex == Vehicle.GetIndex(tag));
+        void Run<T>(Func<bool> started)
+        {
+            foreach (var e in events) { e.chooseOdds = e is T ? 1 : 0; e.skipOdds = 0; e.timeActiveAgain = 0; }
+            cd.SetValue(manager, 0f); // the cooldown between events runs out
+            Play.Frames(2);
+            Assert.False(started(), "an event ran below TutorialLevel 3000");
+            SaveData.TutorialLevel = 3000; // briefly: standing still there calls the anti-camping nuke
+            Assert.True(Play.Until(started, 3), typeof(T).Name + " did not start");
+            SaveData.TutorialLevel = level;
+            Assert.InRange((float)cd.GetValue(manager), 7f, 9f);
+        }
+        try
+        {
+            AtCorner(() =>
+            {
+                P.props.IsShielding = true;
+                Run<EmergencyVehicleEvent>(() => Car("Ambulance") ?? Car("FireTruck"));
+                var emergency = Car("Ambulance") ?? Car("FireTruck");
+                Assert.Equal("CarIcon(Clone)", emergency.alertIcon.name);
+                Assert.True(emergency.canDestroy);
+                Assert.True(Play.Until(() => AIManager.FindSpawnerOfType(AIType.Vehicle).Enabled, Frames(1.5f)));
+
+                Run<CopChaseEvent>(() => Car("Speeder") != null);
+                Assert.Equal("CarIcon(Clone)", Car("Speeder").alertIcon.name);
+                Assert.True(Play.Until(() => Car("Cop") != null, Frames(1.5f)), "no cops chase the speeder");
+
+                Boss_Rampager rampager = null;
+                Run<RampagerSpawnEvent>(() => (rampager = UnityEngine.Object.FindObjectOfType<Boss_Rampager>()) != null);
+                Assert.Equal(120f, Vector3.Distance(rampager.transform.position, P.transform.position), 1);
+                Play.Frames(3);
+                Assert.Equal("DangerIcon(Clone)", rampager.alertIcon.name);
+                float gap = Vector3.Distance(rampager.transform.position, P.transform.position);
+                Play.Frames(6);
+                Assert.True(Vector3.Distance(rampager.transform.position, P.transform.position) < gap - 5, "the rampager does not charge");
+                rampager.paths[0].chooseOdds = rampager.paths[2].chooseOdds = 0; // only the zigzag
+                Vector3 pos = rampager.transform.position, dir = rampager.transform.forward;
+                var zigzag = rampager.paths[1].GenerateFullPath(ref pos, ref dir, 45f);
+                rampager.DestinationReached(rampager.onDestinationReached);
+                Assert.Equal(zigzag, rampager.overridePath);
+                rampager.ForcePool();
+                Play.Frames(1);
+                Assert.False(rampager);
+                spawned.AddRange(cars.Where(v => ((Vehicle)v).canDestroy));
+            });
+        }
+        finally
+        {
+            for (int i = 0; i < events.Count; i++) (events[i].chooseOdds, events[i].skipOdds, events[i].timeActiveAgain) = kept[i];
+            cd.SetValue(manager, keptCd);
+            SaveData.TutorialLevel = level;
+        }
+    }
+
+    [Fact] // J46
+    public void AlertIconsTrackTheirPointClampedToTheCanvasEdgeAndMoodIconsCycle()
+    {
+        var cam = Camera.main;
+        Vector3 At(float x, float y) => cam.ViewportToWorldPoint(new Vector3(x, y, 60));
+        var icon = AlertIcon.Claim("CarIcon", At(0.5f, 0.5f));
+        var size = CanvasController.self.GetComponentInParent<Canvas>().GetComponent<RectTransform>().sizeDelta;
+        var rect = (RectTransform)icon.transform;
+        Assert.True(icon.gameObject.activeInHierarchy);
+        Assert.True(rect.anchoredPosition.magnitude < 1);
+        icon.updateWorldPos(At(4f, 0.5f));
+        Play.Frames(1);
+        Assert.Equal(size.x / 2 - (icon.clampOffset + 50), rect.anchoredPosition.x, 2);
+        icon.updateWorldPos(At(0.5f, -3f));
+        Play.Frames(1);
+        Assert.Equal(-(size.y / 2 - (icon.clampOffset + 50)), rect.anchoredPosition.y, 2);
+        icon.Close();
+        Assert.False(icon.gameObject.activeSelf);
+        Assert.Same(icon, AlertIcon.Claim("CarIcon", At(0.5f, 0.5f)));
+        icon.Close();
+        foreach (var name in new[] { "DangerIcon", "ChallengeIcon", "RampageIcon", "PlayerIcon" })
+        {
+            var other = AlertIcon.Claim(name, At(0.5f, 0.5f), false);
+            Assert.True(other.isClosed && other.name == name + "(Clone)");
+            other.Close();
+        }
+
+        var ped = Spawn<Pedestrian>(AIType.Pedestrian, Corner);
+        var mood = AngerManagement.Claim(ped, 12);
+        try
+        {
+            Assert.True(mood.isClosed && !mood.gameObject.activeSelf);
+            mood.Open();
+            Assert.True(mood.gameObject.activeSelf);
+            Assert.StartsWith("Mood_S", mood.image.sprite.name); // the pedestrians' sprites: scared, shocked
+            mood.Close();
+            Assert.True(Play.Until(() => !mood.gameObject.activeSelf, Frames(mood.animExitTime)));
+            Assert.Same(mood, AngerManagement.Claim(ped, 12));
+        }
+        finally { Pool(ped); spawned.Clear(); }
     }
 }

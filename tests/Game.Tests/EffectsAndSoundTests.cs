@@ -225,6 +225,7 @@ public class EffectsAndSoundTests
         var canvas = CanvasController.self.GetComponent<RectTransform>();
         var fix = canvas.GetComponent<iPhoneXFix>();
         var scaler = canvas.GetComponent<CanvasScaler>();
+        Vector2 min = canvas.offsetMin, max = canvas.offsetMax;
         try
         {
             Application.platform = RuntimePlatform.IPhonePlayer;
@@ -246,7 +247,8 @@ public class EffectsAndSoundTests
             Screen.width = 1920; Screen.height = 1080;
             Input.deviceOrientation = DeviceOrientation.Unknown;
             Play.Frames(1);
-            canvas.offsetMin = canvas.offsetMax = Vector2.zero;
+            canvas.offsetMin = min;
+            canvas.offsetMax = max;
         }
     }
 }

@@ -17,7 +17,14 @@ namespace UnityEngine
         internal static readonly HashSet<Rigidbody> all = new HashSet<Rigidbody>();
         public Vector3 velocity, angularVelocity;
         public float mass = 1f, drag, angularDrag = 0.05f, maxAngularVelocity = 7f, sleepThreshold = 0.005f;
-        public bool isKinematic, useGravity = true;
+        public bool useGravity = true;
+        bool kinematic;
+        // As in Unity, a body made kinematic keeps no velocity, so it starts at rest when made dynamic again.
+        public bool isKinematic
+        {
+            get => kinematic;
+            set { kinematic = value; if (value) { velocity = angularVelocity = accel = angularAccel = Vector3.zero; } }
+        }
         public RigidbodyConstraints constraints;
         Vector3 accel, angularAccel;
 

@@ -14,7 +14,6 @@ public class AITests
     public AITests() => Play.BootToMainMenu();
 
     static readonly Vector3 Corner = new Vector3(270, 0, 200), Far = new Vector3(5000, 0, 5000);
-    static void Dbg(string label, params AIBase[] ais) => System.IO.File.AppendAllText("/tmp/h9dbg.txt", label + " P" + P.transform.position + " " + string.Join(" | ", ais.Select(a => a.name + a.transform.position + a.myState + " dead " + a.isDead + " vis " + a.IsVisible + " act " + a.gameObject.activeSelf)) + "\n");
     static int Frames(float seconds) => (int)(seconds / Host.FrameTime) + 2;
     static Player P => Player.Local;
 

@@ -18,7 +18,7 @@ namespace UnityEngine
         public Vector3 velocity, angularVelocity;
         public float mass = 1f, drag, angularDrag = 0.05f, maxAngularVelocity = 7f, sleepThreshold = 0.005f;
         public bool useGravity = true;
-        bool kinematic;
+        [SerializeField] bool kinematic;
         // As in Unity, a body made kinematic keeps no velocity, so it starts at rest when made dynamic again.
         public bool isKinematic
         {

@@ -136,7 +136,7 @@ public static class Commands
         RectTransform r when r.GetComponent<CanvasScaler>() != null => "(offsetMin " + r.offsetMin + ", offsetMax " + r.offsetMax + ")",
         CanvasScaler s => "(match " + s.matchWidthOrHeight.ToString(CultureInfo.InvariantCulture) + ")",
         Image i when i.fillAmount < 1f => "(fill " + i.fillAmount.ToString("0.00", CultureInfo.InvariantCulture) + ")",
-        AIBoss boss => "(" + (boss.isActivated ? "awake" : "asleep") + (boss.isDead ? ", dead" : "") + ")",
+        AIBoss boss when boss.bossArea != null => "(" + (boss.isActivated ? "awake" : "asleep") + (boss.isDead ? ", dead" : "") + ")",
         AIBase ai => "(" + ai.myState + (ai.isDead ? ", dead" : "") + ")",
         AlertIcon icon => "(at " + ((RectTransform)icon.transform).anchoredPosition + (icon.isClosed ? ", closed" : "") + ")",
         Bullet b when b.enabled => "(flying)",

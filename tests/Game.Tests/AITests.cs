@@ -557,6 +557,12 @@ public class AITests
                 var zigzag = rampager.paths[1].GenerateFullPath(ref pos, ref dir, 45f);
                 rampager.DestinationReached(rampager.onDestinationReached);
                 Assert.Equal(zigzag, rampager.overridePath);
+                var ped = Spawn<Pedestrian>(AIType.Pedestrian, Corner + new Vector3(-20, 0, -40));
+                int logs = Play.Logs.Count;
+                rampager.transform.position = ped.transform.position; // it smashes what it meets
+                Assert.True(Play.Until(() => ped.isDead, 3));
+                rampager.transform.position = Corner;
+                Assert.True(Play.Until(() => Damaged("Collide_Boss", logs) > 0, 3), "charging into the player did not hurt");
                 rampager.ForcePool();
                 Play.Frames(1);
                 Assert.False(rampager);

@@ -41,7 +41,7 @@ public class AITests
     }
 
     static void Clear() { spawned.ForEach(Pool); spawned.Clear(); }
-    static Pedestrian Ped(Vector3 pos, EasyDictionary options = null) => Ped(pos, options);
+    static Pedestrian Ped(Vector3 pos, EasyDictionary options = null) => Spawn<Pedestrian>(AIType.Pedestrian, pos, options);
     static bool Until(Func<bool> done, int frames) => Play.Until(done, frames);
     static Vector3 Pos(Component c) => c.transform.position;
     static Vector3 Pos(GameObject g) => g.transform.position;

@@ -140,6 +140,10 @@ public static class Commands
         BuildingBase b => "(health " + b.Health + ")",
         FracturedObject f => "(chunks " + f.ListFracturedChunks.Count + ")",
         ComplexMeshColor m => "(" + string.Join(" ", m.dictionary.kvList.Select(kv => kv.CurrentlySelected?.FullName ?? "none")) + ")",
+        AIBoss boss when boss.bossArea != null => "(" + (boss.isActivated ? "awake" : "asleep") + (boss.isDead ? ", dead" : "") + ")",
+        AIBase ai => "(" + ai.myState + (ai.isDead ? ", dead" : "") + ")",
+        AlertIcon icon => "(at " + ((RectTransform)icon.transform).anchoredPosition + (icon.isClosed ? ", closed" : "") + ")",
+        Bullet b when b.enabled => "(flying)",
         _ => ""
     };
 }

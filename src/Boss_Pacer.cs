@@ -82,7 +82,7 @@ public class Boss_Pacer : AIBoss
 		if(hasPlayer != null)
 		{
 			DC.Log("successfully hit player: " + col.gameObject.name, DC.Person.All, "AI");
-			messenger.SendEvent(hasPlayer, Messenger.Events.RecieveDamage.Build(1, "Collide_Boss"), null);
+			messenger.SendEvent(hasPlayer, Messenger.Events.RecieveDamage.Build(1, "Collide_Boss"));
 		}
 	}
 

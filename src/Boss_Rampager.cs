@@ -189,11 +189,11 @@ public class Boss_Rampager : AIBoss
 		if(hasPlayer != null)
 		{
 			DC.Log("successfully hit player: " + col.gameObject.name, DC.Person.All, "AI");
-			messenger.SendEvent(hasPlayer, Messenger.Events.RecieveDamage.Build(1, "Collide_Boss"), null);
+			messenger.SendEvent(hasPlayer, Messenger.Events.RecieveDamage.Build(1, "Collide_Boss"));
 		}
 		else
 		{
-			messenger.SendEvent(col.gameObject, Messenger.Events.RecieveDamage.Build(1, "Collide_PlayerRampage"), null);
+			messenger.SendEvent(col.gameObject, Messenger.Events.RecieveDamage.Build(1, "Collide_PlayerRampage"));
 		}
 	}
     #endregion

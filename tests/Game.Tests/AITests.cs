@@ -53,6 +53,8 @@ public class AITests
         var was = P.transform.position;
         bool dead = P.props.isDead;
         int rampages = SaveData.RampagesUsed;
+        float invulnerable = P.props.InVulnerable, newtons = P.CurrentNewtons, influence = P.NewtonInfluence; // smashes slow the monster
+        P.props.InVulnerable = 0; // damage is logged only then
         P.props.Respawn(Corner);
         P.transform.forward = Vector3.forward;
         P.props.isDead = false;
@@ -66,6 +68,9 @@ public class AITests
             if (P.props.IsRampaging) P.CurrentAbility.OnServerEnded(true);
             P.props.IsShielding = false; // a shielded player takes hits, logs them and survives
             SaveData.RampagesUsed = rampages;
+            P.props.InVulnerable = invulnerable;
+            P.CurrentNewtons = newtons;
+            P.NewtonInfluence = influence;
             P.props.Respawn(was);
             P.props.isDead = dead;
             CameraRampage.Instance.ForceSnap();
@@ -208,6 +213,37 @@ public class AITests
         });
     }
 
+    [Fact] // rule: the vision cone and Linecast blocking; hearing
+    public void AISeesThePlayerInsideItsConeOverAClearLineAndHearsItNear()
+    {
+        AtCorner(() =>
+        {
+            var ped = Ped(C(0, 30)); // sees 40 within a 120 degree cone, hears 25
+            ped.IsVisible = false; // holds still
+            bool Sees(float yaw, float dist = 30)
+            {
+                ped.transform.position = C(0, dist);
+                ped.transform.forward = Quaternion.Euler(0, yaw, 0) * Vector3.back;
+                Play.Frames(1);
+                return ped.senses.RunVisionCheck();
+            }
+            Assert.True(Sees(0) && Sees(55) && Sees(-55));
+            Assert.False(Sees(65) || Sees(180) || Sees(0, 45));
+            var wall = new GameObject("Wall");
+            wall.AddComponent<BoxCollider>().size = new Vector3(20, 20, 2);
+            wall.transform.position = C(0, 15);
+            Assert.False(Sees(0), "seen through a wall");
+            wall.layer = 5; // not on the sight layers
+            Assert.True(Sees(0));
+            Object.DestroyImmediate(wall);
+            Assert.False(Sees(180, 20));
+            Assert.True(ped.senses.RunHearingCheck(), "near behind it is heard");
+            Assert.False(Sees(180) || ped.senses.RunHearingCheck());
+            P.props.isDead = true;
+            Assert.False(Sees(0, 20) || ped.senses.RunHearingCheck());
+        });
+    }
+
     [Fact] // J36
     public void SpawnersSwitchByTypeOrAllAndAreasAreRefusedClearedOrFeared()
     {
@@ -221,7 +257,7 @@ public class AITests
         AIManager.EnableSpawnerOfType(AIType.Pedestrian);
         Assert.True(peds.Enabled);
 
-        var off = Ped(C(0, -40));
+        var off = Ped(P.transform.position + new Vector3(0, 0, -150)); // behind the camera
         Assert.False(AIManager.IsVisible(off.gameObject));
         AIManager.ClearAstarBounds(new Bounds(Pos(off), new Vector3(20, 20, 20)));
         Assert.Contains(off, AIManager.PooledAI[AIType.Pedestrian]);
@@ -528,6 +564,9 @@ public class AITests
                 Run<CopChaseEvent>(() => Car("Speeder") != null);
                 Assert.Equal("CarIcon(Clone)", Car("Speeder").alertIcon.name);
                 Assert.True(Until(() => Car("Cop") != null, Frames(1.5f)), "no cops chase the speeder");
+                var chase = events.OfType<CopChaseEvent>().First();
+                Assert.True(Until(() => !chase.isRunning, Frames(5))); // the last cop is out
+                spawned.AddRange(cars.Where(v => ((Vehicle)v).canDestroy)); // hunters of the player, pooled after
 
                 Boss_Rampager rampager = null;
                 Run<RampagerSpawnEvent>(() => (rampager = Object.FindObjectOfType<Boss_Rampager>()) != null);
@@ -552,7 +591,6 @@ public class AITests
                 rampager.ForcePool();
                 Play.Frames(1);
                 Assert.False(rampager);
-                spawned.AddRange(cars.Where(v => ((Vehicle)v).canDestroy));
             });
         }
         finally

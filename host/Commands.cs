@@ -44,7 +44,7 @@ public static class Commands
         {
             if (c is TMPro.TMP_Text tmp && !string.IsNullOrEmpty(tmp.text)) sb.AppendLine("  text   " + Path(c.transform) + ": " + tmp.text);
             else if (c is Text text && !string.IsNullOrEmpty(text.text)) sb.AppendLine("  text   " + Path(c.transform) + ": " + text.text);
-            else if (c is Button b && b.interactable) sb.AppendLine("  button " + Path(c.transform));
+            else if (c is Button b && b.enabled && b.interactable) sb.AppendLine("  button " + Path(c.transform));
         }
         return sb.ToString();
     }
@@ -66,7 +66,7 @@ public static class Commands
         int nth = 0, hash = name.LastIndexOf('#');
         if (hash > 0 && int.TryParse(name.Substring(hash + 1), out nth)) name = name.Substring(0, hash); // NAME#N: the Nth match
         var button = cc == null ? null : cc.GetComponentsInChildren<Button>()
-            .OrderBy(b => b.name == name ? 0 : 1).Where(b => b.name == name || Path(b.transform).EndsWith(name)).Skip(nth).FirstOrDefault();
+            .OrderBy(b => b.name == name ? 0 : 1).Where(b => b.enabled && b.interactable && (b.name == name || Path(b.transform).EndsWith(name))).Skip(nth).FirstOrDefault();
         if (button == null) return "no active button " + name;
         button.onClick.Invoke();
         return "clicked " + Path(button.transform);

@@ -625,7 +625,7 @@ public class CharacterMenu : MonoBehaviour
 				float closestDist = float.MaxValue;
 				for (int i = 0; i < categories.Length; i++)
 				{
-					if (categories[i].transform.localPosition == -categorySlider.transform.localPosition)
+					if (categories[i].transform.localPosition == -categorySlider.content.localPosition)
 					{
 						categoryButton = null;
 						break;

@@ -75,6 +75,25 @@ public class CharacterTests
         finally { CharacterManager.borrowed = borrowed; CharacterManager.borrowsRemaining = left; }
     }
 
+    [Fact] // rule of J48
+    public void ACharacterPickedWhileTheTabsStillGlideStaysPicked()
+    {
+        Commands.Click("MainMenu(Clone)/Characters");
+        Play.Frames(3);
+        var menu = CanvasController.GetComponent<CharacterMenu>("CharacterSelect");
+        try
+        {
+            Commands.Click("Category02_Baddies(Clone)");
+            Play.Frames(5);
+            Assert.Equal("clicked Canvas/CharacterSelect(Clone)/CharacterSlider/Content/CharacterButton(Clone)", Commands.Click("CharacterButton(Clone)#3"));
+            Play.Frames(Frames(3)); // the tabs and the carousel come to rest
+            var pick = menu.characters[3];
+            Assert.Equal(-pick.rectTransform.localPosition.x, menu.characterSlider.content.localPosition.x, 2);
+            Assert.Equal(CharacterManager.allCharacters[pick.characterIndex].LocalizedName, menu.characterLabel.text);
+        }
+        finally { menu.ReturnToMain(); Play.Frames(2); }
+    }
+
     [Fact] // rules of J50
     public void TallyBorrowGivesThreeRunsEachLoadOfTheCityUsesOneAndAnotherPickEndsIt()
     {

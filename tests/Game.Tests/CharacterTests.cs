@@ -302,15 +302,20 @@ public class CharacterTests
     }
 
     [Fact] // J68
-    public void SharePopupWritesScreenshotAndSharesIt()
+    public void ShareRendersTheCharacterWritesScreenshotAndSharesIt()
     {
         string file = Path.Combine(Application.persistentDataPath, "Screenshot.png");
         File.Delete(file);
-        CanvasController.self.OpenPopup("Pop10_Post", new EasyDictionary().Add("Tex2D", new Texture2D(4, 4)).Add("MessageCopy", "look"));
-        Assert.True(Play.Until(() => NativeShare.LastShared != null && NativeShare.LastShared.text == "look", Frames(2)));
-        Assert.True(File.Exists(file));
-        Assert.Equal(file, NativeShare.LastShared.files.Single());
-        Close("Pop10_Post");
+        Commands.Click("MainMenu(Clone)/Characters");
+        Play.Frames(3);
+        try
+        {
+            Commands.Click("CharacterSelect(Clone)/Share"); // the owned Sparky: ShareImageSetup renders him, then Pop10_Post
+            Assert.True(Play.Until(() => NativeShare.LastShared != null && NativeShare.LastShared.text.Contains("Sparky"), Frames(3)));
+            Assert.True(File.Exists(file));
+            Assert.Equal(file, NativeShare.LastShared.files.Single());
+        }
+        finally { Close("Pop10_Post"); CanvasController.GetComponent<CharacterMenu>("CharacterSelect").ReturnToMain(); Play.Frames(2); }
     }
 
     [Fact] // J69

@@ -62,7 +62,9 @@ public static class Host
             while (Time.unscaledTime >= waitUntil && lines.TryTake(out var line))
             {
                 Console.WriteLine("> " + line);
-                waitUntil = Commands.Run(line);
+                // As in Unity, an exception in what a command presses is logged and the game goes on.
+                try { waitUntil = Commands.Run(line); }
+                catch (Exception e) { Debug.LogException(e is System.Reflection.TargetInvocationException t ? t.InnerException : e); }
                 if (Application.Quitting) break;
             }
             if (lines.IsCompleted && Time.unscaledTime >= waitUntil) Application.Quit();

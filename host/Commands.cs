@@ -130,13 +130,18 @@ public static class Commands
     }
 
     // What a component shows beside its name: a sound's clip and play state, a safe-area inset, a timer's fill,
-    // a destructible's health, a fractured object's attached chunks, a colour set's picked items.
+    // a destructible's health, a fractured object's attached chunks, a colour set's picked items, an image's tint,
+    // an arena player's number, name, health and score, the arena's seed.
     static string Detail(Component c) => c switch
     {
         AudioSource a => "(clip " + (a.clip ? a.clip.name : "none") + (a.isPlaying ? ", playing" : "") + (a.mute ? ", muted" : "") + ")",
         RectTransform r when r.GetComponent<CanvasScaler>() != null => "(offsetMin " + r.offsetMin + ", offsetMax " + r.offsetMax + ")",
         CanvasScaler s => "(match " + s.matchWidthOrHeight.ToString(CultureInfo.InvariantCulture) + ")",
         Image i when i.fillAmount < 1f => "(fill " + i.fillAmount.ToString("0.00", CultureInfo.InvariantCulture) + ")",
+        Image i when i.color != Color.white => "(colour " + (Color32)i.color + ")",
+        NetworkPlayer n when n.props is DualClient.NetPlayerProps p => "(player " + p.PlayerID + " " + p.Name + (p.isLocal ? ", local" : ", remote") +
+            ", health " + p.Health + ", score " + p.Score + (p.isDead ? ", dead" : "") + ")",
+        ArenaGenerator g => "(seed " + g.seed.ToString("F0", CultureInfo.InvariantCulture) + ")",
         BuildingBase b => "(health " + b.Health + ")",
         FracturedObject f => "(chunks " + f.ListFracturedChunks.Count + ")",
         ComplexMeshColor m => "(" + string.Join(" ", m.dictionary.kvList.Select(kv => kv.CurrentlySelected?.FullName ?? "none")) + ")",

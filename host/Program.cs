@@ -62,7 +62,9 @@ public static class Host
             while (Time.unscaledTime >= waitUntil && lines.TryTake(out var line))
             {
                 Console.WriteLine("> " + line);
-                waitUntil = Commands.Run(line);
+                // A game script that throws under a click is logged, as Unity does, and the game goes on.
+                try { waitUntil = Commands.Run(line); }
+                catch (Exception e) { Debug.LogException(e); }
                 if (Application.Quitting) break;
             }
             if (lines.IsCompleted && Time.unscaledTime >= waitUntil) Application.Quit();

@@ -123,9 +123,14 @@ public static class LeaderBoards
 
 		public static string FriendlyName { get; private set; }
 
+		// A Get asked while a score is on its way waits for the board that comes back with it.
+		private static List<Action<IDictionary>> waiting;
+
 		public static void Get(Action<IDictionary> onDone)
 		{
-			if (cache != null)
+			if (waiting != null)
+				waiting.Add(onDone);
+			else if (cache != null)
 				onDone(cache);
 			else
 				Send("Tournament.php?ID=" + WWW.EscapeURL(API.ID), null, d => Keep(d, onDone));
@@ -135,7 +140,17 @@ public static class LeaderBoards
 		{
 			WWWForm form = Form();
 			form.AddField("Score", score);
-			Send("Tournament.php", form, d => Keep(d, onDone));
+			if (waiting == null)
+				waiting = new List<Action<IDictionary>>();
+			Send("Tournament.php", form, d =>
+			{
+				List<Action<IDictionary>> then = waiting;
+				waiting = null;
+				Keep(d, onDone);
+				if (then != null)
+					foreach (Action<IDictionary> a in then)
+						a(d);
+			});
 		}
 
 		public static void Clear()

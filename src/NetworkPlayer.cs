@@ -105,9 +105,14 @@ public class NetworkPlayer : MonoBehaviour, IHavePlayer
 			healthHolder.position = transform.position;
 	}
 
+	// Another player's blast or charge hurts the local player through Player.Net_TakeDamage (the game
+	// where a player is local counts its balloons); everything else goes to the receiver's handlers.
 	public void DetermineSendMessage(IMessenger sender, IMessenger reciever, string Event, EasyDictionary data)
 	{
-		if (reciever != null && reciever.messenger != null)
+		NetworkPlayer other = reciever as NetworkPlayer;
+		if (Event == "RecieveDamage" && other != null && other != this && other.isLocalPlayer)
+			other.Player.Net_TakeDamage(sender, data);
+		else if (reciever != null && reciever.messenger != null)
 			reciever.messenger.RecieveEvent(sender, Event, data);
 	}
 

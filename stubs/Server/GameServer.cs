@@ -5,7 +5,8 @@
 // (one player alone is told ServerQuit: the client's no-players path). In the match it relays Sync,
 // Relay, PlayerDischarge, Death, Powerup and Bomb to the others, spawns power-up boxes (picked up by
 // the first player whose synced position comes near) and bomb runs, and after the clock's time sends
-// Win for the highest synced score. Each message received is logged.
+// Win for the highest synced score; each other player is then told it has no balloons left and gets its
+// own TimeOut (its client's "Time's Up!" ending). Each message received is logged.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
@@ -176,9 +177,10 @@ namespace StandInServer
                 Log("from " + p.Session + ": " + what);
             if (type == MsgType.ClientReady || !p.Joined)
                 return;
-            // Relayed as sent (the client stamps its own session); a frame is [length][message].
+            // Relayed as sent (the client stamps its own session); a frame is [length][message]. A discharge
+            // goes back to its sender too: the client blasts when the server's copy arrives.
             foreach (Peer o in room)
-                if (o != p) Write(o, b.data, b.Length);
+                if (o != p || type == MsgType.PlayerDischarge) Write(o, b.data, b.Length);
         }
 
         void Join(Peer p, ConnectionArgs c)
@@ -346,9 +348,18 @@ namespace StandInServer
             Log("Win: player " + winner.PlayerID + " " + winner.Session + " with " + winner.Score + " (" + string.Join(", ", room.Select(p => p.PlayerID + ":" + p.Score)) + ")");
             List<Peer> players = room;
             foreach (Peer p in players)
+            {
                 SendInt(p, MsgType.Win, winner.PlayerID, winner.Session);
+                if (p == winner)
+                    continue;
+                // The time is up for the others: no balloons left, then their own TimeOut ends their game.
+                var none = MessageHandle.Create<SyncArgs>((byte)MsgType.Sync);
+                none.Content.Data.Add(new SyncData<NInt32> { Key = (byte)SyncDataType.Health, Value = { value = 0 } });
+                Send(p, none, p.Session);
+                SendByte(p, MsgType.Disconnection, (byte)DisconnectionType.TimeOut, p.Session);
+            }
             Reset();
-            // The match is over: the others' games end on the lost connection, as the client handles it.
+            // The match is over: the connections close once the last messages are out.
             Task.Delay(1000).ContinueWith(_ => { foreach (Peer p in players) p.Tcp.Close(); });
         }
 

@@ -990,6 +990,7 @@ public class Player
     {
         DeathArgs args = new DeathArgs();
         args.Type = data.Get<string>("DamageType");
+        args.mpSource = (sender as IHavePlayer)?.props as DualClient.NetPlayerProps;
         args.Start = new Vector2(transform.position.x, transform.position.z);
         switch (args.Type)
         {

@@ -1,17 +1,24 @@
-// The arena's game server (stubs/Server/GameServer.cs) against scripted clients that speak the
-// client's framing ([int length][message]) and messages: the rules the arena jobs (J77-J81) rest on.
+// The multiplayer arena (J77-J81): the game joins a match on the game server (stubs/Server) started
+// in-process, with a scripted client (Bot) as the other player; then the server's rules against scripted
+// clients that speak the client's framing ([int length][message]) and messages.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using StandInServer;
+using TMPro;
+using TorlaNex.Networking.Client.Networking;
 using TorlaNex.Networking.Messages.GoBoom;
 using TorlaNex.Utilities.NetMessage;
 using TorlaNex.Utilities.NetMessage.Interpreters;
+using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
-public class ArenaTests
+public class ArenaTests : IDisposable
 {
     // A second player for a match: connects, reads SetID, answers ConnectionArgs.
     class Bot : IDisposable
@@ -43,10 +50,24 @@ public class ArenaTests
 
         public void Ready() { var m = MessageHandle.Create<NByte>((byte)MsgType.ClientReady); m.Content.value = 1; Send(m); }
 
-        public void Score(float v)
+        public void Sync<T>(SyncDataType key, T value) where T : ByteReference, new()
         {
             var m = MessageHandle.Create<SyncArgs>((byte)MsgType.Sync);
-            m.Content.Data.Add(new SyncData<NFloat> { Key = (byte)SyncDataType.Score, Value = { value = v } });
+            m.Content.Data.Add(new SyncData<T> { Key = (byte)key, Value = value });
+            Send(m);
+        }
+
+        public void Score(float v) => Sync(SyncDataType.Score, new NFloat { value = v });
+
+        int moves;
+        public void Move(float x, float z) => Sync(SyncDataType.Position, new PositionArgs { pos = { x = x, y = z }, MoveNum = ++moves });
+
+        public void Discharge() => Send(MessageHandle.Create<DischargeArgs>((byte)MsgType.PlayerDischarge));
+
+        public void Die(string type, float x, float z, float toX, float toZ)
+        {
+            var m = MessageHandle.Create<DieArgs>((byte)MsgType.Death);
+            (m.Content.Type, m.Content.origin.x, m.Content.origin.y, m.Content.destination.x, m.Content.destination.y) = (type, x, z, toX, toZ);
             Send(m);
         }
 
@@ -78,6 +99,205 @@ public class ArenaTests
         var s = new GameServer { LobbySeconds = lobby, MatchSeconds = match, CountdownSeconds = 0, Log = _ => { } };
         s.Start(0);
         return s;
+    }
+
+    // ---- The game in a match: its own server (the real game's countdown takes 4 s of real time) and the Bot.
+    GameServer server;
+    Bot bot;
+    readonly List<string> log = new List<string>();
+    int coins, best, tutorial;
+
+    public void Dispose()
+    {
+        bot?.Dispose();
+        if (server == null) return;
+        server.Stop();
+        (SaveData.Coins, SaveData.HighScore, SaveData.TutorialLevel) = (coins, best, tutorial);
+        if (SceneManager.GetActiveScene().name == "Main" && Play.Top == "MainMenu(Clone)") return;
+        var old = CanvasController.self;
+        SceneManager.LoadScene("Main");
+        AsyncLoader.Clear();
+        Assert.True(Play.Until(() => CanvasController.self != old && Play.Top == "MainMenu(Clone)"), "no main menu after the arena: " + Play.Top);
+    }
+
+    // Runs frames until done, for at most 20 s of real time (the server's lobby, countdown and clock are real time).
+    static bool Soon(Func<bool> done, double seconds = 20)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done() && clock.Elapsed.TotalSeconds < seconds) { Host.Frame(); Thread.Sleep(1); }
+        return done();
+    }
+
+    static TMP_Text Text(string path) => CanvasController.self.transform.Find(path)?.GetComponent<TMP_Text>();
+    static bool Shows(string path, string text) => Text(path) is TMP_Text t && t.gameObject.activeInHierarchy && t.text == text;
+    static void Click(string name) => Assert.StartsWith("clicked", Commands.Click(name));
+    static NetworkPlayer Local => (NetworkPlayer)Player.Local.Component;
+    static NetworkPlayer Remote => DualClient.connectedPlayers.Values.First(p => !p.isLocal).player;
+    static bool Near(Component p, float x, float z) => Mathf.Abs(p.transform.position.x - x) < 1 && Mathf.Abs(p.transform.position.z - z) < 1;
+    static bool Near(GameObject g, float x, float z) => Near(g.transform, x, z);
+    static void Hit(string type) => Local.messenger.RecieveEvent(Local, "RecieveDamage", Messenger.Events.RecieveDamage.Build(1, false, type));
+    static void Score(float points) => Local.messenger.RecieveEvent(Local, "RecieveScore", Messenger.Events.RecieveScore.Build(points));
+
+    // The game presses Arena; in a match it is in the lobby first (player 0), then the Bot joins, ready.
+    void Lobby(double lobby, double match = 60, double powerup = 60, double bomb = 60)
+    {
+        Play.BootToMainMenu();
+        (coins, best, tutorial) = (SaveData.Coins, SaveData.HighScore, SaveData.TutorialLevel);
+        SaveData.TutorialLevel = 1000; // past the tutorial: the arena's own block, not the tutorial city
+        server = new GameServer { LobbySeconds = lobby, MatchSeconds = match, PowerupSeconds = powerup, BombSeconds = bomb, Log = l => { lock (log) log.Add(l); } };
+        server.Start(0);
+        DualStackClient.PortOverride = server.Port;
+        Click("Arena");
+    }
+
+    void Match(double match = 60, double powerup = 60, double bomb = 60)
+    {
+        Lobby(1, match, powerup, bomb);
+        Assert.True(Soon(() => { lock (log) return log.Any(l => l.StartsWith("joined")); }), "the game did not join");
+        bot = new Bot(server);
+        bot.Ready();
+        Assert.True(Soon(() => Play.Top == "GameMenuMulti(Clone)"), "no HUD: " + Play.Top);
+    }
+
+    void AwaitTally() => Assert.True(Soon(() => Play.Top == "TallyMulti(Clone)"), "no tally: " + Play.Top);
+
+    [Fact] // J77
+    public void JoiningShowsTheClientsStatusThenTheHud()
+    {
+        Lobby(3);
+        const string status = "Loading_Multiplayer(Clone)/Status", players = "Loading_Multiplayer(Clone)/Players";
+        Assert.True(Soon(() => Shows(status, "Connecting...")));
+        Assert.True(Soon(() => Text(status).text.StartsWith("Finding players...") && Shows(players, "1 Player")));
+        bot = new Bot(server);
+        bot.Ready();
+        Assert.True(Soon(() => Shows(players, "2 Players")));
+        Assert.True(Soon(() => Shows(status, "Loading...")));
+        Assert.True(Soon(() => Play.Top == "GameMenuMulti(Clone)"));
+        Assert.Equal("Arena", SceneManager.GetActiveScene().name);
+        Assert.True(Soon(() => Play.Server.Log.Any(l => l.Contains("S=NetworkLoadStats Se=Success"))));
+    }
+
+    [Fact] // J78
+    public void SessionBuildsTheSeededArenaFollowsTheHandlersAndBombs()
+    {
+        Match(bomb: 0.5);
+        int seed = int.Parse(log.First(l => l.Contains("ArenaSeed")).Split(' ').Last());
+        Assert.Equal((float)seed, UnityEngine.Object.FindObjectOfType<ArenaGenerator>().seed);
+        Generator.active.GetBlock(new Generator.Coord(0, 0), out BlockHolder arena);
+        Assert.StartsWith("Arena", arena.CreatedBlock.name);
+        Assert.Equal((1, 2), (DualClient.State, DualClient.connectedPlayers.Count));
+        Assert.Equal("Bot", DualClient.connectedPlayers.Values.Single(p => !p.isLocal).Name);
+        bot.Score(30);
+        Assert.True(Soon(() => Remote.props.Score == 30));
+        Assert.True(Soon(() => Engine.SceneObjects().Any(g => g.name == "NapalmShell(Clone)")), "no bombs");
+    }
+
+    [Fact] // J79
+    public void PlayersFollowSyncsLoseBalloonsRespawnPickUpBoxesAndTheWinnerIsPhotographed()
+    {
+        Match(powerup: 2);
+        bot.Move(40, 0);
+        Assert.True(Soon(() => Near(Remote, 40, 0)));
+        bot.Sync(SyncDataType.Health, new NInt32 { value = 2 });
+        Assert.True(Soon(() => Remote.SpawnedHealths.Count == 2));
+
+        var box = bot.Next<PowerupArgs>(MsgType.Powerup).Content;
+        Assert.True(Soon(() => Engine.SceneObjects().Any(g => g.name == "AbilityBoxWB(Clone)" && Near(g, box.pos.x, box.pos.y))));
+        bot.Move(box.pos.x, box.pos.y);
+        Assert.True(Soon(() => !Engine.SceneObjects().Any(g => g.name == "AbilityBoxWB(Clone)" && Near(g, box.pos.x, box.pos.y))), "the box stayed");
+
+        var at = new Vector3(60, 0, 60);
+        Local.props.Respawn(at);
+        Hit("Hazard_Fall");
+        Assert.Equal(2, Local.SpawnedHealths.Count);
+        Assert.True(Soon(() => Local.props.InVulnerable == 0 && Local.transform.position != at), "no respawn after the fall");
+
+        bot.Die("MiniRampage", 40, 0, 140, 0); // the Bot's own game saw it blown away
+        Assert.True(Soon(() => Remote.SpawnedHealths.Count == 1 && Vector3.Distance(Remote.transform.position, new Vector3(140, 0, 0)) < 10), "no fly-away");
+
+        ShareImageSetup.cachedScreenshot = null;
+        bot.Dispose(); // the Bot leaves: the game is the last player and wins
+        AwaitTally();
+        Assert.NotNull(ShareImageSetup.cachedScreenshot);
+        Assert.True(Shows("TallyMulti(Clone)/DeathBanner/DB_22(Clone)/Title", "You Win!"));
+    }
+
+    [Fact] // J80
+    public void HudCountsDownRunsTheClockShowsTheLeadersAndBoostsTheWinner()
+    {
+        Lobby(1, match: 2);
+        Assert.True(Soon(() => { lock (log) return log.Any(l => l.StartsWith("joined")); }));
+        bot = new Bot(server);
+        bot.Ready();
+        var seen = new List<string>();
+        Assert.True(Soon(() =>
+        {
+            var on = CanvasController.self.transform.Find("GameMenuMulti(Clone)/CountDown")?.Cast<Transform>().FirstOrDefault(t => t.gameObject.activeSelf);
+            if (on != null && seen.LastOrDefault() != on.name) seen.Add(on.name);
+            return Text("GameMenuMulti(Clone)/Timer")?.gameObject.activeInHierarchy == true;
+        }));
+        Assert.Equal(new[] { "3", "2", "1", "Go" }, seen);
+        Assert.Matches("^(2:00|1:5[89])$", Text("GameMenuMulti(Clone)/Timer").text);
+        Score(40);
+        var top = CanvasController.self.transform.Find("GameMenuMulti(Clone)/Top");
+        Assert.Equal(new[] { true, true, false }, top.Cast<Transform>().Select(t => t.gameObject.activeSelf));
+        Assert.NotEqual(top.Find("First/Face").GetComponent<UnityEngine.UI.Image>().color, top.Find("Second/Face").GetComponent<UnityEngine.UI.Image>().color);
+        int before = SaveData.Coins;
+        AwaitTally();
+        Assert.Equal("80", Text("TallyMulti(Clone)/Score").text);
+        Assert.Equal(before + 100, SaveData.Coins);
+    }
+
+    [Fact] // J81
+    public void ResultsOfALossShowPlaceAwardStandingsAndTimesUp()
+    {
+        Match(match: 2);
+        Score(10);
+        bot.Score(500);
+        AwaitTally();
+        const string banners = "TallyMulti(Clone)/Banners/";
+        Assert.True(Shows("TallyMulti(Clone)/DeathBanner/DB_24(Clone)/Title", "Time's Up!"));
+        Assert.True(Shows(banners + "Left/2S_TournamentResults(Clone)/Place", "2nd Place"));
+        Assert.True(Shows(banners + "Left/2S_TournamentResults(Clone)/Points", "5 points"));
+        Assert.True(Shows(banners + "Right/2S_TournamentCollect(Clone)/Text", "25<sprite name=RampageFontSprites_3>"));
+        Assert.Equal("15", Text("TallyMulti(Clone)/Score").text);
+        Assert.True(Soon(() => Text(banners + "League/1L_TournamentStandings(Clone)/Rank") != null), "no standings");
+        Assert.Matches(@"^\d+\. Player \d+$", Text(banners + "League/1L_TournamentStandings(Clone)/Rank").text);
+        Assert.True(Soon(() => Play.Server.Log.Any(l => l.StartsWith("POST /api/Leaderboards/Tournament.php ID=" + LeaderBoards.API.ID + " Score=15"))));
+    }
+
+    // ---- The rules those jobs rest on.
+
+    [Fact]
+    public void Rules_a_lone_game_hears_no_players_and_the_lobby_back_button_leaves()
+    {
+        Lobby(0.5);
+        Assert.True(Soon(() => Play.Top == "Pop14_Error"), Play.Top);
+        Click("Pop14_Error/OK");
+        Assert.True(Soon(() => SceneManager.GetActiveScene().name == "Main" && Play.Top == "MainMenu(Clone)"));
+        server.LobbySeconds = 30;
+        Click("Arena");
+        Assert.True(Soon(() => Text("Loading_Multiplayer(Clone)/Status")?.text.StartsWith("Finding players...") == true));
+        Click("BackToMainMenu");
+        Assert.True(Soon(() => SceneManager.GetActiveScene().name == "Main" && Play.Top == "MainMenu(Clone)"));
+    }
+
+    [Fact]
+    public void Rules_blasts_from_another_player_take_the_balloons_then_the_player_out()
+    {
+        Match();
+        while (Play.Top != "TallyMulti(Clone)" && Local.props.Health > 0)
+        {
+            Assert.True(Soon(() => Local.props.InVulnerable == 0 && !Local.props.isDead));
+            Vector3 at = Local.transform.position;
+            bot.Move(at.x + 5, at.z);
+            Assert.True(Soon(() => Near(Remote, at.x + 5, at.z)));
+            int health = Local.props.Health;
+            bot.Discharge();
+            Assert.True(Soon(() => Local.props.Health < health), "the blast missed");
+        }
+        AwaitTally();
+        Assert.True(Shows("TallyMulti(Clone)/DeathBanner/DB_21(Clone)/Title", "Taken out by Bot"));
     }
 
     [Fact]

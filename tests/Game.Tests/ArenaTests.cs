@@ -201,6 +201,9 @@ public class ArenaTests : IDisposable
         bot.Sync(SyncDataType.Health, new NInt32 { value = 2 });
         Assert.True(Soon(() => Remote.SpawnedHealths.Count == 2));
 
+        bot.Die("MiniRampage", 40, 0, 140, 0); // the Bot's own game saw it blown away (before a box's shield could stop it)
+        Assert.True(Soon(() => Remote.SpawnedHealths.Count == 1 && Vector3.Distance(Remote.transform.position, new Vector3(140, 0, 0)) < 10), "no fly-away");
+
         var box = bot.Next<PowerupArgs>(MsgType.Powerup).Content;
         Assert.True(Soon(() => Engine.SceneObjects().Any(g => g.name == "AbilityBoxWB(Clone)" && Near(g, box.pos.x, box.pos.y))));
         bot.Move(box.pos.x, box.pos.y);
@@ -211,9 +214,6 @@ public class ArenaTests : IDisposable
         Hit("Hazard_Fall");
         Assert.Equal(2, Local.SpawnedHealths.Count);
         Assert.True(Soon(() => Local.props.InVulnerable == 0 && Local.transform.position != at), "no respawn after the fall");
-
-        bot.Die("MiniRampage", 40, 0, 140, 0); // the Bot's own game saw it blown away
-        Assert.True(Soon(() => Remote.SpawnedHealths.Count == 1 && Vector3.Distance(Remote.transform.position, new Vector3(140, 0, 0)) < 10), "no fly-away");
 
         ShareImageSetup.cachedScreenshot = null;
         bot.Dispose(); // the Bot leaves: the game is the last player and wins

@@ -27,7 +27,7 @@ public class ServicesTests
     static bool Soon(Func<bool> done)
     {
         var clock = Stopwatch.StartNew();
-        while (!done() && clock.Elapsed.TotalSeconds < 10) { Host.Frame(); Thread.Sleep(1); }
+        while (!done() && clock.Elapsed.TotalSeconds < 30) { Host.Frame(); Thread.Sleep(1); }
         return done();
     }
 

@@ -1062,14 +1062,6 @@ public class DualClient : MonoBehaviour
 
         public void NET_DoDeath(DeathArgs args)
         {
-            switch (args.Type)
-            {
-                case "Collide_PlayerRampage":
-                case "MiniRampage":
-                case "Explosion_Rampage":
-                    Health--;
-                    break;
-            }
             if (Health <= 0)
             {
                 player.Player.DoDeath(args);

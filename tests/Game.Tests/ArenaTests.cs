@@ -201,7 +201,8 @@ public class ArenaTests : IDisposable
         bot.Sync(SyncDataType.Health, new NInt32 { value = 2 });
         Assert.True(Soon(() => Remote.SpawnedHealths.Count == 2));
 
-        bot.Die("MiniRampage", 40, 0, 140, 0); // the Bot's own game saw it blown away (before a box's shield could stop it)
+        bot.Sync(SyncDataType.Health, new NInt32 { value = 1 }); // the Bot's own game counted a blast, then saw it blown away
+        bot.Die("MiniRampage", 40, 0, 140, 0); // (before a box's shield could stop it)
         Assert.True(Soon(() => Remote.SpawnedHealths.Count == 1 && Vector3.Distance(Remote.transform.position, new Vector3(140, 0, 0)) < 10), "no fly-away");
 
         var box = bot.Next<PowerupArgs>(MsgType.Powerup).Content;
@@ -286,17 +287,20 @@ public class ArenaTests : IDisposable
     public void Rules_blasts_from_another_player_take_the_balloons_then_the_player_out()
     {
         Match();
-        while (Play.Top != "TallyMulti(Clone)" && Local.props.Health > 0)
+        for (int health = 3; health > 0; health--)
         {
             Assert.True(Soon(() => Local.props.InVulnerable == 0 && !Local.props.isDead));
+            Assert.NotEqual("TallyMulti(Clone)", Play.Top);
             Vector3 at = Local.transform.position;
             bot.Move(at.x + 5, at.z);
             Assert.True(Soon(() => Near(Remote, at.x + 5, at.z)));
-            int health = Local.props.Health;
+            Assert.Equal(health, Local.props.Health);
             bot.Discharge();
             Assert.True(Soon(() => Local.props.Health < health), "the blast missed");
+            Assert.Equal(health - 1, Local.props.Health); // one blast, one balloon
         }
         AwaitTally();
+        lock (log) Assert.Equal(new[] { "3", "2", "1", "0" }, log.Where(l => l.Contains("Sync Health=")).Select(l => l.Split('=').Last()));
         Assert.True(Shows("TallyMulti(Clone)/DeathBanner/DB_21(Clone)/Title", "Taken out by Bot"));
     }
 

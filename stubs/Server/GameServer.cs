@@ -194,7 +194,8 @@ namespace StandInServer
                 SendByte(p, MsgType.Disconnection, reason, p.Session);
                 return;
             }
-            p.Name = c.Name ?? string.Empty;
+            if (!string.IsNullOrEmpty(c.Name))
+                p.Name = c.Name;
             p.Character = c.Character;
             p.PlayerID = Enumerable.Range(0, MaxPlayers).First(i => room.All(o => o.PlayerID != i));
             if (room.Count == 0)

@@ -26,13 +26,15 @@ public class ArenaTests : IDisposable
         readonly TcpClient tcp = new TcpClient();
         public Guid Session;
 
-        public Bot(GameServer s, byte version = 1)
+        // earlyName: the name is synced before a ConnectionArgs whose Name is empty.
+        public Bot(GameServer s, byte version = 1, string earlyName = null)
         {
             tcp.Connect("127.0.0.1", s.Port);
             var id = Next(MsgType.SetID);
             Session = SessionOf(id);
+            if (earlyName != null) Sync(SyncDataType.Name, new NString { value = earlyName });
             var c = MessageHandle.Create<ConnectionArgs>((byte)MsgType.ConnectionArgs);
-            c.Content.Name = "Bot"; c.Content.ServerVersion = version;
+            c.Content.Name = earlyName == null ? "Bot" : ""; c.Content.ServerVersion = version;
             Send(c);
         }
 
@@ -320,8 +322,10 @@ public class ArenaTests : IDisposable
             var close = a.Next<LobbyArgs>(MsgType.LobbyArgs).Content.CloseDate;
             Assert.InRange((close - DateTime.UtcNow).TotalSeconds, 20, 31);
             Assert.Equal(0, ((NInt32)a.Next<SyncArgs>(MsgType.Sync).Content.Data[0].value).value);
-            using var b = new Bot(s);
-            Assert.Equal(b.Session, a.Next<JoinArgs>(MsgType.NewPlayer).Session);
+            using var b = new Bot(s, earlyName: "Bea");
+            var joined = a.Next<JoinArgs>(MsgType.NewPlayer);
+            Assert.Equal(b.Session, joined.Session);
+            Assert.Equal("Bea", joined.Content.args.Data.Select(d => d.value).OfType<NString>().Single().value);
             Assert.Equal(a.Session, b.Next<JoinArgs>(MsgType.NewPlayer).Session);
 
             using var c = new Bot(s);

@@ -323,10 +323,11 @@ public class CharacterTests
     {
         var first = CharacterManager.allCharacters[0];
         int before = first.Obtained;
-        var settings = new GameObject("TestSettings").AddComponent<SettingsMenu>();
+        Commands.Click("MainMenu(Clone)/Settings");
+        var settings = CanvasController.GetComponent<SettingsMenu>("Settings");
         try
         {
-            settings.ToggleConsole();
+            Assert.StartsWith("clicked", Commands.Click("Settings(Clone)/Console"));
             GUI.PressedLabel = "Open New Character with selected";
             Play.Frames(2);
             Assert.Null(GUI.PressedLabel);
@@ -334,6 +335,6 @@ public class CharacterTests
             Assert.True(Shows("Pop04_NewCharacter"));
             Assert.Equal(before + 1, first.Obtained);
         }
-        finally { first.Obtained = before; NewCharacterMenu.ToReward = ""; UnityEngine.Object.Destroy(settings.gameObject); Close("Pop04_NewCharacter"); }
+        finally { first.Obtained = before; NewCharacterMenu.ToReward = ""; Close("Pop04_NewCharacter"); Commands.Click("Settings(Clone)/Close"); Play.Frames(2); }
     }
 }

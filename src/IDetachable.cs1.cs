@@ -54,7 +54,7 @@ public class DroppableSign : MonoMessenger, IDetachable
 
     public void OnTriggerEnter(Collider other)
     {
-        if (state == 0)
+        if (state <= 0)
         {
             return;
         }

@@ -317,6 +317,21 @@ public class DestructionTests
         finally { Cleanup(bell, targets[0], targets[1]); }
     }
 
+    [Fact] // J27: a sign deals contact damage only once it has come loose, even before its first frame
+    public void ASignStillAttachedDealsNoContactDamage()
+    {
+        var target = Target(Site(0));
+        var sign = Make("Detachable/Barber_Sign", Site(0)).GetComponent<DroppableSign>();
+        try
+        {
+            sign.OnTriggerEnter(target.GetComponent<Collider>());
+            Play.Frames(2);
+            sign.OnTriggerEnter(target.GetComponent<Collider>());
+            Assert.Equal(3, target.Health);
+        }
+        finally { Cleanup(sign, target); }
+    }
+
     [Fact] // J30: the weighted pool picks by odds: a blast, AIs, or AIs that carry coins
     public void SurpriseBoxesGiveTheirWeightedItem()
     {

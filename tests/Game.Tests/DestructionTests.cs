@@ -332,6 +332,21 @@ public class DestructionTests
         finally { Cleanup(sign, target); }
     }
 
+    [Fact] // J27: a donut lets its pedestrians out where it stands, so no block keeps its donut shop in a boss arena
+    public void NoBlockKeepsItsDonutShopWhereAIMayNotSpawn()
+    {
+        for (int i = 1; i <= 7; i++)
+        {
+            var block = Make("Burroughs/Burrough_0" + i, new Vector3(600 * i, 0, 9000));
+            try
+            {
+                Play.Until(() => NoAIArea.AllBounds.Any(b => b && b.transform.IsChildOf(block.transform)), 30);
+                Assert.True(AISpawner.IsValidSpawnPosition(block.transform.Find("Props/DonutShop_A").position), block.name);
+            }
+            finally { Cleanup(block); }
+        }
+    }
+
     [Fact] // J30: the weighted pool picks by odds: a blast, AIs, or AIs that carry coins
     public void SurpriseBoxesGiveTheirWeightedItem()
     {

@@ -59,6 +59,8 @@ public class RunTests : IDisposable
         dirty = true;
         Commands.Click("Play");
         Assert.True(Play.Until(() => Play.Top == "GameMenuSP(Clone)", Frames(1)), "the run did not start");
+        Settle(); // the monster takes a start position once the city has loaded, so it is placed after
+        Play.Frames(1);
         Place(new Vector3(100, 0, 100));
     }
 

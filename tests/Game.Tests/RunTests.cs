@@ -42,6 +42,7 @@ public class RunTests : IDisposable
         SceneManager.LoadScene("Main");
         AsyncLoader.Clear();
         Assert.True(Play.Until(() => CanvasController.self != old && Play.Top == "MainMenu(Clone)"), "no main menu after reload: " + Play.Top + " " + Play.Logs.LastOrDefault(l => l.StartsWith("Exception")));
+        Settle(); // a block loaded later, at a tutorial level of 750, would move it on to 1000
     }
 
     static GamePad Pad => (GamePad)GameInput.current;

@@ -417,6 +417,7 @@ public class ServicesTests
         {
             Click("MainMenu(Clone)/Leaderboards");
             var screen = Screen<LeaderboardScreen>("Pop15_Leaderboards");
+            Assert.True(Soon(() => !screen.Loader.activeSelf)); // the first tab's reply, else it fills the next opening
             Click("Tabs/Friends");
             Assert.True(Soon(() => screen.Scroller.childCount == 1 && !screen.Loader.activeSelf));
             Play.Frames(3);

@@ -376,7 +376,7 @@ public class RunTests : IDisposable
     [Fact] // J17
     public void HudTweensScoreAndCoinsAndFillsTheRampageMeter()
     {
-        SaveData.TutorialLevel = 750;
+        SaveData.TutorialLevel = 500; // the meter shows; no enemy comes while the monster waits for the hint
         StartRun();
         var hud = Screen("GameMenuSP");
         Assert.True(Shown(hud, "RampageMeter"));

@@ -235,7 +235,7 @@ public class RunTests : IDisposable
         Assert.Equal("Collide_PlayerMiniRampage", Props.DamageType);
         Play.Frames(2);
         Assert.True(building == null, "the blast did not reach the building");
-        Assert.Equal(10f, Props.Score);
+        Assert.InRange(Props.Score, 10f, 12f); // its 10, and a point or two more if a prop the city streams in stands in reach
         Assert.True(Play.Until(() => Props.SpeedAdd == 0, Frames(1)));
 
         Score(40f);

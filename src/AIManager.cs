@@ -244,7 +244,7 @@ public class AIManager : MonoBehaviour {
 			if (type == AIType.LineBomber) continue;
 			if (type == AIType.Vehicle) continue;
 			foreach (AIBase ai in RegisteredAI[type]) {
-				if (!ai) { return; }
+				if (!ai) { continue; }
 				if (Mathf.Abs(b.center.x - ai.transform.position.x) >= b.extents.x) {
 					continue;
 				}

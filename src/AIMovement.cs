@@ -117,6 +117,7 @@ public class AIMovement : AIBase {
 		}
 		cIndex = 0;
 		overridePath = null;
+		DoRepath = false;
 		canMove = true;
 		if(rBody) {
 			rBody.isKinematic = true;
@@ -289,6 +290,7 @@ public class AIMovement : AIBase {
 			currentPath = null;
 		}
 		overridePath = newPath;
+		DoRepath = false;
 		cIndex = startingIndex;
 		if(cIndex == -1) {
 			this.cIndex = Mathf.Min(GetNextIndex(speed * Time.deltaTime) + 1, path.Count - 1);
@@ -313,6 +315,7 @@ public class AIMovement : AIBase {
 			// Without snapping, the path is one point at the destination, on the generated ground
 			// height if available, and is walked from the next frame.
 			overridePath = new List<Vector3> { new Vector3(destination.x, (clampToHeightMap && Generator.active != null ? Generator.active.getHeight(destination) : transform.position.y), destination.z) };
+			DoRepath = false;
 			makingPath = false;
 			cIndex = 0;
 		}

@@ -9,7 +9,7 @@ public class AnimationOffset : StateMachineBehaviour {
 	public bool doRandomize = true;
 	// OnStateEnter is called when a transition starts and the state machine starts to evaluate this state
 	override public void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) {
-		if(!hasRandomized) {
+		if(doRandomize && !hasRandomized) {
 			hasRandomized = true;
 			animator.CrossFade(stateInfo.shortNameHash, 0.01f, layerIndex, Generator.Range(0f, 1f));
 		}

@@ -385,8 +385,9 @@ public static class AssetCatalog
                 items.Add(definition);
             }
         }
-        catch (System.Exception)
+        catch (System.Exception e)
         {
+            Debug.LogError(string.Format("Could not parse asset catalog definitions from {0}: {1}", path, e));
             return new List<AssetCatalogDefinition>();
         }
         return items;

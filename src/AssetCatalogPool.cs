@@ -61,6 +61,7 @@ public static class AssetCatalogPool
     private static void Reset(GameObject go)
     {
         go.transform.parent = null;
+        UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(go, UnityEngine.SceneManagement.SceneManager.GetActiveScene());
         go.SetActive(true);
         List<MonoBehaviour> interfaces = Rampage_Tools.GetInterfaces<iCanReset>(go);
         for (int i = 0; i < interfaces.Count; i++)

@@ -284,6 +284,7 @@ namespace UnityEngine.SceneManagement
         static string pending;
 
         public static Scene GetActiveScene() => new Scene(active);
+        public static void MoveGameObjectToScene(GameObject go, Scene scene) { go.keepOnLoad = scene.name == "DontDestroyOnLoad"; }
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) { pending = sceneName; }
 

@@ -109,7 +109,10 @@ public static class AudioManager
 
             foreach (var d in ContinuousClips.Keys)
             {
-                ContinuousClips[d].Update(Time.deltaTime);
+                if (ContinuousClips[d].audioSource == null)
+                    ContinuousClips[d].time = 0;
+                else
+                    ContinuousClips[d].Update(Time.deltaTime);
             }
         };
 

@@ -150,7 +150,7 @@ public class Bomber : AIMovement
                 {
                     transform.Translate(new Vector3(0, 0, speed * Time.deltaTime));
                 }
-                if (t >= timeTilBombing)
+                if (t >= timeTilDissapear)
                 {
                     Kill(new EasyDictionary());
                 }

@@ -284,8 +284,9 @@ public class Boss_Rampager : AIBoss
         {
             List<Vector3> path = new List<Vector3>();
 
-            float t = waitTime;
-            float stepDegrees = rotationAngle / (rotationTime / deltaTime);
+            float t = rotationTime;
+            float stepDegrees = rotationTime > 0 ? rotationAngle / (rotationTime / deltaTime) : 0f;
+            if (rotationTime <= 0) dir = Quaternion.AngleAxis(rotationAngle, Vector3.up) * dir;
             float stepMove = moveSpeed * deltaTime;
 
             while (t > 0)

@@ -48,6 +48,7 @@ public class ChallengeData
                 switch (checkTag)
                 {
                     case "DoNut": Donut.OnDrop += GONameCheck; break;
+                    case "Dumbbell": Dumbbell.OnDrop += GONameCheck; break;
                     default: AnimatedDetachable.OnDrop += GONameCheck; DroppableSign.OnDrop += GONameCheck; break;
                 }
                 break;

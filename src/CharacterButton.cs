@@ -34,6 +34,7 @@ public class CharacterButton : MonoBehaviour
         var prefab = CharacterManager.allCharacters[index].GetResource();
         if (!prefab)
         {
+            characterIndex = -1;
             return;
         }
         GameObject charObj = Instantiate(prefab, Holder.transform.position, Holder.transform.rotation, Holder.transform);

@@ -85,7 +85,7 @@ public class CharacterEventManager : MonoBehaviour
 					NotificationManager.NotificationData ceEnd = NotificationManager.FindActive("CC_End");
 					if (ceEnd != null)
 					{
-						ceEnd.maxDate = DateTime.Now.AddHours(hoursTilClose);
+						ceEnd.maxDate = DateTime.Now.AddHours(hoursTilClose - hourStart);
 						ceEnd.overrideDescription = String.Format(ceEnd.localizedDescription, CharacterManager.allCharacters[charIndex].LocalizedName);
 						ceEnd.overrideTicker = String.Format(ceEnd.localizedTicker, CharacterManager.allCharacters[charIndex].LocalizedName);
 						bool cr = ceEnd.SetPostTime(hoursTilClose - hourStart - NotificationManager.CharChallWarningB4Hours);

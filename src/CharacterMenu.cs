@@ -806,6 +806,10 @@ public class CharacterMenu : MonoBehaviour
 
 	private void BuddyButtonPressed()
 	{
+		if (focused == null)
+		{
+			return;
+		}
 		string url = string.Empty;
 		switch (CharacterManager.allCharacters[focused.characterIndex].devName.Substring(0, 3))
 		{

@@ -71,10 +71,10 @@ public class CharacterRotator : MonoBehaviour
         if (sync)
         {
             if (animLength == -1) animLength = 5f;
-            // With a length of 5, real time 12 and a delay of 0.8: 12 % 5 = 2, and 2 + 5 - 12 =
-            // -5. The loop then adds 5 until the wait is at least the delay, which gives 5
+            // With a length of 5, real time 12 and a delay of 0.8: 12 % 5 = 2, and 5 - 2 =
+            // 3. The loop then adds 5 until the wait is at least the delay, which gives 3
             // seconds.
-            float wait = (Time.realtimeSinceStartup % animLength) + animLength - Time.realtimeSinceStartup;
+            float wait = animLength - (Time.realtimeSinceStartup % animLength);
             while(wait < delay)
             {
                 wait += animLength;

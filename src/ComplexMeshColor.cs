@@ -172,7 +172,10 @@ public class ComplexMeshColor : MonoBehaviour, IHaveTheme {
                 if(found != null) {
                     found.CopyFrom(this, entry);
                 } else {
-                    kvList.Add(new KeyValue(entry));
+                    var added = new KeyValue(entry);
+                    if(added.CurrentlySelected != null)
+                        added.CurrentlySelected.Sub(InvokeChange);
+                    kvList.Add(added);
                 }
             }
             RubbleKey = d.RubbleKey;

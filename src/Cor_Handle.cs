@@ -115,6 +115,10 @@ public class Cor_Handle : UnityThread
                 loop = wait.state != 2;
             }
         }
+        lock (waiters)
+        {
+            waiters.Remove(wait);
+        }
     }
 
     public override void LateUpdate()

@@ -113,7 +113,7 @@ public class CreateDetachable : MonoBehaviour
                 src = "GameAssets/Prefabs/Detachable/BomboBoutiqueSign1";
                 break;
             case Type.Sign_BomboBoutique2:
-                src = "GameAssets/Prefabs/Detachable/BomboBoutiqueSign1";
+                src = "GameAssets/Prefabs/Detachable/BomboBoutiqueSign2";
                 break;
             case Type.Sign_TacoMexico:
                 src = "GameAssets/Prefabs/Detachable/TacoMexico_Sign";

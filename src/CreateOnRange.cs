@@ -163,7 +163,7 @@ public class CreateOnRange : MonoBehaviour, IHaveBounds, IRemoteCall
 		}
 		if(!Application.isPlaying) // Editor Mode
 		{
-			CreateObjectBounds(Instantiate(Resources.Load<GameObject>(ResourcePath)));
+			CreateObjectBounds(Instantiate(go));
 		}
 	}
 
@@ -346,7 +346,8 @@ public class CreateOnRange : MonoBehaviour, IHaveBounds, IRemoteCall
 	public void DetachObject(bool softDestroyThis = true)
 	{
 		Spawned = null;
-		SoftDestroy();
+		if(softDestroyThis)
+			SoftDestroy();
 	}
 
 	public void RemoteCall(string command, IMessenger player, IDictionary Data)

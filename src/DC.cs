@@ -262,8 +262,8 @@ public static class DC
     }
     static System.Collections.IEnumerator SendReport(WWWForm form)
     {
-        UnityEngine.WWW www = new UnityEngine.WWW(ErrorReportSite, form);
-        yield return www;
+        using (UnityEngine.WWW www = new UnityEngine.WWW(ErrorReportSite, form))
+            yield return www;
     }
 
     public static void Configure(MonoBehaviour _Pump, string _GameID, string _ErrorReportSite)

@@ -768,9 +768,10 @@ public class DualClient : MonoBehaviour
                 }
                 player.Player.ColorMod_Int = v;
             }
-            catch(Exception)
+            catch(Exception e)
             {
                 // bad things...
+                DC.Error(e, DC.Person.All, "Networking", null, false);
             }
         }
 
@@ -993,7 +994,7 @@ public class DualClient : MonoBehaviour
 
                 if(value > 0)
                 {
-                    float current_angle = 360 / value;
+                    float current_angle = 360f / value;
                     Vector3 p = player.HealthPrefab.transform.localPosition;
                     Vector3 s = Vector3.one;
                     Matrix4x4 rot = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, Vector3.one);
@@ -1297,9 +1298,9 @@ public class DualClient : MonoBehaviour
             set
             {
                 if (_InVulnerable <= 0f && value > 0f)
-                    SendSyncData((byte)SyncDataType.Invulernable, 1);
+                    SendSyncData((byte)SyncDataType.Invulernable, (byte)1);
                 else if (_InVulnerable >= 0f && value <= 0f)
-                    SendSyncData((byte)SyncDataType.Invulernable, 0);
+                    SendSyncData((byte)SyncDataType.Invulernable, (byte)0);
                 Recieve_InVulnerable(value);
             }
         }
@@ -1542,6 +1543,8 @@ public class DualClient : MonoBehaviour
                 a.Extra = MiniJSON_LBF.Json.Serialize(data);
                 p.Send(m);
             }
+            else
+                m.Dispose();
 
             base.Broadcast(item, Event, null, null);
         }

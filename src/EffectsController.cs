@@ -80,10 +80,14 @@ public class EffectsController : MonoBehaviour
 
         //fullDisable forces value back to 0 instead of decrementing
         public virtual void Disable(bool fullDisable=false) { 
-            // Without a lookup, zeroing first lets the decrement below stay at 0, so one call
-            // cancels any number of earlier Enable calls.
+            // Zeroing the count first (the shared one when there is a lookup) lets the decrement
+            // below stay at 0, so one call cancels any number of earlier Enable calls.
             if(fullDisable) {
-                this.enabled = 0;
+                if(string.IsNullOrEmpty(this.lookup)) {
+                    this.enabled = 0;
+                } else {
+                    parent.enableCounter[this.lookup] = 0;
+                }
             }
             this.Enabled = false;
         }

@@ -304,7 +304,7 @@ public class FractureBB : BuildingBase
         {
             if (ifl != null)
             {
-                ifl.RemoveFrag(this, sender.transform != null ? sender.transform.position : obj.transform.position, args.LastSenderData);
+                ifl.RemoveFrag(this, sender != null && sender.transform != null ? sender.transform.position : obj.transform.position, args.LastSenderData);
             }
 
             if (ImmediateDestroy)

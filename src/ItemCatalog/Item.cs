@@ -117,7 +117,7 @@ namespace ItemCatalog
             int result;
             if (int.TryParse(name, out result))
             {
-                if (Count > result)
+                if (result >= 0 && Count > result)
                 {
                     Found = @get(result);
                     return true;

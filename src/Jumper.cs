@@ -133,7 +133,7 @@ public class Jumper : AIMovement
 
     private void BlowupOnDestination(bool cancelable = false)
     {
-        if (chargingShot || isDead)
+        if (chargingShot || hasLeaped || isDead)
             return;
         cancelableSuicide = DelayTilPathSuicide(.5f);
         StartCoroutine(cancelableSuicide);
@@ -146,7 +146,7 @@ public class Jumper : AIMovement
     private IEnumerator DelayTilPathSuicide(float delay)
     {
         yield return new WaitForSeconds(delay);
-        if (isDead == false)
+        if (isDead == false && chargingShot == false && hasLeaped == false)
         {
             StartCoroutine(PrepareLeap());
         }
@@ -157,7 +157,9 @@ public class Jumper : AIMovement
         if (!isDead
             && AlertTimer > 0f
             && !chargingShot
-            && !hasLeaped)
+            && !hasLeaped
+            && !(IsVisible && HasPriority && this.senses != null
+                 && alertIcon != null && !alertIcon.isClosed))
         {
             AlertTimer -= Time.deltaTime;
             if (AlertTimer <= 0f)

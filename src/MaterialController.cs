@@ -88,9 +88,9 @@ public class MaterialController : MonoBehaviour
         {
             this.links[i].SetMaterial(mat);
             // The queue is set after the swap so that it lands on the newly assigned material.
-            if ((this.RenderQueue != -1) && (this.links[i].renderer.material != null))
+            if ((this.RenderQueue != -1) && (this.links[i].renderer.sharedMaterial != null))
             {
-                this.links[i].renderer.material.renderQueue = this.RenderQueue;
+                this.links[i].renderer.sharedMaterial.renderQueue = this.RenderQueue;
             }
         }
     }
@@ -100,9 +100,9 @@ public class MaterialController : MonoBehaviour
         for (int i = 0; i < this.links.Length; i++)
         {
             this.links[i].RevertMaterial();
-            if ((this.RenderQueue != -1) && (this.links[i].renderer.material != null))
+            if ((this.RenderQueue != -1) && (this.links[i].renderer.sharedMaterial != null))
             {
-                this.links[i].renderer.material.renderQueue = this.RenderQueue;
+                this.links[i].renderer.sharedMaterial.renderQueue = this.RenderQueue;
             }
         }
     }

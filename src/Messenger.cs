@@ -510,7 +510,7 @@ public class Messenger
 			{
 				for (int i = 0; i < list.Count; i++)
 				{
-					if (list[i].sender == m)
+					if (list[i].sender == m.Parent)
 					{
 						return true;
 					}
@@ -628,7 +628,7 @@ public class Messenger
 			List<EventHistory> currentHistory = null;
 			if (FromEvent.Has<List<EventHistory>>("SendStack"))
 			{
-				currentHistory = FromEvent.Get<List<EventHistory>>("SendStack");
+				currentHistory = new List<EventHistory>(FromEvent.Get<List<EventHistory>>("SendStack"));
 			}
 			SendMessageInRange(position, Range, sender, data, currentHistory, includeself, _debug);
 		}
@@ -640,51 +640,61 @@ public class Messenger
 		/// </summary>
 		public static void SendMessageInRange(Vector3 position, float Range, IMessenger sender, EasyDictionary data, List<EventHistory> CurrentHistory = null, bool includeself = false, bool _debug = false)
 		{
+			bool outerWalk = !IsIterating;
 			IsIterating = true;
-			LinkedListNode<IMessenger> current = AllMessengers.First;
-			Range += 2f;
-			if (_debug)
+			try
 			{
-				// Debug mode pauses the editor and drops a sphere whose diameter is the padded
-				// range.
-				Debug.Break();
-				GameObject dgo = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-				dgo.transform.position = position;
-				dgo.transform.localScale = Vector3.one * (Range + Range);
-				DC.Log("EventData " + data.ToString(), DC.Person.All, "Messaging");
-			}
-			Range *= Range;
-			if (CurrentHistory == null)
-			{
-				CurrentHistory = new List<EventHistory>();
-			}
-			CurrentHistory.Add(new EventHistory(sender, data));
-			data.Add("SendStack", CurrentHistory);
-			while (current != null)
-			{
-				// Skips null entries and, unless includeself is set, the sender; the Unity bool
-				// cast below also skips destroyed objects.
-				if (current.Value == null)
+				LinkedListNode<IMessenger> current = AllMessengers.First;
+				Range += 2f;
+				if (_debug)
 				{
-					current = current.Next;
-					continue;
+					// Debug mode pauses the editor and drops a sphere whose diameter is the padded
+					// range.
+					Debug.Break();
+					GameObject dgo = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+					dgo.transform.position = position;
+					dgo.transform.localScale = Vector3.one * (Range + Range);
+					DC.Log("EventData " + data.ToString(), DC.Person.All, "Messaging");
 				}
-				if (current.Value == sender && !includeself)
+				Range *= Range;
+				if (CurrentHistory == null)
 				{
-					current = current.Next;
-					continue;
+					CurrentHistory = new List<EventHistory>();
 				}
-				if ((bool)(UnityEngine.Object)current.Value && (current.Value.position - position).sqrMagnitude <= Range)
+				CurrentHistory.Add(new EventHistory(sender, data));
+				data.Add("SendStack", CurrentHistory);
+				while (current != null)
 				{
-					if (_debug)
+					// Skips null entries and, unless includeself is set, the sender; the Unity bool
+					// cast below also skips destroyed objects.
+					if (current.Value == null)
 					{
-						DC.Log("Sending event To " + current.Value, DC.Person.All, "Messaging");
+						current = current.Next;
+						continue;
 					}
-					sender.messenger.SendEvent(current.Value, data, new List<EventHistory>(CurrentHistory), false);
+					if (current.Value == sender && !includeself)
+					{
+						current = current.Next;
+						continue;
+					}
+					if ((bool)(UnityEngine.Object)current.Value && (current.Value.position - position).sqrMagnitude <= Range)
+					{
+						if (_debug)
+						{
+							DC.Log("Sending event To " + current.Value, DC.Person.All, "Messaging");
+						}
+						sender.messenger.SendEvent(current.Value, data, new List<EventHistory>(CurrentHistory), false);
+					}
+					current = current.Next;
 				}
-				current = current.Next;
 			}
-			IsIterating = false;
+			finally
+			{
+				if (outerWalk)
+				{
+					EndIteration();
+				}
+			}
 		}
 
 		/// <summary>
@@ -700,20 +710,30 @@ public class Messenger
 			CurrentHistory.Add(new EventHistory(sender, data));
 			data.Add("SendStack", CurrentHistory);
 			Collider[] rangeCols = Physics.OverlapSphere(position, Range);
+			bool outerWalk = !IsIterating;
 			IsIterating = true;
-			for (int i = 0; i < rangeCols.Length; i++)
+			try
 			{
-				IMessenger m = rangeCols[i].gameObject.GetComponent<IMessenger>();
-				if (m != null)
+				for (int i = 0; i < rangeCols.Length; i++)
 				{
-					if (m == sender && !includeself)
+					IMessenger m = rangeCols[i].gameObject.GetComponent<IMessenger>();
+					if (m != null)
 					{
-						continue;
+						if (m == sender && !includeself)
+						{
+							continue;
+						}
+						sender.messenger.SendEvent(m, data, new List<EventHistory>(CurrentHistory), false);
 					}
-					sender.messenger.SendEvent(m, data, new List<EventHistory>(CurrentHistory), false);
 				}
 			}
-			IsIterating = false;
+			finally
+			{
+				if (outerWalk)
+				{
+					EndIteration();
+				}
+			}
 		}
 
 		/// <summary>

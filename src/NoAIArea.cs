@@ -26,7 +26,7 @@ public class NoAIArea : MonoMessenger
         }
     }
 
-    public bool isActive { get { return subbedPlayers.Count>1; } }
+    public bool isActive { get { return subbedPlayers.Count>0; } }
 
     protected static int activeAreas = 0;
     protected List<IHavePlayer> subbedPlayers = new List<IHavePlayer>();
@@ -75,6 +75,14 @@ public class NoAIArea : MonoMessenger
         if (triggerCollider != null)
         {
             AllBounds.Remove(triggerCollider);
+        }
+
+        if (isActive)
+        {
+            IHavePlayer target = subbedPlayers[0];
+            subbedPlayers.Clear();
+            ActiveAreas--;
+            Deactivate(target);
         }
 
         base.OnDisable();

@@ -292,7 +292,7 @@ public class NotificationManager : MonoBehaviour
                     if (!PlayerPrefs.HasKey(lookup + "_STS"))
                         return staticPostStamp;
 
-                    staticPostStamp = DateTime.Parse(PlayerPrefs.GetString(lookup + "_STS",DateTime.MinValue.ToString()));
+                    DateTime.TryParse(PlayerPrefs.GetString(lookup + "_STS",DateTime.MinValue.ToString()), out staticPostStamp);
                 }
 
                 return staticPostStamp;

@@ -120,10 +120,12 @@ public class Pallet:System.IDisposable
 		}
 		var tex = new Texture2D(20, 20);
 		tex.SetPixels(colorTimesA16);
+		tex.Apply();
 		SampleTextures.Add(c, tex);
 	}
 	public void Dispose()
 	{
 		ClearSamples();
+		if ( _Readable_Pallet_Tex != null ) { Object.DestroyImmediate(_Readable_Pallet_Tex); _Readable_Pallet_Tex = null; }
 	}
 }

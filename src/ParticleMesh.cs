@@ -457,9 +457,12 @@ public class ParticleMesh : MonoBehaviour
 
     public void Emit(ObjectKey key, int amount,Vector3 World, bool debug = false)
     {
+        if (ps == null)
+            return;
         MeshInstanceRef mesh = MeshInstanceRef.Get(key);
+        bool meshUsed = false;
 
-        if (mesh == null || ps == null)
+        if (mesh == null)
             return;
 
 
@@ -479,7 +482,7 @@ public class ParticleMesh : MonoBehaviour
                 while (Active.ContainsKey(seed))
                     seed = (uint)Generator.Range(int.MinValue+10,int.MaxValue - 10);// Don't think this is exactly perfect, but in theory it won't matter.
 
-                p.randomSeed = seed;
+                mParticles[i].randomSeed = seed;
 
                 // Reserve mem
                 ArrayChunk vert = Verts.GetChunk(mesh.verts.Length);
@@ -488,7 +491,7 @@ public class ParticleMesh : MonoBehaviour
                 {
                     if(debug)
                         DC.Error("Vert Buffer full!", DC.Person.All, "Particles");
-                    p.remainingLifetime = 0;
+                    mParticles[i].remainingLifetime = 0;
                     continue;
                 }
 
@@ -498,16 +501,21 @@ public class ParticleMesh : MonoBehaviour
                 {
                     if (debug)
                         DC.Error("Tri Buffer Full!", DC.Person.All, "Particles");
-                    p.remainingLifetime = 0;
+                    mParticles[i].remainingLifetime = 0;
                     vert.Recycle();
                     continue;
                 }
 
-                MeshChunk c = new MeshChunk(vert, tri, key, mesh);
+                MeshChunk c = new MeshChunk(vert, tri, key, meshUsed ? MeshInstanceRef.Get(key) : mesh);
+                meshUsed = true;
 
                 Active.Add(seed, c);
             }
         }
+
+        ps.SetParticles(mParticles, count);
+        if (!meshUsed)
+            MeshInstanceRef.Release(mesh);
     }
 
     public void Profile() { Verts.Profile(); Tris.Profile(); }

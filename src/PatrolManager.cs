@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 [ExecuteInEditMode]
@@ -411,8 +412,8 @@ public class PLink {
    public string Serialize() {
       string d = string.Empty;
       d += "f:" + traverseFlag + "|";
-      d += "A:" + A.pos.x + "," + A.pos.y + "," + A.pos.z + "|";
-      d += "B:" + B.pos.x + "," + B.pos.y + "," + B.pos.z + "|";
+      d += "A:" + A.pos.x.ToString(CultureInfo.InvariantCulture) + "," + A.pos.y.ToString(CultureInfo.InvariantCulture) + "," + A.pos.z.ToString(CultureInfo.InvariantCulture) + "|";
+      d += "B:" + B.pos.x.ToString(CultureInfo.InvariantCulture) + "," + B.pos.y.ToString(CultureInfo.InvariantCulture) + "," + B.pos.z.ToString(CultureInfo.InvariantCulture) + "|";
       d += "s:" + segments + "|";
       d += "bAA:" + bezierAAngle + "|" + "bAM:" + bezierAMagnitude + "|" + "bBA:" + bezierBAngle + "|" + "bBM:" +
            bezierBMagnitude + "|";
@@ -441,9 +442,9 @@ public class PLink {
          case "B":
             string[] comma = v.Split(new char[]{','});
             Vector3 a = new Vector3();
-            float.TryParse(comma[0], out a.x);
-            float.TryParse(comma[1], out a.y);
-            float.TryParse(comma[2], out a.z);
+            float.TryParse(comma[0], NumberStyles.Float, CultureInfo.InvariantCulture, out a.x);
+            float.TryParse(comma[1], NumberStyles.Float, CultureInfo.InvariantCulture, out a.y);
+            float.TryParse(comma[2], NumberStyles.Float, CultureInfo.InvariantCulture, out a.z);
             if (n == "A") {
                pA = a;
             } else {

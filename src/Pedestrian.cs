@@ -177,7 +177,7 @@ public class Pedestrian : AIMovement
                 runDir = new Vector3(
                     transform.position.x - sender.transform.position.x,
                     0f,
-                    transform.position.z - sender.transform.position.z);
+                    transform.position.z - sender.transform.position.z).normalized;
                 this.SetState(AIState.Panic);
                 SetTarget(transform.position + (runDir * runDistOnSight));
                 

@@ -1,6 +1,6 @@
 /*
  * Signs in to Google Play Games through the Prime31 plugin. InitalizePlugin subscribes to the
- * authentication events and tries a silent sign-in. Login tries a silent sign-in again. Both event
+ * authentication events and tries a silent sign-in. Login tries an interactive sign-in. Both event
  * handlers finish through InvokeCurrent, which also handles the startup attempt that has no
  * callback. A successful sign-in stores the player's name and id and refreshes the leaderboards.
  */
@@ -57,9 +57,9 @@ public class PlayGames : ISocial, IPluginInitalize
 
         currentArgs = args;
 
-        // Login uses the same silent authentication as startup, and its result arrives through
+        // Login uses interactive authentication, and its result arrives through
         // SuccessLogin or FailedLogin.
-        PlayGameServices.attemptSilentAuthentication();
+        PlayGameServices.authenticate();
     }
 
     public void Logout(SocialCallbackArgs args)

@@ -63,6 +63,9 @@ namespace Prime31
             GPGManager.Succeeded(player.playerId);
         }
 
+        // The interactive sign-in: the local profile, as the silent one.
+        public static void authenticate() { attemptSilentAuthentication(); }
+
         public static bool isSignedIn() { return player != null; }
 
         public static void signOut() { player = null; }

@@ -180,9 +180,10 @@ public class PrefabHook : MonoBehaviour
                 doRandom &= !(characterVariant == 1 && CharacterManager.Current.devName.Substring(0, 3) == "022");
             }
             if(doRandom) {
-                // SpawnObject returns when the chosen hook already has an object, so re-enabling
+                // No hook is spawned while any hook already has an object, so re-enabling
                 // does not stack copies.
-                Hooks[Generator.GenRange(0, Hooks.Count)].SpawnObject(this.transform);   //spawn up to 1 randomly on the next frame
+                int pick = Generator.GenRange(0, Hooks.Count);
+                if (!Hooks.Exists(h => (bool)h.SceneObject)) Hooks[pick].SpawnObject(this.transform);   //spawn up to 1 randomly on the next frame
             }
             else if (AttemptSmoothInstantiate && Hooks.Count > MaxPerFrame) {
                 //don't overload, do it in increments over enough frames

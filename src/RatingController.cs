@@ -46,10 +46,11 @@ public class RatingController : MonoBehaviour
         {
             string value = "Rate_TS";
             DateTime def = DateTime.MinValue;
-            // Written with DateTime.ToString and read back with DateTime.Parse, both in the
+            // Written with DateTime.ToString and read back with DateTime.TryParse, both in the
             // current culture. With no stored entry it parses DateTime.MinValue, so the first
-            // cooldown check passes.
-            return DateTime.Parse(PlayerPrefs.GetString(value, def.ToString()));
+            // cooldown check passes. Text that no longer parses also gives DateTime.MinValue.
+            DateTime parsed;
+            return DateTime.TryParse(PlayerPrefs.GetString(value, def.ToString()), out parsed) ? parsed : def;
         }
         set { PlayerPrefs.SetString("Rate_TS", value.ToString()); }
     }

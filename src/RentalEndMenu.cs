@@ -57,10 +57,6 @@ public class RentalEndMenu : MonoBehaviour
             ShutOffOnFocusLoss[r].gameObject.SetActive(true);
         }
 
-        if(characterHolder.gameObject.activeSelf == false)
-        {
-            characterHolder.gameObject.SetActive(true);
-        }
         rotAnim = true;
     }
     void OnLoseFocus()

@@ -187,6 +187,8 @@ public class ShardHandle
 		
 		public override void SaveToHash(IDictionary ht)
 		{
+			if(HasMainMesh)
+				ht.Add("mm", true);
 			if(!HasDefinition)
 				return;
 			ht.Add("r", Resource);

@@ -107,6 +107,8 @@ public class Soldier : AIMovement
 
         if (canMove)
         {
+            if (cancelableSuicide != null)
+                return;
             cancelableSuicide = DelayTilPathSuicide(0.5f);
             StartCoroutine(cancelableSuicide);
 
@@ -189,7 +191,7 @@ public class Soldier : AIMovement
                     AlertTimer = -1;
 
                     runningFrom = senses.target;
-                    runDir = new Vector3(transform.position.x - Player.Local.transform.position.x, 0, transform.position.z - Player.Local.transform.position.z);
+                    runDir = new Vector3(transform.position.x - runningFrom.transform.position.x, 0, transform.position.z - runningFrom.transform.position.z);
                     SetState(AIState.Panic);
 
                     SetTarget(transform.position + runDir * 200, true);
@@ -216,7 +218,7 @@ public class Soldier : AIMovement
                 if (senses.target != null && senses.target.props.IsRampaging)
                 {
                     runningFrom = senses.target;
-                    runDir = new Vector3(transform.position.x - Player.Local.transform.position.x, 0, transform.position.z - Player.Local.transform.position.z);
+                    runDir = new Vector3(transform.position.x - runningFrom.transform.position.x, 0, transform.position.z - runningFrom.transform.position.z);
                     SetState(AIState.Panic);
 
                     SetTarget(transform.position + runDir * 200, true);
@@ -347,6 +349,6 @@ public class Soldier : AIMovement
         if (myAIType == AIManager.AIType.Kamikaze)
             SharedMaterials.setMaterialOnObject("Kami", gameModel);
 
-        base.LoadModel(ci);
+        base.LoadModel(ci, destroyColliders);
     }
 }

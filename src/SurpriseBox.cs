@@ -227,7 +227,7 @@ public class SurpriseBox : MonoMessenger, iFractureListener {
     }
     public void RemoveFrag(FractureBB frag, Vector3 source, EasyDictionary fromEvent) {
         fragments--;
-        if (!hasSpawned && 1.0f - (float)fragments/(float)maxFrags <= fracturePercentRequired) {
+        if (!hasSpawned && 1.0f - (float)fragments/(float)maxFrags >= fracturePercentRequired) {
             hasSpawned = true;
             Player p = Player.Local;
             if (p == null) {

@@ -76,6 +76,9 @@ public class TNT_Crates : HazardBase {
                     case DamageTypeEnum.Hazard_Explosion:
                         DT = string.Format("Hazard_Explosion");
                         break;
+                    case DamageTypeEnum.Instant_Death:
+                        DT = string.Format("Instant_Death");
+                        break;
                 }
 
                 Messenger.Global.SendMessageInRange(transform.position, KillRangeRadius, this, Messenger.Events.RecieveDamage.Build(1, transform.position, KillRangeRadius, 10, DT));

@@ -110,7 +110,7 @@ public class TallyMenu : MonoBehaviour {
 	public DateTime LastBorrowTimeStamp {
 		get {
 			if (lastBorrowTS == DateTime.MinValue) {
-				lastBorrowTS = DateTime.Parse(PlayerPrefs.GetString("LastBorrowTS", DateTime.Now.Subtract(TimeSpan.FromSeconds(secondsTilFreeGift)).ToString()));
+				lastBorrowTS = DateTime.Parse(PlayerPrefs.GetString("LastBorrowTS", DateTime.Now.Subtract(TimeSpan.FromSeconds(secondsTilBorrow)).ToString()));
 			}
 
 			return lastBorrowTS;
@@ -471,7 +471,7 @@ public class TallyMenu : MonoBehaviour {
 			OnClick = (tb)=> {
 				TallyMenu tally = CanvasController.GetComponent<TallyMenu>("TallySP");
 				tb.clickable.enabled = false;
-				int amount = Generator.Range(tally.freeAdCoinsRewardMin, tally.freeAdCoinsRewardMax);
+				int amount = Generator.Range(tally.freeAdCoinsRewardMin, tally.freeAdCoinsRewardMax + 1);
 				ShowAd(amount);
 			}
 		},

@@ -474,7 +474,7 @@ public class RunTests : IDisposable
         Commands.Click("1L_VidFree(Clone)");
         Assert.True(Play.Until(() => Banner("1L_VidRewards") != null, 3), "no reward banner");
         int paid = SaveData.Coins - coins;
-        Assert.InRange(paid, 5, 12);
+        Assert.InRange(paid, 5, 13);
         Assert.Equal(paid + " coins found", Text(Banner("1L_VidRewards"), "Text"));
         Assert.Equal(SaveData.Coins + "<sprite name=RampageFontSprites_0>", Text(Screen("TallySP"), "Coins"));
     }

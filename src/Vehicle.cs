@@ -105,7 +105,7 @@ public class Vehicle : AIMovement, iFractureListener
 
             for (int i = 0; i < LoaderInfo.Length; i++)
             {
-                if (LoaderInfo[i].resourcePath.Contains(go_name))
+                if (LoaderInfo[i].resourcePath.EndsWith("/" + go_name))
                 {
                     prefabIndex = i;
                     break;
@@ -237,7 +237,7 @@ public class Vehicle : AIMovement, iFractureListener
 
         for (int i = 0; i < LoaderInfo.Length; i++)
         {
-            if (LoaderInfo[i].resourcePath.Contains(go_name))
+            if (LoaderInfo[i].resourcePath.EndsWith("/" + go_name))
             {
                 return LoaderInfo[i];
             }
@@ -608,7 +608,7 @@ public class Vehicle : AIMovement, iFractureListener
     {
         fragments--;
 
-        if ( (!isDead) && (1f-((float)fragments/(float)maxFrags) <= desctructionTilDead) )
+        if ( (!isDead) && (1f-((float)fragments/(float)maxFrags) >= desctructionTilDead) )
         {
             Kill(fromEvent);
         }

@@ -31,7 +31,8 @@ public class ChallengeManager : MonoBehaviour {
         {
             string key = "CMR_TS";
             DateTime min = DateTime.MinValue;
-            return DateTime.Parse(PlayerPrefs.GetString(key, min.ToString()));
+            DateTime parsed;
+            return DateTime.TryParse(PlayerPrefs.GetString(key, min.ToString()), out parsed) ? parsed : min;
         }
         set
         {

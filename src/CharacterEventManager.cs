@@ -174,8 +174,9 @@ public class CharacterEventManager : MonoBehaviour
 			//  before this event started or if this is a new event
 			//  if it is a new event, reset the collected count
 
-			if (ActiveEvent.startTime != DateTime.Parse(PlayerPrefs.GetString(
-				"CE_LTS", DateTime.MinValue.ToString())))
+			DateTime lastStart;
+			DateTime.TryParse(PlayerPrefs.GetString("CE_LTS", DateTime.MinValue.ToString()), out lastStart);
+			if (ActiveEvent.startTime != lastStart)
 			{
 				Collected = 0;
 				PlayerPrefs.SetString("CE_LTS", ActiveEvent.startTime.ToString());

@@ -44,7 +44,7 @@ public class TallyMenu : MonoBehaviour {
 	public DateTime LastGiftTimeStamp {
 		get {
 			if (lastGiftTS == DateTime.MinValue) {
-				lastGiftTS = DateTime.Parse(PlayerPrefs.GetString("LastFreeGiftTS", DateTime.Now.Subtract(TimeSpan.FromSeconds(secondsTilFreeGift)).ToString()));
+				DateTime.TryParse(PlayerPrefs.GetString("LastFreeGiftTS", DateTime.Now.Subtract(TimeSpan.FromSeconds(secondsTilFreeGift)).ToString()), out lastGiftTS);
 			}
 
 			return lastGiftTS;
@@ -110,7 +110,7 @@ public class TallyMenu : MonoBehaviour {
 	public DateTime LastBorrowTimeStamp {
 		get {
 			if (lastBorrowTS == DateTime.MinValue) {
-				lastBorrowTS = DateTime.Parse(PlayerPrefs.GetString("LastBorrowTS", DateTime.Now.Subtract(TimeSpan.FromSeconds(secondsTilBorrow)).ToString()));
+				DateTime.TryParse(PlayerPrefs.GetString("LastBorrowTS", DateTime.Now.Subtract(TimeSpan.FromSeconds(secondsTilBorrow)).ToString()), out lastBorrowTS);
 			}
 
 			return lastBorrowTS;

@@ -68,6 +68,20 @@ public class ChallengeTests : IDisposable
         Assert.Equal(2, ChallengeManager.ActiveTier);
     }
 
+    [Fact] // rule of J57: a Detachable challenge hears its own prop's drop
+    public void DroppingADumbbellCompletesTheDropDumbbellChallenge()
+    {
+        UseSet(Array.FindIndex(ChallengeManager.allChallengeData, d => d.checkTag == "Dumbbell"), 20, 21, 0, 1);
+        var bell = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("GameAssets/Prefabs/Detachable/Gym_Dumbbell"), new Vector3(5000, 0, 5000), Quaternion.identity);
+        Play.Frames(2);
+        try
+        {
+            ((IDetachable)bell.GetComponent<Dumbbell>()).OnDetach(new DetachEventArgs { _LastSenderData = Messenger.Events.RecieveDamage.Build(1, "MiniRampage"), type = DetachEventArgs.Type.EventSender });
+            Assert.Equal(1, ChallengeManager.ActiveTier);
+        }
+        finally { UnityEngine.Object.Destroy(bell); Play.Frames(1); }
+    }
+
     [Fact] // rule of J57
     public void TheSetLastsUntilFourUtcAndIsThenReplaced()
     {

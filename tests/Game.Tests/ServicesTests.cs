@@ -325,6 +325,14 @@ public class ServicesTests
         Assert.True(byLookup.Contains("TM_Begin"));
     }
 
+    [Fact] // rule of J67: a post stamp saved in another culture's date format reads as none
+    public void APostStampThatNoLongerParsesReadsAsNone()
+    {
+        PlayerPrefs.SetString("StampTest_STS", "31.13.2030 25:00");
+        try { Assert.Equal(DateTime.MinValue, new NotificationManager.NotificationData("StampTest", "t", "d").StaticPostStamp); }
+        finally { PlayerPrefs.DeleteKey("StampTest_STS"); }
+    }
+
     [Theory] // the 10:00-17:59 window
     [InlineData(8, 30, 0, 10)]
     [InlineData(12, 15, 0, 12)]

@@ -198,6 +198,29 @@ public class AITests
         });
     }
 
+    [Fact] // rule of J39: kamikazes blown up by one range hit, their blasts sent within it, leave its later receivers reached
+    public void KamikazesBlownUpByOneHitLeaveItsLaterReceiversReached()
+    {
+        AtCorner(() =>
+        {
+            P.props.IsShielding = true;
+            var kamikazes = new[] { Spawn<Soldier>(AIType.Kamikaze, C(-40, 40)), Spawn<Soldier>(AIType.Kamikaze, C(40, 40)) };
+            var target = new GameObject("Target");
+            target.transform.position = C(0, 40);
+            target.AddComponent<BoxCollider>().size = new Vector3(4, 10, 4);
+            var building = target.AddComponent<BuildingBase>();
+            building.Health = 3;
+            Play.Frames(2);
+            try
+            {
+                Messenger.Global.SendMessageInRange(C(0, 40), 45, P.Component, Messenger.Events.RecieveDamage.Build(1, "Collide_Player"));
+                Assert.True(kamikazes.All(k => !k.gameObject.activeSelf), "a kamikaze did not blow up");
+                Assert.Equal(2, building.Health);
+            }
+            finally { Object.Destroy(target); }
+        });
+    }
+
     [Fact] // rule: flee or chase, by rampage
     public void SoldiersAndJumpersFleeARampagingPlayer()
     {
@@ -282,9 +305,16 @@ public class AITests
                 P.props.Respawn(C(0, -60));
                 Play.Frames(2);
                 Assert.True(NoAIArea.ActiveAreas == 0 && peds.Enabled);
+
+                P.props.Respawn(Corner);
+                Play.Frames(2);
+                Assert.Equal(1, NoAIArea.ActiveAreas);
+                Object.Destroy(zone.gameObject); // taken away with the player inside
+                Play.Frames(1);
+                Assert.True(NoAIArea.ActiveAreas == 0 && peds.Enabled);
             });
         }
-        finally { Object.Destroy(zone.gameObject); Play.Frames(1); }
+        finally { if (zone) Object.Destroy(zone.gameObject); Play.Frames(1); }
     }
 
     [Fact] // J40

@@ -300,7 +300,7 @@ public class ChallengeManager : MonoBehaviour {
     /// </summary>
     public static void DoTestIcon()
     {
-        AlertIcon icon = AlertIcon.Claim("ChallengeIcon", Player.Local.transform.position + Camera.main.transform.up * CharacterManager.allCharacters[(int)Player.Local.SelectedCharacter].alertIconOffset, true);
+        AlertIcon icon = AlertIcon.Claim("ChallengeIcon", Player.Local.transform.position + Camera.main.transform.up * CharacterManager.allCharacters[Player.Local.SelectedCharacter].alertIconOffset, true);
         icon.StartCoroutine(TrackPlayer(icon, alertIconLifeTime));
     }
     /// <summary>

@@ -68,10 +68,10 @@ public class ColorItem : ItemCatalog.Item
             Color32 color = _Color;
             hash.Add("c", new List<object>
             {
-                (byte)color.r,
-                (byte)color.g,
-                (byte)color.b,
-                (byte)color.a
+                color.r,
+                color.g,
+                color.b,
+                color.a
             });
         }
     }

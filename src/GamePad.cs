@@ -91,7 +91,7 @@ public class GamePad : GameInput
         {
             SmallUI = true;
             // Ignores drag and uses angle
-            Velocity = ((Vector2)p).normalized;
+            Velocity = p.normalized;
             float l = MaxMag * 2;
             if (((Vector3)p).sqrMagnitude > l * l)
             {

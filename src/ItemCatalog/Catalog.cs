@@ -129,7 +129,7 @@ namespace ItemCatalog
             {
                 InstantInit();
             }
-            Item item = (Item)GetItem(ref key);
+            Item item = GetItem(ref key);
             if (item != null)
             {
                 item.RandomDeterminer = randomizer;

@@ -89,17 +89,17 @@ public class SubBlock : IToggle
 		if(!bh.CreatedBlock)
 			return;
 
-        Vector3 start = new Vector3(x * (600f/3f), 0, y * (600f/3f)), end = new Vector3((x + 1) * (600f / 3f), 0, (y + 1) * (600f / 3f));
+        Vector3 start = new Vector3(x * Generator.SubGridSize, 0, y * Generator.SubGridSize), end = new Vector3((x + 1) * Generator.SubGridSize, 0, (y + 1) * Generator.SubGridSize);
 
-        float OffsetX = bh.CreatedBlock.coord.x * 600 - (600/2);
-        float OffsetZ = bh.CreatedBlock.coord.y * 600 - (600 / 2);
+        float OffsetX = bh.CreatedBlock.coord.x * Generator.GridConversionScale - (Generator.GridConversionScale / 2);
+        float OffsetZ = bh.CreatedBlock.coord.y * Generator.GridConversionScale - (Generator.GridConversionScale / 2);
         start.x += OffsetX;
         start.z += OffsetZ;
 
         end.x += OffsetX;
         end.z += OffsetZ;
 
-        Bounds B = new Bounds((start + end) / 2f, (600f / 3f) * Vector3.one);
+        Bounds B = new Bounds((start + end) / 2f, Generator.SubGridSize * Vector3.one);
 
         Rampage_Tools.DebugBounds(B);
 	}

@@ -149,13 +149,13 @@ public class ChallengeManager : MonoBehaviour {
                             valid.Clear();
                             for (int j = 0; j < allChallengeData.Length; j++)
                             {
-                                bool continueun = false;
+                                bool cont = false;
                                 // No Duplicates
                                 for (int ci = 0; ci < i; ci++)
                                 {
-                                    if (challenges[ci].refIndex == j) { continueun = true; break; }
+                                    if (challenges[ci].refIndex == j) { cont = true; break; }
                                 }
-                                if (continueun)
+                                if (cont)
                                     continue;
 
                                 // Proper Tier

@@ -906,14 +906,14 @@ public class CharacterManager : MonoBehaviour {
 	#region Simple Save/Load
 	/// <summary>Saves the character info in simple method;<para />ex: characterID>o:1; + characterID>o:0; + characterID>o:0;</summary>
 	public static void Save() {
-		string _frpstr = string.Empty;
+		string data = string.Empty;
 		for (int i = 0; i < allCharacters.Length; ++i) {
 			if (allCharacters[i] != null) {
-				_frpstr += allCharacters[i].SerializeToSave(true) + ";";
+				data += allCharacters[i].SerializeToSave(true) + ";";
 			}
 		}
-		PlayerPrefs.SetString("CharacterDataV1", _frpstr);
-		DC.Log("Character Data saved: " + _frpstr);
+		PlayerPrefs.SetString("CharacterDataV1", data);
+		DC.Log("Character Data saved: " + data);
 
 		//THIS SHOULD BE WHERE THIS LIVES, since if you quit the game quick, it won't save
 		SaveData.Save();

@@ -150,20 +150,20 @@ public class BossArea : NoAIArea {
 		if(string.IsNullOrEmpty(prefabPath)) {
 			return null;
 		}
-		AIBoss spawnedInVehicle = (GameObject.Instantiate(Resources.Load(prefabPath), spawnPoint, Quaternion.Euler(0f, Generator.Range(0f, 360f), 0f)) as GameObject).GetComponent<AIBoss>();
-		if(spawnedInVehicle == null) {
+		AIBoss spawnedBoss = (GameObject.Instantiate(Resources.Load(prefabPath), spawnPoint, Quaternion.Euler(0f, Generator.Range(0f, 360f), 0f)) as GameObject).GetComponent<AIBoss>();
+		if(spawnedBoss == null) {
 			return null;
 		}
 		// The boss is never despawned by distance, skips the A* clamp and is treated as visible
 		// before OnSpawn receives the variation.
-		spawnedInVehicle.despawnDist = float.MaxValue;
-		spawnedInVehicle.runAStarClamp = false;
-		spawnedInVehicle.IsVisible = true;
-		if (spawnedInVehicle is Boss_SpinFire) {
-			(spawnedInVehicle as Boss_SpinFire).characterIndex = charVariationIndex;
+		spawnedBoss.despawnDist = float.MaxValue;
+		spawnedBoss.runAStarClamp = false;
+		spawnedBoss.IsVisible = true;
+		if (spawnedBoss is Boss_SpinFire) {
+			(spawnedBoss as Boss_SpinFire).characterIndex = charVariationIndex;
 		}
-		spawnedInVehicle.OnSpawn(new EasyDictionary().Add("Variation", charVariationIndex));
-		return spawnedInVehicle;
+		spawnedBoss.OnSpawn(new EasyDictionary().Add("Variation", charVariationIndex));
+		return spawnedBoss;
 	}
 
 	/// <summary>

@@ -117,19 +117,19 @@ public class GOER
 
     public static GOER ForceDeserialize(IDictionary data)
     {
-        GOER gOER = new GOER();
+        GOER goer = new GOER();
         if (data == null)
         {
-            return gOER;
+            return goer;
         }
         if (data.Contains("GUID") && data["GUID"] != null)
         {
-            gOER.ResourceGUID = data["GUID"].ToString();
+            goer.ResourceGUID = data["GUID"].ToString();
         }
         if (data.Contains("Path") && data["Path"] != null)
         {
-            gOER.ResourcePath = data["Path"].ToString();
+            goer.ResourcePath = data["Path"].ToString();
         }
-        return gOER;
+        return goer;
     }
 }

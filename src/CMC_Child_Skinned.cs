@@ -10,25 +10,25 @@ using UnityEngine.Rendering;
 [RequireComponent(typeof(SkinnedMeshRenderer))]
 public class CMC_Child_Skinned : CMC_Child_Base
 {
-    SkinnedMeshRenderer mf;
+    SkinnedMeshRenderer smr;
 
     public override void Init()
     {
-        mf = GetComponent<SkinnedMeshRenderer>();
+        smr = GetComponent<SkinnedMeshRenderer>();
     }
 
-    //Returns the shared mesh (or null if no mf) and updates the mesh to require the skinned mesh renderer be attached
+    //Returns the shared mesh (or null if no smr) and updates the mesh to require the skinned mesh renderer be attached
     public override Mesh sharedMesh
     {
-        get { return mf ? mf.sharedMesh : base.sharedMesh; }
+        get { return smr ? smr.sharedMesh : base.sharedMesh; }
         set
         {
-            //require mf
-            if (!mf)
-                mf = GetComponent<SkinnedMeshRenderer>();
+            //require smr
+            if (!smr)
+                smr = GetComponent<SkinnedMeshRenderer>();
 
-            if (mf)
-                mf.sharedMesh = value;
+            if (smr)
+                smr.sharedMesh = value;
         }
     }
 

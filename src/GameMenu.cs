@@ -192,10 +192,10 @@ public class GameMenu : MonoBehaviour, IRecievePlayerStatus
             Color col = Color.red;
 
             Tools_Shared.ToKey(ref LeaderColorKey, "Multiplayer_Player_" + colorMod);
-            Rampage_PalletItem catalog;
-            if (ItemCatalog.Catalog<Rampage_PalletItem>.GetInstance("RPI").GetItem(ref LeaderColorKey, out catalog))
+            Rampage_PalletItem palletItem;
+            if (ItemCatalog.Catalog<Rampage_PalletItem>.GetInstance("RPI").GetItem(ref LeaderColorKey, out palletItem))
             {
-                col = catalog.Color;
+                col = palletItem.Color;
             }
             else
             {

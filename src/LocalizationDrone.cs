@@ -68,16 +68,16 @@ public class LocalizationDrone : MonoBehaviour
         }
         if (!(text == null) || !(text2 == null))
         {
-            string text = Manager.Get(PhraseID);
-            if (!(text == "***"))
+            string phrase = Manager.Get(PhraseID);
+            if (!(phrase == "***"))
             {
                 if ((bool)this.text)
                 {
-                    this.text.text = text;
+                    this.text.text = phrase;
                 }
                 if ((bool)text2)
                 {
-                    text2.text = text;
+                    text2.text = phrase;
                 }
             }
         }

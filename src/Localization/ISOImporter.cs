@@ -15,11 +15,11 @@ namespace Localization
                     {
                         try
                         {
-                            string text = androidJavaObject.Call<string>("getISO3Language", new object[0]);
-                            if (string.IsNullOrEmpty(text))
+                            string iso3 = androidJavaObject.Call<string>("getISO3Language", new object[0]);
+                            if (string.IsNullOrEmpty(iso3))
                             {
-                                string text2 = androidJavaObject.Call<string>("getLanguage", new object[0]);
-                                if (string.IsNullOrEmpty(text2))
+                                string iso2 = androidJavaObject.Call<string>("getLanguage", new object[0]);
+                                if (string.IsNullOrEmpty(iso2))
                                 {
                                     if (Debug.isDebugBuild)
                                     {
@@ -29,15 +29,15 @@ namespace Localization
                                 }
                                 if (Debug.isDebugBuild)
                                 {
-                                    Debug.Log("Android ISO2 = " + text2);
+                                    Debug.Log("Android ISO2 = " + iso2);
                                 }
-                                return text2;
+                                return iso2;
                             }
                             if (Debug.isDebugBuild)
                             {
-                                Debug.Log("Android ISO3 = " + text);
+                                Debug.Log("Android ISO3 = " + iso3);
                             }
-                            return text;
+                            return iso3;
                         }
                         catch (Exception ex)
                         {

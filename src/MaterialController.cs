@@ -42,9 +42,9 @@ public class MaterialController : MonoBehaviour
         {
             list.Add(new MaterialLink(renderer, this.Get(renderer.sharedMaterial)));
         }
-        foreach (MeshRenderer renderer2 in baseObj.GetComponentsInChildren<MeshRenderer>(true))
+        foreach (MeshRenderer meshRenderer in baseObj.GetComponentsInChildren<MeshRenderer>(true))
         {
-            list.Add(new MaterialLink(renderer2, this.Get(renderer2.sharedMaterial)));
+            list.Add(new MaterialLink(meshRenderer, this.Get(meshRenderer.sharedMaterial)));
         }
         this.links = list.ToArray();
     }

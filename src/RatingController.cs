@@ -44,13 +44,13 @@ public class RatingController : MonoBehaviour
     {
         get
         {
-            string value = "Rate_TS";
+            string key = "Rate_TS";
             DateTime def = DateTime.MinValue;
             // Written with DateTime.ToString and read back with DateTime.TryParse, both in the
             // current culture. With no stored entry it parses DateTime.MinValue, so the first
             // cooldown check passes. Text that no longer parses also gives DateTime.MinValue.
             DateTime parsed;
-            return DateTime.TryParse(PlayerPrefs.GetString(value, def.ToString()), out parsed) ? parsed : def;
+            return DateTime.TryParse(PlayerPrefs.GetString(key, def.ToString()), out parsed) ? parsed : def;
         }
         set { PlayerPrefs.SetString("Rate_TS", value.ToString()); }
     }

@@ -228,13 +228,13 @@ public class ShardHandle
 		private ShardHandle parent;
 		public Profiler(ShardHandle parent) {this.parent = parent;}
 
-		private static bool p = false;
+		private static bool profileDue = false;
 		public void Loop()
 		{
 			while(true)
 			{
 				Thread.Sleep(500);
-				p = true;
+				profileDue = true;
 			}
 		}
 
@@ -246,9 +246,9 @@ public class ShardHandle
 		
 		public override void UpdateMain()
 		{
-			if (p)
+			if (profileDue)
 			{
-				p = false;
+				profileDue = false;
 				parent.Profile();
 			}
 		}

@@ -1009,7 +1009,7 @@ public class Player
                 args.End.y = args.Start.y + away.z;
                 break;
             default:
-                args.End = new Vector2(-2.1474836E+09f, 0f);
+                args.End = new Vector2(int.MinValue, 0f);
                 break;
         }
         return args;

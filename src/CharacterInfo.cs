@@ -23,7 +23,7 @@ public partial class CharacterInfo {
 	public float weightMod = 0;
 
 	public override string ToString() {
-		return "CIND:" + allCharactersIndex + ":" + CharacterManager.allCharacters[allCharactersIndex].devName + "-" + CharacterManager.allCharacters[allCharactersIndex].visualName;
+		return "CIND:" + allCharactersIndex + ":" + devName + "-" + visualName;
 	}
 
 	public int allCharactersIndex {
@@ -32,7 +32,7 @@ public partial class CharacterInfo {
 				if (CharacterManager.allCharacters[i] == this)
 					return i;
 			}
-			DC.Warning("Character " + this + " not found in CharacterManager list.");
+			DC.Warning("Character " + devName + " not found in CharacterManager list.");
 			return -1;
 		}
 	}

@@ -146,8 +146,7 @@ public static class HeightCollection
             lock (q)
             {
                 q.Enqueue(args);
-                if (thread.ThreadState == System.Threading.ThreadState.WaitSleepJoin)
-                    LoadWait.Set();
+                LoadWait.Set();
             }
         }
 

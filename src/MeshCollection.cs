@@ -55,12 +55,8 @@ public class MeshCollection
                 float frameRate = 0.004166667f;
                 while (reader.BaseStream.Position != reader.BaseStream.Length)
                 {
-                    // The budget is 1/240 s. The loop yields while the time since the last resume
-                    // is under budget, so the first pass always yields. With a 1 ms decode the
-                    // next pass yields again, so roughly one mesh loads per frame. A decode longer
-                    // than about 4.2 ms skips the yield, and the next mesh loads in the same
-                    // frame.
-                    if ((Time.realtimeSinceStartup - lastTime) < frameRate)
+                    // The budget is 1/240 s: meshes decode in the same frame until it is spent, then the loop yields.
+                    if ((Time.realtimeSinceStartup - lastTime) >= frameRate)
                     {
                         yield return 0;
                         lastTime = Time.realtimeSinceStartup;

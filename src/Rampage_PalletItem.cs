@@ -63,6 +63,7 @@ public class Rampage_PalletItem : Item, MeshCatalog.IColorMesh, MeshCatalog.IMes
 		else if ( OverrideColor ) {
 			hash.Add("c", _Color.ToByteHash());
 		}
+		if ( HasPallet && _Pallet != null ) hash.Add("p", _Pallet.ToHash());
 	}
 	public override void LoadHash(IDictionary data)
 	{

@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Linq;
 using TMPro;
 using UnityEngine;
@@ -115,6 +116,8 @@ public class MainSceneTests
         Assert.All(CharacterManager.allCharacters.Select((c, i) => (c, i)), x => Assert.Equal(x.i, x.c.myIndex));
         Assert.StartsWith("001", CharacterManager.Current.devName);
         Assert.True(CharacterManager.Current.Obtained > 0);
+        Assert.Equal("CIND:0:" + CharacterManager.allCharacters[0].devName + "-" + CharacterManager.allCharacters[0].visualName, CharacterManager.allCharacters[0].ToString());
+        Assert.Equal("CIND:-1:999_Stray-", new CharacterInfo { devName = "999_Stray" }.ToString());
     }
 
     [Fact] // J31: catalog look-ups by key
@@ -129,5 +132,14 @@ public class MainSceneTests
         Assert.True(rpi.GetItem(ref key, out var random));
         Assert.StartsWith("Multiplayer_Player_", random.FullName);
         Assert.Equal(random.FullName, string.Join("_", Enumerable.Range(0, key.Length).Select(i => key[i].ToString())));
+    }
+
+    [Fact] // rule of J31
+    public void AnItemsOwnPaletteIsKeptWhenItIsSavedAndLoadedAgain()
+    {
+        var saved = ItemCatalog.Item.FromHash<Rampage_PalletItem>(new Hashtable { { "n", "Own" }, { "x", 1 }, { "y", 0 }, { "p", new Hashtable { { "x", 2 }, { "y", 1 } } } }).ToHash();
+        var loaded = ItemCatalog.Item.FromHash<Rampage_PalletItem>(saved);
+        Assert.True(loaded.HasPallet);
+        Assert.Equal(2, ((IDictionary)loaded.ToHash()["p"])["x"]);
     }
 }

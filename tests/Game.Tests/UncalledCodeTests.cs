@@ -74,14 +74,23 @@ public class UncalledCodeTests
         var bytes = new MemoryStream();
         record.Write(new BinaryWriter(bytes));
         Assert.Equal(168, bytes.Length);
-        File.WriteAllBytes(collection.DataFile.ResourcePath + ".bytes", bytes.ToArray());
-
         var building = new GameObject("Building13").AddComponent<FracturedObject>();
         var piece = new GameObject("Piece", typeof(MeshFilter)).AddComponent<FracturedChunk>();
         piece.MeshGuid = record.id.ToString();
         piece.transform.SetParent(building.transform);
+        // Quick decodes share a frame: sixty small meshes do not take sixty frames.
+        var more = Enumerable.Range(0, 59).Select(i => new GameObject("Piece" + i, typeof(MeshFilter)).AddComponent<FracturedChunk>()).ToList();
+        foreach (var chunk in more)
+        {
+            var extra = MeshCollection.EncodedMesh.Create(mesh);
+            extra.Write(new BinaryWriter(bytes));
+            chunk.MeshGuid = extra.id.ToString();
+            chunk.transform.SetParent(building.transform);
+        }
+        File.WriteAllBytes(collection.DataFile.ResourcePath + ".bytes", bytes.ToArray());
         collection.Load(building);
-        Assert.True(Play.Until(() => piece.GetComponent<MeshFilter>().sharedMesh, 30));
+        Assert.True(Play.Until(() => more.All(c => c.GetComponent<MeshFilter>().sharedMesh), 30));
+        Assert.True(piece.GetComponent<MeshFilter>().sharedMesh);
         var loaded = piece.GetComponent<MeshFilter>().sharedMesh;
         Assert.Equal(mesh.vertices, loaded.vertices);
         Assert.Equal(mesh.triangles, loaded.triangles);
